@@ -1,0 +1,31 @@
+using melroNix.Kentico.ADIntegration.Application.Ports;
+using melroNix.Kentico.ADIntegration.DependencyInjection;
+using melroNix.Kentico.ADIntegration.Domain;
+
+namespace melroNix.Kentico.ADIntegration.Web
+{
+    /// <summary>
+    /// Static shortcuts that queue notifications in the current service scope.
+    /// </summary>
+    public static class UiNotificationHelper
+    {
+        public static void Success(string message, string? title = null) =>
+            Enqueue(UiNotificationType.Success, message, title);
+
+        public static void Error(string message, string? title = null) =>
+            Enqueue(UiNotificationType.Error, message, title);
+
+        public static void Warning(string message, string? title = null) =>
+            Enqueue(UiNotificationType.Warning, message, title);
+
+        public static void Danger(string message, string? title = null) =>
+            Enqueue(UiNotificationType.Danger, message, title);
+
+        private static void Enqueue(UiNotificationType type, string message, string? title)
+        {
+            // Every notification gets a 5000 ms duration. When no queue resolves, the message is
+            // dropped.
+            PluginServiceScope.Resolve<IUiNotificationQueue>()?.Enqueue(type, message, title, 5000);
+        }
+    }
+}
