@@ -1,0 +1,30 @@
+# Shared by the project's scripts: fixed loopback ports, paths, and installing what is missing.
+ROOT=$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)
+RUN_DIR=${RUN_DIR:-$ROOT/.run}
+mkdir -p "$RUN_DIR"
+export MONO_IOMAP=all
+export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
+
+# Debian packages the project needs; apt-get runs only when one is absent.
+APT_PACKAGES="mono-complete"
+
+ensure_packages() {
+    local missing=""
+    for p in $APT_PACKAGES; do
+        dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"
+    done
+    if [ -n "$missing" ]; then
+        echo "installing:$missing"
+        apt-get update -q >/dev/null
+        DEBIAN_FRONTEND=noninteractive apt-get install -y -q $missing >/dev/null
+    fi
+}
+
+# Processes started by a script are stopped when it exits.
+PIDS=""
+stop_started() {
+    for pid in $PIDS; do kill "$pid" 2>/dev/null; done
+    for pid in $PIDS; do wait "$pid" 2>/dev/null; done
+    PIDS=""
+}
+trap stop_started EXIT
