@@ -28,3 +28,11 @@ stop_started() {
     PIDS=""
 }
 trap stop_started EXIT
+
+# Fixed loopback ports of the stand-ins and sites (the one place they are set).
+export SQLSERVER_PORT=14333        # stubs/SqlServer (TDS)
+export LDAP_PORT=10389             # stubs/ActiveDirectory (LDAP)
+export SERVICES_HTTPS_PORT=443     # stubs/Services (HTTPS; Twilio's and Vonage's fixed hosts need 443)
+export SMTP_PORT=2525              # stubs/Services (SMTP)
+export MFA_SITE_PORT=8081          # host/mfa
+export AD_SITE_PORT=8082           # host/ad
