@@ -24,8 +24,8 @@ namespace melroNix.Kentico.MFA.DependencyInjection
                     break;
 
                 // Both paid editions share one registration set.
-                case Domain.PluginEdition.PaidCloud:
-                case Domain.PluginEdition.PaidOnPremise:
+                case Domain.PluginEdition.Premium:
+                case Domain.PluginEdition.Enterprise:
                     RegisterPaidEdition(services);
                     break;
             }

@@ -1,6 +1,7 @@
 using System;
 using melroNix.Kentico.MFA.Application.Dto;
 using melroNix.Kentico.MFA.Application.Ports;
+using melroNix.Kentico.MFA.Domain;
 using melroNix.Kentico.MFA.Web;
 
 namespace melroNix.Kentico.MFA.Application.Services

@@ -28,14 +28,14 @@ namespace melroNix.Kentico.MFA.Application.Services
         }
 
         /// <summary>
-        /// Free gets only the trial expiry notice. Premium and Enterprise get licence and update
+        /// Trial gets only the trial expiry notice. Premium and Enterprise get licence and update
         /// notices. Any other edition gets an empty list.
         /// </summary>
         public IReadOnlyList<PluginAdminNotification> GetActiveNotifications()
         {
             var notifications = new List<PluginAdminNotification>();
 
-            if (_profile.Edition == PluginEdition.Free)
+            if (_profile.Edition == PluginEdition.Trial)
             {
                 AddTrialNotifications(notifications);
                 return notifications;

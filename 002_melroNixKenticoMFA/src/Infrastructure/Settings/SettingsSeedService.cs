@@ -45,8 +45,8 @@ namespace melroNix.Kentico.MFA.Infrastructure.Settings
             // Editions not listed here receive only the encryption key and the log flags.
             switch (_profile.Edition)
             {
-                case PluginEdition.Free:
-                case PluginEdition.MelroNix:
+                case PluginEdition.Premium:
+                case PluginEdition.Enterprise:
                     SeedIfMissing("MelroNixHostName", "https://login.vendor.example");
                     SeedIfMissing("PlanName", "asp_net_saml_module_enterprise_plan");
                     SeedIfMissing("PlanType", "ASP_NET_SAML_20_MODULE_ENTERPRISE");
