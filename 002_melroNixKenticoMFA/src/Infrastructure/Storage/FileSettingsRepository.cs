@@ -31,11 +31,11 @@ namespace melroNix.Kentico.MFA.Infrastructure.Storage
         /// </summary>
         public string Get(string key)
         {
-            var appSettings = OpenAppSettings(createIfMissing: true);
+            var appSettings = OpenAppSettings(createIfMissing: true, out var config);
             if (!appSettings.Settings.AllKeys.Contains(key))
             {
                 appSettings.Settings.Add(key, string.Empty);
-                Save(appSettings);
+                Save(config);
             }
 
             return appSettings.Settings[key]?.Value ?? string.Empty;
@@ -43,7 +43,7 @@ namespace melroNix.Kentico.MFA.Infrastructure.Storage
 
         public void Set(string key, string value)
         {
-            var appSettings = OpenAppSettings(createIfMissing: true);
+            var appSettings = OpenAppSettings(createIfMissing: true, out var config);
             if (!appSettings.Settings.AllKeys.Contains(key))
             {
                 appSettings.Settings.Add(key, value ?? string.Empty);
@@ -53,7 +53,7 @@ namespace melroNix.Kentico.MFA.Infrastructure.Storage
                 appSettings.Settings[key].Value = value ?? string.Empty;
             }
 
-            Save(appSettings);
+            Save(config);
         }
 
         /// <summary>
@@ -62,15 +62,16 @@ namespace melroNix.Kentico.MFA.Infrastructure.Storage
         /// </summary>
         public bool Contains(string key)
         {
-            var appSettings = OpenAppSettings(createIfMissing: false);
+            var appSettings = OpenAppSettings(createIfMissing: false, out _);
             return appSettings != null && appSettings.Settings.AllKeys.Contains(key);
         }
 
         /// <summary>
         /// Returns null only when the file is missing and creation was not requested.
         /// </summary>
-        private AppSettingsSection OpenAppSettings(bool createIfMissing)
+        private AppSettingsSection OpenAppSettings(bool createIfMissing, out System.Configuration.Configuration config)
         {
+            config = null;
             if (!File.Exists(_configPath))
             {
                 if (!createIfMissing)
@@ -82,13 +83,17 @@ namespace melroNix.Kentico.MFA.Infrastructure.Storage
             }
 
             var map = new ExeConfigurationFileMap { ExeConfigFilename = _configPath };
-            var config = ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None);
+            config = ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None);
             return config.GetSection("appSettings") as AppSettingsSection;
         }
 
-        private void Save(AppSettingsSection appSettings)
+        /// <summary>
+        /// Saves the configuration the section was opened from. Mono has no
+        /// ConfigurationElement.CurrentConfiguration, so the caller hands it in.
+        /// </summary>
+        private void Save(System.Configuration.Configuration config)
         {
-            appSettings.CurrentConfiguration.Save();
+            config.Save();
         }
 
         private void EnsureConfigFileExists()
