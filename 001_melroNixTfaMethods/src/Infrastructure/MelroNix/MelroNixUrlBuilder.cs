@@ -7,6 +7,7 @@ internal static class MelroNixUrlBuilder
     /// <summary>
     /// The host is trimmed and trailing slashes are dropped. The path is appended unchanged, so it
     /// needs its own leading slash. A blank host yields false and an empty url.
+    /// A host stored with its scheme keeps it; a bare host gets "https://".
     /// </summary>
     public static bool TryBuildChallengeUrl(MelroNixSettings settings, out string url)
     {
@@ -16,7 +17,7 @@ internal static class MelroNixUrlBuilder
             return false;
         }
 
-        url = $"https://{settings.HostName.Trim().TrimEnd('/')}{settings.ChallengePath}";
+        url = BaseUrl(settings.HostName) + settings.ChallengePath;
         return true;
     }
 
@@ -28,7 +29,13 @@ internal static class MelroNixUrlBuilder
             return false;
         }
 
-        url = $"https://{settings.HostName.Trim().TrimEnd('/')}{settings.ValidatePath}";
+        url = BaseUrl(settings.HostName) + settings.ValidatePath;
         return true;
+    }
+
+    private static string BaseUrl(string hostName)
+    {
+        var host = hostName.Trim().TrimEnd('/');
+        return host.Contains("://") ? host : "https://" + host;
     }
 }

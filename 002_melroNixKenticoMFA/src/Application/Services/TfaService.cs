@@ -662,22 +662,22 @@ namespace melroNix.Kentico.MFA.Application.Services
         {
             if (string.Equals(methodKey, "Google Authenticator", StringComparison.OrdinalIgnoreCase))
             {
-                return TfaMethodType.Gai;
+                return TfaMethodType.GoogleAuthenticator;
             }
 
             if (string.Equals(methodKey, "Microsoft Authenticator", StringComparison.OrdinalIgnoreCase))
             {
-                return TfaMethodType.Maa;
+                return TfaMethodType.MicrosoftAuthenticator;
             }
 
             if (string.Equals(methodKey, "OTP over Email", StringComparison.OrdinalIgnoreCase))
             {
-                return TfaMethodType.OtpEmail;
+                return TfaMethodType.EmailOtp;
             }
 
             if (string.Equals(methodKey, "OTP over SMS", StringComparison.OrdinalIgnoreCase))
             {
-                return TfaMethodType.OtpSms;
+                return TfaMethodType.SmsOtp;
             }
 
             return null;
