@@ -36,3 +36,20 @@ export SERVICES_HTTPS_PORT=443     # stubs/Services (HTTPS; Twilio's and Vonage'
 export SMTP_PORT=2525              # stubs/Services (SMTP)
 export MFA_SITE_PORT=8081          # host/mfa
 export AD_SITE_PORT=8082           # host/ad
+
+# stubs/ActiveDirectory, the LDAP server standing in for Active Directory, on $LDAP_PORT until the script exits.
+start_active_directory() {
+    local dir="$ROOT/stubs/ActiveDirectory" log="$RUN_DIR/active-directory.log"
+    [ -d "$dir/node_modules" ] || (cd "$dir" && npm ci --no-audit --no-fund >/dev/null) || return 1
+    node "$dir/server.js" --port "$LDAP_PORT" >"$log" 2>&1 &
+    local pid=$!
+    PIDS="$PIDS $pid"
+    for _ in $(seq 100); do
+        grep -q "ldap://" "$log" && return 0
+        kill -0 "$pid" 2>/dev/null || break
+        sleep 0.1
+    done
+    echo "Active Directory stand-in did not start:" >&2
+    cat "$log" >&2
+    return 1
+}
