@@ -4,7 +4,9 @@
 // or DOMAIN\name; defaultNamingContext on the root DSE; objectGUID (16 bytes), distinguishedName,
 // memberOf (from the groups' member), whenCreated and whenChanged in generalized time; search scopes,
 // filters, attribute lists, size limit and the paged-results control; add, modify (unicodePwd, the
-// quoted UTF-16LE password, sets the password) and delete by a member of the admin group.
+// quoted UTF-16LE password, sets the password) and delete by a member of the admin group. A bind with no
+// password, a wrong one or to a disabled account (userAccountControl bit 2) fails with invalidCredentials
+// (49); everything but reading the root DSE needs a bound account.
 //
 //   node server.js [--port N] [--data FILE]     (port also from LDAP_PORT, default 10389)
 'use strict'
