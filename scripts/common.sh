@@ -53,3 +53,24 @@ start_active_directory() {
     cat "$log" >&2
     return 1
 }
+# The login stubs/SqlServer accepts (connection strings: User ID=$SQLSERVER_USER;Password=$SQLSERVER_PASSWORD).
+export SQLSERVER_USER=${SQLSERVER_USER:-kentico} SQLSERVER_PASSWORD=${SQLSERVER_PASSWORD:-Kentico-Stand-In-1}
+
+# Waits until something listens on 127.0.0.1:$1 (at most 30 seconds).
+wait_for_port() {
+    for _ in $(seq 1 300); do
+        (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null && return 0
+        sleep 0.1
+    done
+    echo "nothing listens on 127.0.0.1:$1" >&2
+    return 1
+}
+
+# Starts the SQL Server stand-in (stubs/SqlServer, built with the solution) on SQLSERVER_PORT, with its databases
+# in folder $1 (default .run/sqlserver) and its log in .run/sqlserver.log; it is stopped when the script exits.
+start_sqlserver() {
+    dotnet "$ROOT/stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll" --port "$SQLSERVER_PORT" --data "${1:-$RUN_DIR/sqlserver}" \
+        --user "$SQLSERVER_USER:$SQLSERVER_PASSWORD" >"$RUN_DIR/sqlserver.log" 2>&1 &
+    PIDS="$PIDS $!"
+    wait_for_port "$SQLSERVER_PORT" || { cat "$RUN_DIR/sqlserver.log" >&2; return 1; }
+}
