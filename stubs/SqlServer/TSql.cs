@@ -417,7 +417,7 @@ namespace SqlServerStandIn
                 case "INFORMATION_SCHEMA.COLUMNS":
                     return $"(SELECT {Literal(catalog.Name)} AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, m.name AS TABLE_NAME, p.name AS COLUMN_NAME, " +
                            "p.cid + 1 AS ORDINAL_POSITION, CASE p.\"notnull\" WHEN 0 THEN 'YES' ELSE 'NO' END AS IS_NULLABLE, " +
-                           $"lower(CASE WHEN instr(p.type, '(') > 0 THEN substr(p.type, 1, instr(p.type, '(') - 1) ELSE p.type END) AS DATA_TYPE " +
+                           "CASE WHEN p.type = 'INTEGER' THEN 'int' WHEN instr(p.type, '(') > 0 THEN lower(substr(p.type, 1, instr(p.type, '(') - 1)) ELSE lower(p.type) END AS DATA_TYPE " +
                            $"FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type = 'table' AND m.name NOT LIKE 'sqlite~_%' ESCAPE '~')";
                 case "SYS.DEFAULT_CONSTRAINTS": // SQLite keeps no named default constraints
                     return "(SELECT NULL AS name, NULL AS object_id, NULL AS parent_object_id, NULL AS parent_column_id WHERE 0)";
