@@ -24,7 +24,7 @@ ensure_packages() {
 PIDS=""
 stop_started() {
     for pid in $PIDS; do kill "$pid" 2>/dev/null; done
-    for pid in $PIDS; do wait "$pid" 2>/dev/null; done
+    for pid in $PIDS; do wait "$pid" 2>/dev/null || true; done
     PIDS=""
 }
 trap stop_started EXIT
