@@ -6,7 +6,7 @@ export MONO_IOMAP=all
 export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
 
 # Debian packages the project needs; apt-get runs only when one is absent.
-APT_PACKAGES="mono-complete"
+APT_PACKAGES="mono-complete ca-certificates-mono openssl"
 
 ensure_packages() {
     local missing=""
@@ -36,3 +36,64 @@ export SERVICES_HTTPS_PORT=443     # stubs/Services (HTTPS; Twilio's and Vonage'
 export SMTP_PORT=2525              # stubs/Services (SMTP)
 export MFA_SITE_PORT=8081          # host/mfa
 export AD_SITE_PORT=8082           # host/ad
+export SERVICES_OUTBOX=$RUN_DIR/services/outbox.jsonl   # stubs/Services: what it "sends" (one JSON object a line)
+
+# Waits until something listens on 127.0.0.1:PORT; fails when the process PID ended first.
+wait_for_port() {
+    local port=$1 pid=$2
+    for _ in $(seq 300); do
+        (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null && return 0
+        kill -0 "$pid" 2>/dev/null || return 1
+        sleep 0.2
+    done
+    return 1
+}
+
+# A local CA and the stand-ins' server certificate (made once under .run/ca), trusted by the system and by Mono
+# (update-ca-certificates runs cert-sync). The certificate names localhost, 127.0.0.1 and the fixed hosts.
+FIXED_HOSTS="verify.twilio.com api.nexmo.com"
+ensure_local_ca() {
+    local dir=$RUN_DIR/ca trusted=/usr/local/share/ca-certificates/program-local-ca.crt
+    if [ ! -f "$dir/server.crt" ]; then
+        mkdir -p "$dir"
+        openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Program local CA" \
+            -addext "basicConstraints=critical,CA:TRUE" -addext "keyUsage=critical,keyCertSign,cRLSign" \
+            -keyout "$dir/ca.key" -out "$dir/ca.crt" 2>/dev/null
+        openssl req -newkey rsa:2048 -nodes -subj "/CN=localhost" -keyout "$dir/server.key" -out "$dir/server.csr" 2>/dev/null
+        printf 'subjectAltName=DNS:localhost,IP:127.0.0.1%s\nextendedKeyUsage=serverAuth\n' \
+            "$(printf ',DNS:%s' $FIXED_HOSTS)" > "$dir/server.ext"
+        openssl x509 -req -in "$dir/server.csr" -CA "$dir/ca.crt" -CAkey "$dir/ca.key" -CAcreateserial -days 825 \
+            -extfile "$dir/server.ext" -out "$dir/server.crt" 2>/dev/null
+    fi
+    if ! cmp -s "$dir/ca.crt" "$trusted"; then
+        cp "$dir/ca.crt" "$trusted"
+        update-ca-certificates >/dev/null 2>&1
+    fi
+}
+
+# Host names fixed in code and packages (Twilio, Vonage) resolve to this machine (lines added only if absent).
+map_fixed_hosts() {
+    for host in $FIXED_HOSTS; do
+        awk -v host="$host" '$1 == "127.0.0.1" { for (i = 2; i <= NF; i++) if ($i == host) found = 1 } END { exit !found }' /etc/hosts \
+            || echo "127.0.0.1 $host" >> /etc/hosts
+    done
+}
+
+# Builds and starts stubs/Services (SMTP, the maker's servers, Duo, Twilio, Vonage) in the background.
+start_services() {
+    ensure_local_ca
+    map_fixed_hosts
+    mkdir -p "$RUN_DIR/services"
+    dotnet build "$ROOT/stubs/Services" -nologo -v q -clp:NoSummary
+    dotnet "$ROOT/stubs/Services/bin/Debug/net10.0/Services.dll" --https-port "$SERVICES_HTTPS_PORT" \
+        --smtp-port "$SMTP_PORT" --cert "$RUN_DIR/ca/server.crt" --key "$RUN_DIR/ca/server.key" \
+        --data "$ROOT/stubs/Services/data.json" --outbox "$SERVICES_OUTBOX" \
+        --records "$RUN_DIR/services/records.jsonl" >"$RUN_DIR/services/services.log" 2>&1 &
+    local pid=$!
+    PIDS="$PIDS $pid"
+    if ! wait_for_port "$SERVICES_HTTPS_PORT" $pid || ! wait_for_port "$SMTP_PORT" $pid; then
+        cat "$RUN_DIR/services/services.log" >&2
+        echo "stubs/Services did not start" >&2
+        return 1
+    fi
+}
