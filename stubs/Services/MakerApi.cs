@@ -8,7 +8,6 @@
 // - paid API: customer key, customer licence and the licence-code calls belong to the licence server, which always
 //   refuses; plugin metadata answers maker.pluginVersion; notify sends its e-mail to the outbox (signed calls).
 using System.Collections.Concurrent;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using static Services.StubContext;
 
