@@ -53,10 +53,10 @@ wait_for_port() {
 # (update-ca-certificates runs cert-sync). The certificate names localhost, 127.0.0.1 and the fixed hosts.
 FIXED_HOSTS="verify.twilio.com api.nexmo.com"
 ensure_local_ca() {
-    local dir=$RUN_DIR/ca trusted=/usr/local/share/ca-certificates/program-local-ca.crt
+    local dir=$RUN_DIR/ca trusted
     if [ ! -f "$dir/server.crt" ]; then
         mkdir -p "$dir"
-        openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Program local CA" \
+        openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Program local CA $(od -An -N6 -tx1 /dev/urandom | tr -d " \n")" \
             -addext "basicConstraints=critical,CA:TRUE" -addext "keyUsage=critical,keyCertSign,cRLSign" \
             -keyout "$dir/ca.key" -out "$dir/ca.crt" 2>/dev/null
         openssl req -newkey rsa:2048 -nodes -subj "/CN=localhost" -keyout "$dir/server.key" -out "$dir/server.csr" 2>/dev/null
@@ -65,6 +65,8 @@ ensure_local_ca() {
         openssl x509 -req -in "$dir/server.csr" -CA "$dir/ca.crt" -CAkey "$dir/ca.key" -CAcreateserial -days 825 \
             -extfile "$dir/server.ext" -out "$dir/server.crt" 2>/dev/null
     fi
+    # Each CA has a subject and file name of its own, so the CAs of several checkouts on one machine are all trusted.
+    trusted=/usr/local/share/ca-certificates/program-local-ca-$(openssl x509 -in "$dir/ca.crt" -noout -fingerprint -sha1 | tr -d : | cut -d= -f2).crt
     if ! cmp -s "$dir/ca.crt" "$trusted"; then
         cp "$dir/ca.crt" "$trusted"
         update-ca-certificates >/dev/null 2>&1
@@ -114,24 +116,16 @@ start_active_directory() {
     cat "$log" >&2
     return 1
 }
+
 # The login stubs/SqlServer accepts (connection strings: User ID=$SQLSERVER_USER;Password=$SQLSERVER_PASSWORD).
 export SQLSERVER_USER=${SQLSERVER_USER:-kentico} SQLSERVER_PASSWORD=${SQLSERVER_PASSWORD:-Kentico-Stand-In-1}
-
-# Waits until something listens on 127.0.0.1:$1 (at most 30 seconds).
-wait_for_port() {
-    for _ in $(seq 1 300); do
-        (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null && return 0
-        sleep 0.1
-    done
-    echo "nothing listens on 127.0.0.1:$1" >&2
-    return 1
-}
 
 # Starts the SQL Server stand-in (stubs/SqlServer, built with the solution) on SQLSERVER_PORT, with its databases
 # in folder $1 (default .run/sqlserver) and its log in .run/sqlserver.log; it is stopped when the script exits.
 start_sqlserver() {
     dotnet "$ROOT/stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll" --port "$SQLSERVER_PORT" --data "${1:-$RUN_DIR/sqlserver}" \
         --user "$SQLSERVER_USER:$SQLSERVER_PASSWORD" >"$RUN_DIR/sqlserver.log" 2>&1 &
-    PIDS="$PIDS $!"
-    wait_for_port "$SQLSERVER_PORT" || { cat "$RUN_DIR/sqlserver.log" >&2; return 1; }
+    local pid=$!
+    PIDS="$PIDS $pid"
+    wait_for_port "$SQLSERVER_PORT" $pid || { cat "$RUN_DIR/sqlserver.log" >&2; return 1; }
 }
