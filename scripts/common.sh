@@ -129,3 +129,61 @@ start_sqlserver() {
     PIDS="$PIDS $pid"
     wait_for_port "$SQLSERVER_PORT" $pid || { cat "$RUN_DIR/sqlserver.log" >&2; return 1; }
 }
+
+# Serving the example sites: nginx in front of fastcgi-mono-server4 (Debian's xsp4 doesn't start on Mono 6.8).
+SITE_PACKAGES="nginx-light mono-fastcgi-server4 gettext-base curl"
+
+# serve_site NAME PORT PART_DIR CONTENT: lays the site out under .run/sites/NAME (host/NAME with its ${...} values
+# filled in, the Kentico stand-in's pages and user file, the plug-in's content folder, bin) and serves it on
+# 127.0.0.1:PORT until the script exits.
+serve_site() {
+    local name=$1 port=$2 part=$ROOT/$3 content=$4 site=$RUN_DIR/sites/$1
+    rm -rf "$site" && mkdir -p "$site/bin" "$site/temp"
+    envsubst '${SQLSERVER_PORT} ${SQLSERVER_USER} ${SQLSERVER_PASSWORD}' < "$ROOT/host/$name/Web.config" > "$site/Web.config"
+    cp -r "$ROOT/stubs/Kentico/CMSPages" "$ROOT/stubs/Kentico/App_Data" "$ROOT/stubs/Kentico/Default.aspx" "$site/"
+    cp -r "$part/$content" "$site/"
+    cp "$part"/bin/Debug/net48/*.dll "$ROOT"/stubs/AsyncPages/bin/Debug/net48/AsyncPages.dll "$site/bin/"
+    fastcgi-mono-server4 --applications=/:"$site" --socket=unix --filename="$site/temp/fastcgi.sock" \
+        >"$site/temp/fastcgi.log" 2>&1 &
+    local fastcgi=$!
+    PIDS="$PIDS $fastcgi"
+    for _ in $(seq 300); do
+        [ -S "$site/temp/fastcgi.sock" ] && break
+        kill -0 $fastcgi 2>/dev/null || { cat "$site/temp/fastcgi.log" >&2; return 1; }
+        sleep 0.2
+    done
+    cat > "$site/temp/nginx.conf" <<CONF
+user root;
+worker_processes 1;
+daemon off;
+pid $site/temp/nginx.pid;
+error_log $site/temp/nginx-error.log;
+events { worker_connections 64; }
+http {
+    access_log off;
+    client_body_temp_path $site/temp/body;
+    fastcgi_temp_path $site/temp/fastcgi;
+    proxy_temp_path $site/temp/proxy;
+    uwsgi_temp_path $site/temp/uwsgi;
+    scgi_temp_path $site/temp/scgi;
+    server {
+        listen 127.0.0.1:$port;
+        root $site;
+        index Default.aspx;
+        location ~ ^/(bin|temp|App_Data)/ { return 404; }
+        location / {
+            include /etc/nginx/fastcgi_params;
+            fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
+            fastcgi_param PATH_INFO "";
+            fastcgi_pass unix:$site/temp/fastcgi.sock;
+        }
+    }
+}
+CONF
+    nginx -c "$site/temp/nginx.conf" &
+    local pid=$!
+    PIDS="$PIDS $pid"
+    wait_for_port "$port" $pid || { cat "$site/temp/nginx-error.log" >&2; return 1; }
+    # The first request compiles the site; made here so the address printed answers at once.
+    curl -s -o /dev/null -m 120 "http://127.0.0.1:$port/" || true
+}

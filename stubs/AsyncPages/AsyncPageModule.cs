@@ -2,7 +2,6 @@
 // page's async void handlers on the request and waits for them before PreRenderComplete. Registered as an HTTP module
 // in the example sites' Web.config; the pages' code stays as it is.
 using System.Collections.Generic;
-using System.Runtime.Remoting.Messaging;
 using System.Threading;
 using System.Web;
 using System.Web.UI;
@@ -11,32 +10,26 @@ namespace AsyncPages
 {
     public sealed class AsyncPageModule : IHttpModule
     {
-        private const string HttpContextSlot = "c";
-
         public void Init(HttpApplication application)
         {
             application.PreRequestHandlerExecute += (sender, e) =>
             {
                 if (!(application.Context.Handler is Page page)) return;
                 var context = new RequestSynchronizationContext();
-                // Mono keeps HttpContext.Current in the call context slot "c", which an await's continuation does not
-                // restore; the logical call context flows with it. Cleared before the page renders, as the host's
-                // cross-domain calls can't carry it.
-                CallContext.LogicalSetData(HttpContextSlot, application.Context);
+                // Mono keeps HttpContext.Current in the thread's call context, which a continuation run under the
+                // execution context captured at its await loses; with the flow suppressed none is captured, and the
+                // continuations run as they are on the request thread.
+                if (!ExecutionContext.IsFlowSuppressed()) ExecutionContext.SuppressFlow();
                 SynchronizationContext.SetSynchronizationContext(context);
-                page.PreRenderComplete += (s, args) =>
-                {
-                    context.RunUntilIdle();
-                    CallContext.LogicalSetData(HttpContextSlot, null);
-                };
+                page.PreRenderComplete += (s, args) => context.RunUntilIdle();
             };
             application.PostRequestHandlerExecute += (sender, e) => Reset();
-            application.Error += (sender, e) => Reset();
+            application.EndRequest += (sender, e) => Reset();
         }
 
         private static void Reset()
         {
-            CallContext.LogicalSetData(HttpContextSlot, null);
+            if (ExecutionContext.IsFlowSuppressed()) ExecutionContext.RestoreFlow();
             SynchronizationContext.SetSynchronizationContext(null);
         }
 
