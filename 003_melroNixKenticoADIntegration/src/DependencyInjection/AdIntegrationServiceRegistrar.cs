@@ -21,7 +21,7 @@ namespace melroNix.Kentico.ADIntegration.DependencyInjection
                 // Existing Connection and Ldap objects are kept and are created only when null.
                 // The connection type is always forced to LDAP.
                 options.Connection = options.Connection ?? new AdConnectionOptions();
-                options.Connection.Type = AdConnectionType.LDAP;
+                options.Connection.Type = AdConnectionType.Ldap;
                 options.Connection.Ldap = options.Connection.Ldap ?? new LdapConnectionOptions();
             });
             services.AddAdSyncDefaults<object>();

@@ -1022,7 +1022,9 @@ namespace AdSync.Net.Providers
         private static DateTime? GetDateTimeValue(SearchResultEntry entry, string attributeName)
         {
             var value = GetAttributeValue(entry, attributeName);
-            return !string.IsNullOrEmpty(value) && DateTime.TryParse(value, out var result) ? result : (DateTime?)null;
+            // Directory timestamps are LDAP generalized time in UTC, e.g. "20240115103000.0Z".
+            return !string.IsNullOrEmpty(value) && DateTime.TryParseExact(value, new[] { "yyyyMMddHHmmss.fZ", "yyyyMMddHHmmssZ" },
+                System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out var result) ? result : (DateTime?)null;
         }
 
         private static bool IsUserEnabled(SearchResultEntry entry)

@@ -464,12 +464,12 @@ namespace AdSync.Net.Services
     }
 
     /// <summary>
-    /// Reflection looks up a property named exactly "UserID" on the runtime type. If it is absent
-    /// or null, the result is an empty string.
+    /// Reflection looks up the "Id" property, ignoring case as the user store does, on the runtime
+    /// type. If it is absent or null, the result is an empty string.
     /// </summary>
     private static string GetUserId(TAppUser user)
     {
-        return user.GetType().GetProperty("UserID")?.GetValue(user)?.ToString() ?? string.Empty;
+        return user.GetType().GetProperty("Id", BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase)?.GetValue(user)?.ToString() ?? string.Empty;
     }
 
     /// <summary>

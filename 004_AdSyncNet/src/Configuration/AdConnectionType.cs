@@ -1,0 +1,8 @@
+namespace AdSync.Net.Configuration
+{
+    public enum AdConnectionType
+    {
+        Ldap,
+        Graph
+    }
+}

@@ -1,0 +1,12 @@
+using System.Collections.Generic;
+
+namespace AdSync.Net.Configuration
+{
+    public class GraphConnectionOptions
+    {
+        public string TenantId { get; set; }
+        public string ClientId { get; set; }
+        public string ClientSecret { get; set; }
+        public List<string> Scopes { get; set; } = new List<string> { "https://graph.microsoft.com/.default" };
+    }
+}

@@ -1,0 +1,8 @@
+namespace AdSync.Net.Interfaces
+{
+    public enum AuditLogOperation
+    {
+        General,
+        Connection
+    }
+}
