@@ -1,0 +1,198 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using AdSync.Net.Extensions;
+using AdSync.Net.Interfaces;
+using AdSync.Net.Models;
+using AdSync.Net.Services;
+using AdSync.Net.Utilities;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace AdSync.Tests
+{
+    /// <summary>
+    /// Runs against the Active Directory stand-in (stubs/ActiveDirectory) on 127.0.0.1:$LDAP_PORT,
+    /// which scripts/test starts. The tests share its data, so they run one after another.
+    /// </summary>
+    public class AdSyncTests
+    {
+        private const string BindUser = "CN=Administrator,CN=Users,DC=corp,DC=example";
+        private const string BindPassword = "Admin#Pass1";
+        private const string SeedUser = "jdoe";
+        private const string SeedPassword = "User#Pass1";
+        private const string OtherSeedUser = "asmith";
+
+        private static ServiceProvider Services()
+        {
+            var services = new ServiceCollection();
+            services.AddAdSync<AppUser>(options =>
+            {
+                options.Connection.Ldap.Server = "127.0.0.1";
+                options.Connection.Ldap.Port = int.Parse(Environment.GetEnvironmentVariable("LDAP_PORT") ?? "10389");
+                options.Connection.Ldap.Username = BindUser;
+                options.Connection.Ldap.Password = BindPassword;
+                options.Sync.DeleteMissingUsers = true;
+            });
+            services.AddAdSyncDefaults<AppUser>();
+            return services.BuildServiceProvider();
+        }
+
+        private static string Unique(string name) => name + Guid.NewGuid().ToString("N").Substring(0, 6);
+
+        [Fact]
+        public async Task ConnectsAndDiscoversTheDirectory()
+        {
+            using var services = Services();
+            var ad = services.GetRequiredService<AdService>();
+            var reader = services.GetRequiredService<IAdReader>();
+
+            Assert.True(await ad.TestConnectionAsync());
+            Assert.True(await ad.TestWriteConnectionAsync());
+            Assert.Contains((await ad.DiscoverAttributesAsync()).Attributes, a => a.Name == "sAMAccountName");
+            Assert.Equal("DC=corp,DC=example", await reader.GetBaseDnOfAdAsync(), ignoreCase: true);
+            Assert.NotEmpty(await reader.GetOusOfAdAsync());
+        }
+
+        [Theory]
+        [InlineData(SeedUser, SeedPassword, true)]
+        [InlineData(SeedUser + "@corp.example", SeedPassword, true)]
+        [InlineData("CORP\\" + SeedUser, SeedPassword, true)]
+        [InlineData(SeedUser, "wrong", false)]
+        public async Task SignsInUnderEachNameFormAndRefusesAWrongPassword(string login, string password, bool accepted)
+        {
+            using var services = Services();
+            var user = await services.GetRequiredService<IAdReader>().AuthenticateAndGetUserAsync(login, password, AttributeMappingHelper.GetMappings());
+
+            Assert.Equal(accepted, user != null);
+            if (accepted)
+            {
+                Assert.Equal(SeedUser, user.Username);
+                Assert.NotNull(user.CreatedDate);
+            }
+        }
+
+        [Fact]
+        public async Task CreatesUpdatesDisablesResetsGroupsAndDeletesAUser()
+        {
+            using var services = Services();
+            var ad = services.GetRequiredService<AdService>();
+            var reader = services.GetRequiredService<IAdReader>();
+            var name = Unique("user");
+
+            var user = await ad.CreateUserAsync(new AdUser { Username = name, FirstName = "New", LastName = "User", DisplayName = "New User" }, "First#Pass1");
+            user.Title = "Tester";
+            await ad.UpdateUserAsync(user);
+            var read = await ad.GetUserByIdAsync(user.Id);
+            Assert.Equal(name, read.Username);
+            Assert.Equal("Tester", read.Title);
+            Assert.True(read.IsEnabled);
+
+            Assert.True(await ad.SetUserEnabledAsync(user.Id, false));
+            Assert.False((await ad.GetUserByUsernameAsync(name)).IsEnabled);
+            Assert.True(await ad.ResetUserPasswordAsync(user.Id, "Second#Pass2", mustChangePassword: false));
+            Assert.Null(await reader.AuthenticateAndGetUserAsync(name, "First#Pass1"));
+            Assert.NotNull(await reader.AuthenticateAndGetUserAsync(name, "Second#Pass2"));
+
+            var group = await ad.GetGroupByNameAsync("Staff");
+            Assert.True(await ad.AddUserToGroupAsync(user.Id, group.Id));
+            Assert.Contains(user.DistinguishedName, (await ad.GetGroupByIdAsync(group.Id)).MemberIds, StringComparer.OrdinalIgnoreCase);
+            Assert.Contains((await ad.GetUserByIdAsync(user.Id)).Groups, g => g.Name == "Staff");
+            Assert.True(await ad.RemoveUserFromGroupAsync(user.Id, group.Id));
+            Assert.DoesNotContain(user.DistinguishedName, (await ad.GetGroupByIdAsync(group.Id)).MemberIds, StringComparer.OrdinalIgnoreCase);
+
+            Assert.True(await ad.DeleteUserAsync(user.Id));
+            Assert.Null(await ad.GetUserByIdAsync(user.Id));
+            Assert.False(await ad.DeleteUserAsync(user.Id));
+        }
+
+        [Fact]
+        public async Task CreatesUpdatesFillsAndDeletesAGroup()
+        {
+            using var services = Services();
+            var ad = services.GetRequiredService<AdService>();
+            var name = Unique("group");
+            var member = await ad.GetUserByUsernameAsync(SeedUser);
+
+            var group = await ad.CreateGroupAsync(new AdGroup { Name = name, Description = "first" });
+            group.Description = "second";
+            await ad.UpdateGroupAsync(group);
+            Assert.Equal("second", (await ad.GetGroupByNameAsync(name)).Description);
+
+            Assert.True(await ad.AddGroupMemberAsync(group.Id, member.Id));
+            Assert.Equal(new[] { member.DistinguishedName }, (await ad.GetGroupByIdAsync(group.Id)).MemberIds);
+            Assert.True(await ad.RemoveGroupMemberAsync(group.Id, member.Id));
+            Assert.Empty((await ad.GetGroupByIdAsync(group.Id)).MemberIds);
+
+            Assert.True(await ad.DeleteGroupAsync(group.Id));
+            Assert.Null(await ad.GetGroupByNameAsync(name));
+        }
+
+        [Fact]
+        public async Task ReadsOnlyWhatChangedSinceADate()
+        {
+            using var services = Services();
+            var ad = services.GetRequiredService<AdService>();
+            var mappings = AttributeMappingHelper.GetMappings();
+            await Task.Delay(1100);
+            var since = DateTime.UtcNow;
+
+            var changed = await ad.GetUserByUsernameAsync(SeedUser, mappings);
+            changed.Department = Unique("dept");
+            await ad.UpdateUserAsync(changed);
+            var group = await ad.GetGroupByNameAsync("Staff");
+            group.Description = Unique("description");
+            await ad.UpdateGroupAsync(group);
+
+            Assert.Equal(new[] { SeedUser }, (await ad.GetUsersAsync(since, mappings)).Select(u => u.Username));
+            Assert.Equal(new[] { "Staff" }, (await ad.GetGroupsAsync(since)).Select(g => g.Name));
+            Assert.Contains(OtherSeedUser, (await ad.GetUsersAsync(mappings)).Select(u => u.Username));
+        }
+
+        [Fact]
+        public async Task SyncAddsUpdatesAndDeletesAppUsers()
+        {
+            using var services = Services();
+            var ad = services.GetRequiredService<AdService>();
+            var sync = services.GetRequiredService<AdSyncService<AppUser>>();
+            var store = services.GetRequiredService<IUserStore<AppUser>>();
+            var mappings = AttributeMappingHelper.GetMappings();
+            var directoryUsers = (await ad.GetUsersAsync(mappings)).Count();
+
+            var full = await sync.SyncAsync(mappings);
+            Assert.True(full.IsSuccess, string.Join("; ", full.Errors));
+            Assert.Equal(directoryUsers, full.UsersAdded);
+            Assert.Equal(directoryUsers, (await store.GetAllUsersAsync()).Count());
+            Assert.True(full.GroupsAdded > 0);
+
+            await Task.Delay(1100);
+            var since = DateTime.UtcNow;
+            var user = await ad.CreateUserAsync(new AdUser { Username = Unique("sync"), DisplayName = "Sync User" }, "Sync#Pass1");
+            var changed = await ad.GetUserByUsernameAsync(OtherSeedUser, mappings);
+            changed.Title = Unique("title");
+            await ad.UpdateUserAsync(changed);
+            var delta = await sync.DeltaSyncAsync(since, mappings);
+            Assert.Equal((1, 1, 2), (delta.UsersAdded, delta.UsersUpdated, delta.UsersProcessed));
+            Assert.Equal(changed.Title, (await store.GetAllUsersAsync()).Single(u => u.Username == OtherSeedUser).Title);
+
+            await ad.DeleteUserAsync(user.Id);
+            var after = await sync.SyncAsync(mappings);
+            Assert.Equal((0, 1), (after.UsersAdded, after.UsersDeleted));
+            Assert.DoesNotContain(await store.GetAllUsersAsync(), u => u.Username == user.Username);
+        }
+
+        public class AppUser
+        {
+            public string Id { get; set; }
+            public string AdId { get; set; }
+            public string Username { get; set; }
+            public string Email { get; set; }
+            public string FirstName { get; set; }
+            public string LastName { get; set; }
+            public string DisplayName { get; set; }
+            public string Title { get; set; }
+            public bool IsActive { get; set; }
+            public DateTime? LastSyncedAt { get; set; }
+        }
+    }
+}
