@@ -81,10 +81,10 @@ internal static class Program
     }
 
     // The stand-in's seed data (stubs/ActiveDirectory).
-    private const string SeedBindUser = "CN=Administrator,CN=Users,DC=corp,DC=example";
-    private const string SeedBindPassword = "Admin#Pass1";
+    private const string SeedBindUser = "svc-adsync";
+    private const string SeedBindPassword = "Svc-Pa55word!";
     private const string SeedUser = "jdoe";
-    private const string SeedUserPassword = "User#Pass1";
+    private const string SeedUserPassword = "Passw0rd!";
 
     private static string Describe(AdUser user) =>
         $"{user.Username} <{user.Email}> {user.FirstName} {user.LastName}, {user.Title}, enabled {user.IsEnabled}, created {user.CreatedDate:u}, groups {string.Join(", ", user.Groups.Select(g => g.Name))}";

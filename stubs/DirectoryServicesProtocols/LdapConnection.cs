@@ -4,7 +4,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
+using System.Threading;
 using NovellLdap = Novell.Directory.Ldap;
 
 namespace System.DirectoryServices.Protocols
@@ -24,7 +27,10 @@ namespace System.DirectoryServices.Protocols
         public LdapConnection(LdapDirectoryIdentifier identifier)
         {
             _identifier = identifier ?? throw new ArgumentNullException(nameof(identifier));
+            SuppressNovellFinalizers();
         }
+
+        ~LdapConnection() => Close();
 
         public LdapConnection(string server) : this(new LdapDirectoryIdentifier(server, 389)) { }
 
@@ -42,6 +48,7 @@ namespace System.DirectoryServices.Protocols
                 {
                     _connection.SecureSocketLayer = SessionOptions.SecureSocketLayer;
                     _connection.Connect(_identifier.Servers[0], _identifier.PortNumber);
+                    SuppressNovellFinalizers();
                 }
                 var user = Credential == null ? string.Empty
                     : string.IsNullOrEmpty(Credential.Domain) ? Credential.UserName : Credential.Domain + "\\" + Credential.UserName;
@@ -180,13 +187,36 @@ namespace System.DirectoryServices.Protocols
 
         public void Dispose()
         {
+            Close();
+            GC.SuppressFinalize(this);
+        }
+
+        // Novell's Disconnect (and its finalizers) abort the reader thread while it may be blocked on
+        // the socket, which crashes Mono. Shutting the socket down instead lets the reader read the end
+        // of input and close the connection itself.
+        private void Close()
+        {
+            var connection = Field(_connection, "conn");
+            var socket = (Field(connection, "socket") as TcpClient)?.Client ?? Field(connection, "sock") as Socket;
+            var reader = Field(connection, "reader") as Thread;
             try
             {
-                if (_connection.Connected) _connection.Disconnect();
+                socket?.Shutdown(SocketShutdown.Both);
             }
-            catch (NovellLdap.LdapException)
+            catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException)
             {
             }
+            if (reader != null && reader != Thread.CurrentThread) reader.Join(TimeSpan.FromSeconds(5));
         }
+
+        private void SuppressNovellFinalizers()
+        {
+            GC.SuppressFinalize(_connection);
+            var connection = Field(_connection, "conn");
+            if (connection != null) GC.SuppressFinalize(connection);
+        }
+
+        private static object Field(object target, string name) =>
+            target?.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(target);
     }
 }

@@ -17,10 +17,10 @@ namespace AdSync.Tests
     /// </summary>
     public class AdSyncTests
     {
-        private const string BindUser = "CN=Administrator,CN=Users,DC=corp,DC=example";
-        private const string BindPassword = "Admin#Pass1";
+        private const string BindUser = "CN=AdSync Service,OU=Service Accounts,DC=example,DC=local";
+        private const string BindPassword = "Svc-Pa55word!";
         private const string SeedUser = "jdoe";
-        private const string SeedPassword = "User#Pass1";
+        private const string SeedPassword = "Passw0rd!";
         private const string OtherSeedUser = "asmith";
 
         private static ServiceProvider Services()
@@ -50,14 +50,14 @@ namespace AdSync.Tests
             Assert.True(await ad.TestConnectionAsync());
             Assert.True(await ad.TestWriteConnectionAsync());
             Assert.Contains((await ad.DiscoverAttributesAsync()).Attributes, a => a.Name == "sAMAccountName");
-            Assert.Equal("DC=corp,DC=example", await reader.GetBaseDnOfAdAsync(), ignoreCase: true);
+            Assert.Equal("DC=example,DC=local", await reader.GetBaseDnOfAdAsync(), ignoreCase: true);
             Assert.NotEmpty(await reader.GetOusOfAdAsync());
         }
 
         [Theory]
         [InlineData(SeedUser, SeedPassword, true)]
-        [InlineData(SeedUser + "@corp.example", SeedPassword, true)]
-        [InlineData("CORP\\" + SeedUser, SeedPassword, true)]
+        [InlineData(SeedUser + "@example.local", SeedPassword, true)]
+        [InlineData("EXAMPLE\\" + SeedUser, SeedPassword, true)]
         [InlineData(SeedUser, "wrong", false)]
         public async Task SignsInUnderEachNameFormAndRefusesAWrongPassword(string login, string password, bool accepted)
         {
@@ -90,14 +90,15 @@ namespace AdSync.Tests
 
             Assert.True(await ad.SetUserEnabledAsync(user.Id, false));
             Assert.False((await ad.GetUserByUsernameAsync(name)).IsEnabled);
+            Assert.True(await ad.SetUserEnabledAsync(user.Id, true));
             Assert.True(await ad.ResetUserPasswordAsync(user.Id, "Second#Pass2", mustChangePassword: false));
             Assert.Null(await reader.AuthenticateAndGetUserAsync(name, "First#Pass1"));
             Assert.NotNull(await reader.AuthenticateAndGetUserAsync(name, "Second#Pass2"));
 
-            var group = await ad.GetGroupByNameAsync("Staff");
+            var group = await ad.GetGroupByNameAsync("Sales");
             Assert.True(await ad.AddUserToGroupAsync(user.Id, group.Id));
             Assert.Contains(user.DistinguishedName, (await ad.GetGroupByIdAsync(group.Id)).MemberIds, StringComparer.OrdinalIgnoreCase);
-            Assert.Contains((await ad.GetUserByIdAsync(user.Id)).Groups, g => g.Name == "Staff");
+            Assert.Contains((await ad.GetUserByIdAsync(user.Id)).Groups, g => g.Name == "Sales");
             Assert.True(await ad.RemoveUserFromGroupAsync(user.Id, group.Id));
             Assert.DoesNotContain(user.DistinguishedName, (await ad.GetGroupByIdAsync(group.Id)).MemberIds, StringComparer.OrdinalIgnoreCase);
 
@@ -140,12 +141,12 @@ namespace AdSync.Tests
             var changed = await ad.GetUserByUsernameAsync(SeedUser, mappings);
             changed.Department = Unique("dept");
             await ad.UpdateUserAsync(changed);
-            var group = await ad.GetGroupByNameAsync("Staff");
+            var group = await ad.GetGroupByNameAsync("Sales");
             group.Description = Unique("description");
             await ad.UpdateGroupAsync(group);
 
             Assert.Equal(new[] { SeedUser }, (await ad.GetUsersAsync(since, mappings)).Select(u => u.Username));
-            Assert.Equal(new[] { "Staff" }, (await ad.GetGroupsAsync(since)).Select(g => g.Name));
+            Assert.Equal(new[] { "Sales" }, (await ad.GetGroupsAsync(since)).Select(g => g.Name));
             Assert.Contains(OtherSeedUser, (await ad.GetUsersAsync(mappings)).Select(u => u.Username));
         }
 

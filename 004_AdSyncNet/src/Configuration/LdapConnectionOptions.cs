@@ -14,7 +14,7 @@ namespace AdSync.Net.Configuration
         public string Password { get; set; }
         public string UserBaseDn { get; set; }
         public string GroupBaseDn { get; set; }
-        public string UserFilter { get; set; } = "(&(objectClass=user)(!(objectClass=computer)))";
+        public string UserFilter { get; set; } = "(&(objectClass=user)(objectCategory=person))";
         public string GroupFilter { get; set; } = "(objectClass=group)";
         public bool EnablePagedSearch { get; set; } = true;
         public int PageSize { get; set; } = 500;
