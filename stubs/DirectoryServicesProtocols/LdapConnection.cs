@@ -32,8 +32,6 @@ namespace System.DirectoryServices.Protocols
 
         ~LdapConnection() => Close();
 
-        public LdapConnection(string server) : this(new LdapDirectoryIdentifier(server, 389)) { }
-
         public AuthType AuthType { get; set; } = AuthType.Negotiate;
         public NetworkCredential Credential { private get; set; }
         public TimeSpan Timeout { get; set; } = TimeSpan.FromSeconds(30);
