@@ -23,7 +23,7 @@ ensure_packages() {
 # Processes started by a script are stopped when it exits.
 PIDS=""
 stop_started() {
-    for pid in $PIDS; do kill "$pid" 2>/dev/null; done
+    for pid in $PIDS; do kill "$pid" 2>/dev/null || true; done
     for pid in $PIDS; do wait "$pid" 2>/dev/null || true; done
     PIDS=""
 }
