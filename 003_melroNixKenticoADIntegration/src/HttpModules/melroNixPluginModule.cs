@@ -5,7 +5,6 @@ using Microsoft.Extensions.DependencyInjection;
 using melroNix.Kentico.ADIntegration.Application.Ports;
 using melroNix.Kentico.ADIntegration.DependencyInjection;
 using melroNix.Kentico.ADIntegration.Infrastructure.Utils;
-using melroNix.Kentico.ADIntegration.Service;
 using melroNix.Kentico.ADIntegration.Web;
 
 namespace melroNix.Kentico.ADIntegration.HttpModules;

@@ -43,7 +43,7 @@ namespace melroNix.Kentico.ADIntegration.Pages
                 BindForm();
                 // A PageAsyncTask completes before the page renders, so Base DNs it loads appear
                 // in this response.
-                RegisterAsyncTask(new PageAsyncTask(TryPreloadBaseDnsAsync));
+                RegisterAsyncTask(new PageAsyncTask(BeginPreloadBaseDns, EndPreloadBaseDns, null, null));
             }
 
             UpdateProtocolHint();
@@ -225,6 +225,27 @@ namespace melroNix.Kentico.ADIntegration.Pages
                 return false;
             }
         }
+
+        /// <summary>
+        /// Mono waits for a registered task on the request thread itself, where the preload's
+        /// continuations are posted, so the task reports completion at once and the preload runs as
+        /// an operation of the request's synchronization context, which ends it before
+        /// PreRenderComplete.
+        /// </summary>
+        private IAsyncResult BeginPreloadBaseDns(object sender, EventArgs e, AsyncCallback callback, object state)
+        {
+            PreloadBaseDns();
+            var completion = new TaskCompletionSource<object>(state);
+            completion.SetResult(null);
+            callback?.Invoke(completion.Task);
+            return completion.Task;
+        }
+
+        private void EndPreloadBaseDns(IAsyncResult result)
+        {
+        }
+
+        private async void PreloadBaseDns() => await TryPreloadBaseDnsAsync().ConfigureAwait(true);
 
         /// <summary>
         /// Fails silently. It skips when no server or username is stored or the test fails, and

@@ -72,7 +72,7 @@ namespace melroNix.Kentico.ADIntegration.Infrastructure.Persistence
 		{
 			// A null initializer means EF never creates or checks the database on first use.
 			// Tables come only from ApplyMigrations.
-			Database.SetInitializer<KenticoAdDbContext>(null);
+			System.Data.Entity.Database.SetInitializer<KenticoAdDbContext>(null);
 		}
 
 		protected override void OnModelCreating(DbModelBuilder modelBuilder)

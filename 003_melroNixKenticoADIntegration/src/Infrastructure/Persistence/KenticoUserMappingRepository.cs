@@ -54,7 +54,7 @@ namespace melroNix.Kentico.ADIntegration.Infrastructure.Persistence
                     ? context.UserMappings.FirstOrDefault(m => m.Id == mapping.Id)
                     : context.UserMappings.FirstOrDefault(
                         m => m.SiteId == mapping.SiteId
-                            && string.Equals(m.KenticoAttribute, mapping.KenticoAttribute, StringComparison.OrdinalIgnoreCase));
+                            && m.KenticoAttribute == mapping.KenticoAttribute);
 
                 if (existing == null)
                 {

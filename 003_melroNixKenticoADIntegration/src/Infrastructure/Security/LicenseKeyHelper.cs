@@ -117,8 +117,8 @@ namespace melroNix.Kentico.ADIntegration.Infrastructure.Security
 			{
 				return false;
 			}
-			// The Free edition reads the trial layout. Every other edition reads the paid layout.
-			if (profile.Edition == PluginEdition.Free)
+			// The Trial edition reads the trial layout. Every other edition reads the paid layout.
+			if (profile.Edition == Domain.PluginEdition.Trial)
 			{
 				return IsTrialActivated(crypto, storedValue);
 			}

@@ -50,13 +50,13 @@ namespace melroNix.Kentico.ADIntegration.Infrastructure.Settings
 
             switch (_profile.Edition)
             {
-                case PluginEdition.TrialDemo:
+                case PluginEdition.Trial:
                     SeedIfMissing("TrialRegistrationUrl", "https://demo.licensing.example/registercustomer/api/registeredcustomerdata/data");
                     SeedIfMissing("TrialQueryUrl", "https://demo.licensing.example/registercustomer/api/registeredcustomerdata/query");
                     break;
 
-                case PluginEdition.FullLicense:
-                case PluginEdition.FreeOrFallback:
+                case PluginEdition.Premium:
+                case PluginEdition.Enterprise:
                     SeedIfMissing("MelroNixHostName", "https://login.licensing.example");
                     SeedIfMissing("PlanName", "asp_net_kentico_ad_module_trial_plan");
                     SeedIfMissing("PlanType", "ASP_NET_KENTICO_AD_MODULE_TRIAL");

@@ -37,11 +37,11 @@ namespace melroNix.Kentico.ADIntegration.Infrastructure.Storage
         /// </summary>
         public string Get(string key)
         {
-            var appSettings = OpenAppSettings(createIfMissing: true);
+            var appSettings = OpenAppSettings(createIfMissing: true, out var config);
             if (!appSettings.Settings.AllKeys.Contains(key))
             {
                 appSettings.Settings.Add(key, string.Empty);
-                Save(appSettings);
+                Save(config);
             }
 
             // Missing and empty values both come back as an empty string, never null.
@@ -50,7 +50,7 @@ namespace melroNix.Kentico.ADIntegration.Infrastructure.Storage
 
         public void Set(string key, string value)
         {
-            var appSettings = OpenAppSettings(createIfMissing: true);
+            var appSettings = OpenAppSettings(createIfMissing: true, out var config);
             if (!appSettings.Settings.AllKeys.Contains(key))
             {
                 appSettings.Settings.Add(key, value ?? string.Empty);
@@ -60,7 +60,7 @@ namespace melroNix.Kentico.ADIntegration.Infrastructure.Storage
                 appSettings.Settings[key].Value = value ?? string.Empty;
             }
 
-            Save(appSettings);
+            Save(config);
         }
 
         /// <summary>
@@ -69,13 +69,14 @@ namespace melroNix.Kentico.ADIntegration.Infrastructure.Storage
         /// </summary>
         public bool Contains(string key)
         {
-            var appSettings = OpenAppSettings(createIfMissing: false);
+            var appSettings = OpenAppSettings(createIfMissing: false, out _);
             return appSettings != null &&
                    appSettings.Settings.AllKeys.Contains(key);
         }
 
-        private AppSettingsSection OpenAppSettings(bool createIfMissing)
+        private AppSettingsSection OpenAppSettings(bool createIfMissing, out System.Configuration.Configuration config)
         {
+            config = null;
             if (!File.Exists(_configPath))
             {
                 if (!createIfMissing)
@@ -87,15 +88,16 @@ namespace melroNix.Kentico.ADIntegration.Infrastructure.Storage
             }
 
             var fileMap = new ExeConfigurationFileMap { ExeConfigFilename = _configPath };
-            var config = ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None);
+            config = ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None);
             return config.GetSection("appSettings") as AppSettingsSection;
         }
 
-        private void Save(AppSettingsSection appSettings)
+        private void Save(System.Configuration.Configuration config)
         {
             // Saves the whole configuration the section came from, so the key's entry is written
-            // to the same mapped file that was opened.
-            appSettings.CurrentConfiguration.Save();
+            // to the same mapped file that was opened. Mono has no
+            // ConfigurationElement.CurrentConfiguration, so the caller hands it in.
+            config.Save();
         }
 
         private void EnsureConfigFileExists()
