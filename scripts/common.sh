@@ -29,13 +29,13 @@ stop_started() {
 }
 trap stop_started EXIT
 
-# Fixed loopback ports of the stand-ins and sites (the one place they are set).
-export SQLSERVER_PORT=14333        # stubs/SqlServer (TDS)
-export LDAP_PORT=10389             # stubs/ActiveDirectory (LDAP)
-export SERVICES_HTTPS_PORT=443     # stubs/Services (HTTPS; Twilio's and Vonage's fixed hosts need 443)
-export SMTP_PORT=2525              # stubs/Services (SMTP)
-export MFA_SITE_PORT=8081          # host/mfa
-export AD_SITE_PORT=8082           # host/ad
+# Fixed loopback ports of the stand-ins and sites (the one place they are set; the environment may move them).
+export SQLSERVER_PORT=${SQLSERVER_PORT:-14333} # stubs/SqlServer (TDS)
+export LDAP_PORT=${LDAP_PORT:-10389} # stubs/ActiveDirectory (LDAP)
+export SERVICES_HTTPS_PORT=${SERVICES_HTTPS_PORT:-443} # stubs/Services (HTTPS; Twilio's and Vonage's fixed hosts need 443)
+export SMTP_PORT=${SMTP_PORT:-2525} # stubs/Services (SMTP)
+export MFA_SITE_PORT=${MFA_SITE_PORT:-8081} # host/mfa
+export AD_SITE_PORT=${AD_SITE_PORT:-8082} # host/ad
 export SERVICES_OUTBOX=$RUN_DIR/services/outbox.jsonl   # stubs/Services: what it "sends" (one JSON object a line)
 
 # Waits until something listens on 127.0.0.1:PORT; fails when the process PID ended first.
