@@ -1,16 +1,18 @@
 using System;
+using melroNix.Database.Service;
 using melroNix.Kentico.MFA.Application.Ports;
 
 namespace melroNix.Kentico.MFA.Infrastructure.Data
 {
     /// <summary>
-    /// Applies the two-factor tables' migrations once per process, as soon as a database
-    /// connection is configured. Later calls cost one flag check.
+    /// Creates the plugin's tables as soon as a database connection is configured: the settings
+    /// table, when missing, and the two-factor tables' migrations. Registered as a singleton, so
+    /// this runs once per process; later calls cost one flag check.
     /// </summary>
     public sealed class PluginDatabaseInitializer : IPluginDatabaseInitializer
     {
-        private static readonly object SyncRoot = new object();
-        private static volatile bool _initialized;
+        private readonly object _syncRoot = new object();
+        private volatile bool _initialized;
 
         private readonly IConnectionStringService _connection;
         private readonly IPluginLogger _logger;
@@ -28,7 +30,7 @@ namespace melroNix.Kentico.MFA.Infrastructure.Data
                 return;
             }
 
-            lock (SyncRoot)
+            lock (_syncRoot)
             {
                 if (_initialized)
                 {
@@ -37,7 +39,15 @@ namespace melroNix.Kentico.MFA.Infrastructure.Data
 
                 try
                 {
-                    TfaConfigDbContext.ApplyMigrations(_connection.GetConnectionString());
+                    var connectionString = _connection.GetConnectionString();
+                    // EF's default initializer of the settings context creates its table only when
+                    // the database holds none of it.
+                    using (var settings = new DatabaseContentInitializer(connectionString))
+                    {
+                        settings.Database.Initialize(false);
+                    }
+
+                    TfaConfigDbContext.ApplyMigrations(connectionString);
                     _initialized = true;
                 }
                 catch (Exception ex)

@@ -1,7 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
 using melroNix.Kentico.MFA.Application.Ports;
-using melroNix.Database.Service;
 using melroNix.Database.Service.Model;
 using melroNix.Tfa.Methods.Contracts.Dtos;
 using melroNix.Tfa.Methods.Contracts.Enums;
@@ -15,12 +14,12 @@ namespace melroNix.Kentico.MFA.Infrastructure.Tfa
     public sealed class MotfaTfaSettingsProvider : ITfaSettingsProvider
     {
         private readonly IMotfaSettingsRepository _motfaSettings;
-        private readonly IConnectionStringService _connection;
+        private readonly ISettingsRepository _settings;
 
-        public MotfaTfaSettingsProvider(IMotfaSettingsRepository motfaSettings, IConnectionStringService connection)
+        public MotfaTfaSettingsProvider(IMotfaSettingsRepository motfaSettings, ISettingsRepository settings)
         {
             _motfaSettings = motfaSettings;
-            _connection = connection;
+            _settings = settings;
         }
 
         public TfaSettings GetSettings()
@@ -73,17 +72,14 @@ namespace melroNix.Kentico.MFA.Infrastructure.Tfa
 
         private AdminModel FetchAdminModel()
         {
-            // Before a connection string is configured, a default AdminModel is used, so settings
-            // build without touching the database.
-            if (!_connection.IsConfigured)
+            // Read where the plugin writes them, through the settings repository, which reads empty
+            // values before a connection string is configured.
+            return new AdminModel
             {
-                return new AdminModel();
-            }
-
-            // A new repository is created on each call, so every GetSettings re-reads the
-            // database.
-            var repository = new AdminModelRepository(_connection.GetConnectionString());
-            return repository.FetchAllAdminSettings();
+                MelroNixHostName = _settings.Get("MelroNixHostName"),
+                AdminCustomerKey = _settings.Get("admin_customer_key"),
+                AdminApiKey = _settings.Get("admin_api_key")
+            };
         }
     }
 }
