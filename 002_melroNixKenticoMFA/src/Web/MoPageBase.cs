@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Specialized;
 using System.Web;
 using System.Web.UI;
 using melroNix.Kentico.MFA.Application.Ports;
@@ -76,21 +77,22 @@ namespace melroNix.Kentico.MFA.Web
             base.OnInit(e);
         }
 
-        public override void ProcessRequest(HttpContext context)
+        protected override NameValueCollection DeterminePostBackMode()
         {
-            // Checking before base.ProcessRequest keeps postback event handlers from running once
-            // the guard has redirected.
-            if (IsPostBack)
+            // Checking here, before the page lifecycle, keeps postback event handlers from running
+            // once the guard has redirected: a blocked postback goes on as a plain request.
+            var postBackData = base.DeterminePostBackMode();
+            if (postBackData != null)
             {
                 EnsurePageAccess();
-                if (MoRedirect.IsRedirectPending(context))
+                if (MoRedirect.IsRedirectPending(Context))
                 {
                     OnPostBackAccessBlocked();
-                    return;
+                    return null;
                 }
             }
 
-            base.ProcessRequest(context);
+            return postBackData;
         }
 
         protected override void OnLoad(EventArgs e)
