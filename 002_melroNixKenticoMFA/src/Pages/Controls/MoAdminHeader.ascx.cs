@@ -1,4 +1,9 @@
+using System;
+using System.Collections.Generic;
 using System.Web.UI;
+using melroNix.Kentico.MFA.Application.Dto;
+using melroNix.Kentico.MFA.Application.Ports;
+using melroNix.Kentico.MFA.DependencyInjection;
 using melroNix.Kentico.MFA.Web;
 
 namespace melroNix.Kentico.MFA.Pages.Controls
@@ -10,9 +15,19 @@ namespace melroNix.Kentico.MFA.Pages.Controls
     {
         protected PluginUiContext Ui { get; private set; }
 
+        protected IReadOnlyList<PluginAdminNotification> Notifications { get; private set; } = new PluginAdminNotification[0];
+
         public void Bind(PluginUiContext ui)
         {
             Ui = ui;
+            Notifications = PluginServiceScope.Resolve<IPluginAdminNotificationService>()?.GetActiveNotifications()
+                ?? Notifications;
+        }
+
+        protected void SignOut_Click(object sender, EventArgs e)
+        {
+            PluginServiceScope.Resolve<ISessionAdminContext>()?.SignOut();
+            MoRedirect.To(Response, PluginContentPaths.AdminLoginPage);
         }
     }
 }
