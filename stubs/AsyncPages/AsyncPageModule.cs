@@ -39,7 +39,7 @@ namespace AsyncPages
     }
 
     /// <summary>Queues the continuations posted during a request and runs them on the request thread.</summary>
-    internal sealed class RequestSynchronizationContext : SynchronizationContext
+    public sealed class RequestSynchronizationContext : SynchronizationContext
     {
         private readonly object _gate = new object();
         private readonly Queue<KeyValuePair<SendOrPostCallback, object>> _posted = new Queue<KeyValuePair<SendOrPostCallback, object>>();

@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Web.Security;
 using melroNix.Kentico.ADIntegration.Application.Ports;
 using melroNix.Kentico.ADIntegration.Application.Ports.Trial;
 using melroNix.Kentico.ADIntegration.Infrastructure.Persistence;
@@ -27,24 +28,20 @@ namespace KenticoADIntegration.Tests
         };
 
         [Theory]
-        [InlineData("none", false)]
-        [InlineData("prepared", false)]
-        [InlineData("expired", false)]
-        [InlineData("active", true)]
-        public async Task OnlyAnActivatedTrialThatHasNotExpiredReachesTheDirectory(string licence, bool signsIn)
+        [InlineData("none")]
+        [InlineData("prepared")]
+        [InlineData("expired")]
+        public async Task WithoutAnActivatedTrialThatHasNotExpiredTheLoginStopsBeforeTheDirectory(string licence)
         {
             using (var site = new TestSite())
             {
                 site.Get<ILdapConnectionSettingsService>().Save(StandIn("Svc-Pa55word!"));
                 var settings = site.Get<ISettingsRepository>();
                 var crypto = site.Get<IConfigCryptoService>();
-                var today = DateTime.UtcNow.ToString(new CultureInfo("en-US"));
                 if (licence == "prepared")
                     site.Get<ITrialLicenseService>().PrepareRegistrationLicense();
                 if (licence == "expired")
                     settings.Set("sml_lk", LicenseKeyHelper.EncryptTrial(crypto, DateTime.UtcNow.AddDays(-1).ToString(new CultureInfo("en-US"))));
-                if (licence == "active")
-                    settings.Set("sml_lk", LicenseKeyHelper.EncryptTrial(crypto, today));
 
                 AdLoginResult result;
                 using (var scope = site.Provider.CreateScope())
@@ -52,15 +49,59 @@ namespace KenticoADIntegration.Tests
                     result = await scope.ServiceProvider.GetRequiredService<IAdLoginService>().LoginAsync("jdoe", "Passw0rd!");
                 }
 
-                Assert.Equal(signsIn, result.Success);
-                if (signsIn)
+                Assert.False(result.Success);
+                Assert.Contains("license is invalid or expired", result.Message);
+            }
+        }
+
+        [Theory]
+        [InlineData("jdoe", "Passw0rd!", null)]
+        [InlineData("jdoe", "wrong", "Invalid AD credentials")]
+        [InlineData("asmith", "Alice#2024", "Kentico user not found")]
+        public void TheDirectoryChecksThePasswordThenTheKenticoUserOfThatNameIsSignedIn(string user, string password, string refusal)
+        {
+            using (var site = new TestSite())
+            {
+                site.Get<ILdapConnectionSettingsService>().Save(StandIn("Svc-Pa55word!"));
+                site.Get<ISettingsRepository>().Set("sml_lk",
+                    LicenseKeyHelper.EncryptTrial(site.Get<IConfigCryptoService>(), DateTime.UtcNow.ToString(new CultureInfo("en-US"))));
+
+                var result = site.OnRequest(services => services.GetRequiredService<IAdLoginService>().LoginAsync(user, password));
+                var cookies = site.Context.Response.Cookies;
+
+                if (refusal == null)
                 {
+                    Assert.True(result.Success, result.Message);
                     Assert.Equal(new[] { "jdoe", "john.doe@example.local", "John", "Doe" },
                         new[] { result.Username, result.Email, result.FirstName, result.LastName });
+                    Assert.Equal("jdoe", FormsAuthentication.Decrypt(cookies[FormsAuthentication.FormsCookieName].Value).Name);
                 }
                 else
                 {
-                    Assert.Contains("license is invalid or expired", result.Message);
+                    Assert.False(result.Success);
+                    Assert.Contains(refusal, result.Message);
+                    Assert.Empty(cookies);
+                }
+            }
+        }
+
+        [Theory]
+        [InlineData("Svc-Pa55word!", true)]
+        [InlineData("wrong", false)]
+        public async Task ConnectionTestBindsWithTheServiceAccountAndTheOusAreOffered(string password, bool connects)
+        {
+            using (var site = new TestSite())
+            {
+                site.Get<ILdapConnectionSettingsService>().Save(StandIn(password));
+                using (var scope = site.Provider.CreateScope())
+                {
+                    var directory = scope.ServiceProvider.GetRequiredService<IAdConnectionTestService>();
+                    Assert.Equal(connects, await directory.TestConnectionAsync());
+                    if (connects)
+                    {
+                        Assert.Equal(new[] { "OU=Groups,DC=example,DC=local", "OU=Service Accounts,DC=example,DC=local", "OU=Staff,DC=example,DC=local" },
+                            (await directory.GetOusAsync()).OrderBy(o => o));
+                    }
                 }
             }
         }

@@ -1,5 +1,10 @@
 using System;
+using AsyncPages;
 using System.Configuration;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web;
 using melroNix.Kentico.ADIntegration;
 using melroNix.Kentico.ADIntegration.Application.Ports;
 using melroNix.Kentico.ADIntegration.DependencyInjection;
@@ -44,7 +49,42 @@ namespace KenticoADIntegration.Tests
 
         public ServiceProvider Provider { get; }
 
+        public HttpContext Context { get; private set; }
+
         public T Get<T>() => Provider.GetRequiredService<T>();
+
+        /// <summary>
+        /// Runs a job in a request of its own as the site runs a page's async handlers (stubs/AsyncPages):
+        /// HttpContext.Current set, the continuations run on this thread, the execution-context flow
+        /// suppressed. Within a request Mono reads the configuration as the web's, so the connection
+        /// string is added there too; forms authentication needs the application's virtual path.
+        /// </summary>
+        public T OnRequest<T>(Func<IServiceProvider, Task<T>> job)
+        {
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            HttpContext.Current = Context = new HttpContext(new HttpRequest("", "http://localhost/", ""), new HttpResponse(new StringWriter()));
+            SetConnectionString(ConnectionStringName, ConnectionString);
+            var request = new RequestSynchronizationContext();
+            var flow = ExecutionContext.SuppressFlow();
+            SynchronizationContext.SetSynchronizationContext(request);
+            try
+            {
+                using (var scope = Provider.CreateScope())
+                {
+                    request.OperationStarted();
+                    var task = job(scope.ServiceProvider);
+                    task.ContinueWith(_ => request.OperationCompleted(), TaskContinuationOptions.ExecuteSynchronously);
+                    request.RunUntilIdle();
+                    return task.GetAwaiter().GetResult();
+                }
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(null);
+                flow.Undo();
+                HttpContext.Current = null;
+            }
+        }
 
         public static string Env(string name, string fallback) => Environment.GetEnvironmentVariable(name) ?? fallback;
 

@@ -95,7 +95,8 @@ namespace melroNix.Kentico.ADIntegration.Infrastructure.Ad
                 _logger?.LogInformation($"[AD Login] Authenticating user: {username}");
 
                 // Auth password against AD directly — never stored in Kentico DB
-                var adUser = await _adReader.AuthenticateAndGetUserAsync(username, password, mappingDict, cancellationToken).ConfigureAwait(false);
+                // (resumed on the request: the Kentico sign-in below sets the forms cookie on its response)
+                var adUser = await _adReader.AuthenticateAndGetUserAsync(username, password, mappingDict, cancellationToken).ConfigureAwait(true);
                 // Bad credentials and an unknown user both return null and get the same message.
                 if (adUser == null)
                 {
@@ -104,6 +105,12 @@ namespace melroNix.Kentico.ADIntegration.Infrastructure.Ad
                 }
 
                 _logger?.LogInformation($"[AD Login] Success for user '{adUser.Username}'.");
+
+                var kenticoLogin = await _kenticoUserLogin.SignInFromAdUserAsync(adUser.Username, adUser.Email, adUser.FirstName, adUser.LastName, cancellationToken).ConfigureAwait(false);
+                if (!kenticoLogin.Success)
+                {
+                    return AdLoginResult.Failed(kenticoLogin.Message);
+                }
 
                 return AdLoginResult.Succeeded(
                     adUser.Username,
