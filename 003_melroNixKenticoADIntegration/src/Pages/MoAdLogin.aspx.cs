@@ -18,6 +18,15 @@ namespace melroNix.Kentico.ADIntegration.Pages
         protected Literal litLastName;
 
         /// <summary>
+        /// The page has no layout: it shows its notifications itself.
+        /// </summary>
+        protected override void OnInit(EventArgs e)
+        {
+            base.OnInit(e);
+            UiNotificationHelper.FlushOnPreRenderComplete(this);
+        }
+
+        /// <summary>
         /// Every control on this page is null-checked, so the page still works if one is absent
         /// from the markup.
         /// </summary>

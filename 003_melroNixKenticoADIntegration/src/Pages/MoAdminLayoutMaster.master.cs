@@ -29,6 +29,7 @@ namespace melroNix.Kentico.ADIntegration.Pages
         protected void Page_Init(object sender, EventArgs e)
         {
             Ui = PluginServiceScope.Resolve<PluginUiContext>();
+            UiNotificationHelper.FlushOnPreRenderComplete(Page);
         }
 
         protected void Page_Load(object sender, EventArgs e)

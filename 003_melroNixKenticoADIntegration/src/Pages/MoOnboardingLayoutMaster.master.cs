@@ -24,6 +24,7 @@ namespace melroNix.Kentico.ADIntegration.Pages
         {
             // Resolved in Page_Init so the context exists before Page_Load runs.
             Ui = PluginServiceScope.Resolve<PluginUiContext>();
+            UiNotificationHelper.FlushOnPreRenderComplete(Page);
         }
 
         protected void Page_Load(object sender, EventArgs e)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Specialized;
 using System.Web;
 using System.Web.UI;
 using melroNix.Kentico.ADIntegration.Application.Ports;
@@ -58,19 +59,20 @@ namespace melroNix.Kentico.ADIntegration.Web
         /// On postback the access check runs before the page lifecycle starts, so a blocked
         /// postback never processes posted data or control events.
         /// </summary>
-        public override void ProcessRequest(HttpContext context)
+        protected override NameValueCollection DeterminePostBackMode()
         {
-            if (IsPostBack)
+            var postBackData = base.DeterminePostBackMode();
+            if (postBackData != null)
             {
                 EnsurePageAccess();
-                if (MoRedirect.IsRedirectPending(context))
+                if (MoRedirect.IsRedirectPending(Context))
                 {
                     OnPostBackAccessBlocked();
-                    return;
+                    return null;
                 }
             }
 
-            base.ProcessRequest(context);
+            return postBackData;
         }
 
         protected override void OnLoad(EventArgs e)

@@ -1,3 +1,4 @@
+using System.Web.UI;
 using melroNix.Kentico.ADIntegration.Application.Ports;
 using melroNix.Kentico.ADIntegration.DependencyInjection;
 using melroNix.Kentico.ADIntegration.Domain;
@@ -20,6 +21,29 @@ namespace melroNix.Kentico.ADIntegration.Web
 
         public static void Danger(string message, string? title = null) =>
             Enqueue(UiNotificationType.Danger, message, title);
+
+        /// <summary>
+        /// Drains the queue into the page as a script calling window.MoNotify.flush, once the
+        /// page's async handlers have finished (PreRenderComplete). While a redirect is pending
+        /// nothing is drained, so the messages show on the page redirected to.
+        /// </summary>
+        public static void FlushOnPreRenderComplete(Page page)
+        {
+            page.PreRenderComplete += (sender, e) =>
+            {
+                var queue = PluginServiceScope.Resolve<IUiNotificationQueue>();
+                if (queue == null || MoRedirect.IsRedirectPending(System.Web.HttpContext.Current))
+                {
+                    return;
+                }
+
+                var script = UiNotificationScriptBuilder.BuildFlushScript(queue.Drain());
+                if (!string.IsNullOrEmpty(script))
+                {
+                    page.ClientScript.RegisterStartupScript(typeof(UiNotificationHelper), "moNotifyFlush", script, true);
+                }
+            };
+        }
 
         private static void Enqueue(UiNotificationType type, string message, string? title)
         {
