@@ -16,7 +16,7 @@ namespace melroNix.Kentico.MFA.Pages.Controls
         protected global::System.Web.UI.WebControls.TextBox txtContactEmail;
         protected global::System.Web.UI.WebControls.TextBox txtContactMessage;
 
-        protected async void SubmitQuery_Click(object sender, EventArgs e)
+        protected async void btnSubmitQuery_Click(object sender, EventArgs e)
         {
             var useCase = PluginServiceScope.Resolve<ISubmitContactQueryUseCase>();
             if (useCase == null)
