@@ -138,7 +138,9 @@ SITE_PACKAGES="nginx-light mono-fastcgi-server4 gettext-base curl"
 # 127.0.0.1:PORT until the script exits.
 serve_site() {
     local name=$1 port=$2 part=$ROOT/$3 content=$4 site=$RUN_DIR/sites/$1
-    rm -rf "$site" && mkdir -p "$site/bin" "$site/temp"
+    # The plug-ins' settings files (~/melronix.*.config: the database chosen at setup) outlive a restart, as the database does.
+    mkdir -p "$site" && find "$site" -mindepth 1 -maxdepth 1 ! -name 'melronix.*.config' -exec rm -rf {} +
+    mkdir -p "$site/bin" "$site/temp"
     envsubst '${SQLSERVER_PORT} ${SQLSERVER_USER} ${SQLSERVER_PASSWORD}' < "$ROOT/host/$name/Web.config" > "$site/Web.config"
     cp -r "$ROOT/stubs/Kentico/CMSPages" "$ROOT/stubs/Kentico/App_Data" "$ROOT/stubs/Kentico/Default.aspx" "$site/"
     cp -r "$part/$content" "$site/"
