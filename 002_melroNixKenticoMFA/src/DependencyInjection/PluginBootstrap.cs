@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using melroNix.Kentico.MFA.Application.Ports;
+using melroNix.Kentico.MFA.Infrastructure.Kentico;
 
 namespace melroNix.Kentico.MFA.DependencyInjection
 {
@@ -26,6 +27,7 @@ namespace melroNix.Kentico.MFA.DependencyInjection
                 // BuildRootProvider sets Root before seeding, so if seeding throws, Root stays set
                 // and seeding is not retried.
                 var root = PluginServiceRegistrar.BuildRootProvider(PluginConstants.Instance);
+                KenticoLoginHook.Register();
                 root.GetRequiredService<ISettingsSeedService>().SeedDefaultsIfMissing();
             }
         }

@@ -88,6 +88,15 @@ namespace melroNix.Kentico.MFA.Pages
             };
         }
 
+        /// <summary>
+        /// These pages have no layout master, so they show their queued notifications themselves.
+        /// </summary>
+        protected override void OnInit(EventArgs e)
+        {
+            UiNotificationHelper.FlushOnPreRenderComplete(this);
+            base.OnInit(e);
+        }
+
         protected override void EnsurePageAccess()
         {
             // Skips the check while a redirect is already pending, so a second redirect is not
