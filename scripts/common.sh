@@ -107,11 +107,7 @@ start_active_directory() {
     node "$dir/server.js" --port "$LDAP_PORT" >"$log" 2>&1 &
     local pid=$!
     PIDS="$PIDS $pid"
-    for _ in $(seq 100); do
-        grep -q "ldap://" "$log" && return 0
-        kill -0 "$pid" 2>/dev/null || break
-        sleep 0.1
-    done
+    wait_for_port "$LDAP_PORT" $pid && return 0
     echo "Active Directory stand-in did not start:" >&2
     cat "$log" >&2
     return 1
