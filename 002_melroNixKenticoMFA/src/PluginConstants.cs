@@ -51,7 +51,7 @@ namespace melroNix.Kentico.MFA
         /// </summary>
         private sealed class PluginConstantsProfile : IPluginProfile
         {
-            public PluginEdition Edition => PluginEdition.Trial;
+            public PluginEdition Edition => PluginConstants.Edition;
             public string PluginName => PluginConstants.PluginName;
             public string PluginPrefix => PluginConstants.PluginPrefix;
             public string PluginSlug => PluginConstants.PluginSlug;

@@ -3,11 +3,13 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using melroNix.Kentico.MFA.Application.Ports;
+using melroNix.Kentico.MFA.Application.Ports.Paid;
 using melroNix.Kentico.MFA.Application.Ports.Trial;
 using melroNix.Kentico.MFA.Application.UseCases;
 using melroNix.Kentico.MFA.Domain;
 using melroNix.Kentico.MFA.Infrastructure.Security;
 using melroNix.Kentico.MFA.Web;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace KenticoMFA.Tests
@@ -106,6 +108,23 @@ namespace KenticoMFA.Tests
                 Assert.False(IsOperational(site));
                 Assert.Equal(PluginAdminNotificationType.LicenseExpired,
                     site.Get<IPluginAdminNotificationService>().GetActiveNotifications().Single().Type);
+            }
+        }
+
+        [Fact]
+        public void PremiumBuildResolvesWhatTheModuleTheLoginHookAndThePagesResolve()
+        {
+            using (var site = new TestSite(database: true, edition: PluginEdition.Premium))
+            {
+                foreach (var service in new[]
+                {
+                    typeof(IPluginJobScheduler), typeof(IPaidMaintenanceOrchestrator), typeof(IKenticoLoginEvaluator),
+                    typeof(IKenticoLoginFlowService), typeof(ITfaInvocationEvaluator), typeof(ITfaService), typeof(IAdminLoginUseCase),
+                    typeof(IActivateLicenseUseCase), typeof(IAccountSetupService), typeof(ISubmitContactQueryUseCase),
+                })
+                {
+                    Assert.NotNull(site.Provider.GetRequiredService(service));
+                }
             }
         }
 

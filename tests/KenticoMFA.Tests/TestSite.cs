@@ -11,15 +11,15 @@ using Microsoft.Extensions.DependencyInjection;
 namespace KenticoMFA.Tests
 {
     /// <summary>
-    /// The plug-in's own services as PluginServiceRegistrar wires them, for the trial edition with
-    /// settings in a fresh config file, and one admin session and a request. With a database, as the
+    /// The plug-in's own services as PluginServiceRegistrar wires them, for the trial edition (unless
+    /// told otherwise) with settings in a fresh config file, and one admin session and a request. With a database, as the
     /// plug-in ships: storage in a database of its own on the SQL Server stand-in that scripts/test
     /// starts (SQLSERVER_PORT, SQLSERVER_USER, SQLSERVER_PASSWORD), named in the site's connection
     /// strings and, unless told otherwise, picked as onboarding's first step picks it.
     /// </summary>
     internal sealed class TestSite : IDisposable
     {
-        public TestSite(bool database = false, bool selectDatabase = true)
+        public TestSite(bool database = false, bool selectDatabase = true, PluginEdition edition = PluginEdition.Trial)
         {
             // First: System.Web's configuration, which takes over ConfigurationManager's connection
             // strings once in a process, is set up before one is added below.
@@ -32,7 +32,7 @@ namespace KenticoMFA.Tests
             }
 
             var services = new ServiceCollection();
-            PluginServiceRegistrar.Register(services, new TestProfile { StorageType = database ? StorageType.Database : StorageType.File });
+            PluginServiceRegistrar.Register(services, new TestProfile { Edition = edition, StorageType = database ? StorageType.Database : StorageType.File });
             services.AddSingleton<ISessionAdminContext, TestSession>();
             Provider = services.BuildServiceProvider();
 
@@ -108,7 +108,7 @@ namespace KenticoMFA.Tests
 
         private sealed class TestProfile : IPluginProfile
         {
-            public PluginEdition Edition => PluginEdition.Trial;
+            public PluginEdition Edition { get; set; }
             public string PluginName => PluginConstants.PluginName;
             public string PluginPrefix => PluginConstants.PluginPrefix;
             public string PluginSlug => PluginConstants.PluginSlug;

@@ -67,6 +67,8 @@ namespace melroNix.Kentico.MFA.DependencyInjection
             services.AddSingleton<IOnboardingPipeline, PaidOnboardingPipeline>();
 
             services.AddSingleton<IPaidMelroNixApi, PaidMelroNixApiClient>();
+            // TfaService sends its OTP codes through the trial API in every edition.
+            services.AddSingleton<ITrialRegistrationApi, TrialRegistrationApiClient>();
             // Both login channels are kept. IEnumerable<IAdminLoginChannel> yields both, while a
             // single resolve returns the last registered, the offline channel.
             services.AddSingleton<IAdminLoginChannel, PaidOnlineLoginChannel>();
