@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.Web.Security;
 using melroNix.Kentico.ADIntegration.Application.Ports;
 using melroNix.Kentico.ADIntegration.Application.Ports.Trial;
+using melroNix.Kentico.ADIntegration.Application.UseCases;
 using melroNix.Kentico.ADIntegration.Infrastructure.Persistence;
 using melroNix.Kentico.ADIntegration.Infrastructure.Persistence.Models;
 using melroNix.Kentico.ADIntegration.Infrastructure.Security;
@@ -58,13 +59,13 @@ namespace KenticoADIntegration.Tests
         [InlineData("jdoe", "Passw0rd!", null)]
         [InlineData("jdoe", "wrong", "Invalid AD credentials")]
         [InlineData("asmith", "Alice#2024", "Kentico user not found")]
-        public void TheDirectoryChecksThePasswordThenTheKenticoUserOfThatNameIsSignedIn(string user, string password, string refusal)
+        public async Task TheDirectoryChecksThePasswordThenTheKenticoUserOfThatNameIsSignedIn(string user, string password, string refusal)
         {
             using (var site = new TestSite())
             {
                 site.Get<ILdapConnectionSettingsService>().Save(StandIn("Svc-Pa55word!"));
-                site.Get<ISettingsRepository>().Set("sml_lk",
-                    LicenseKeyHelper.EncryptTrial(site.Get<IConfigCryptoService>(), DateTime.UtcNow.ToString(new CultureInfo("en-US"))));
+                var key = site.Get<ITrialLicenseService>().PrepareRegistrationLicense();
+                Assert.True((await site.Get<IActivateLicenseUseCase>().ExecuteAsync(key)).Success);
 
                 var result = site.OnRequest(services => services.GetRequiredService<IAdLoginService>().LoginAsync(user, password));
                 var cookies = site.Context.Response.Cookies;

@@ -1,4 +1,8 @@
+using System.Collections.Generic;
 using System.Web.UI;
+using melroNix.Kentico.ADIntegration.Application.Dto;
+using melroNix.Kentico.ADIntegration.Application.Ports;
+using melroNix.Kentico.ADIntegration.DependencyInjection;
 using melroNix.Kentico.ADIntegration.Web;
 
 namespace melroNix.Kentico.ADIntegration.Pages.Controls
@@ -10,9 +14,13 @@ namespace melroNix.Kentico.ADIntegration.Pages.Controls
     {
         protected PluginUiContext Ui { get; private set; }
 
+        protected IReadOnlyList<PluginAdminNotification> Notifications { get; private set; } = new PluginAdminNotification[0];
+
         public void Bind(PluginUiContext ui)
         {
             Ui = ui;
+            Notifications = PluginServiceScope.Resolve<IPluginAdminNotificationService>()?.GetActiveNotifications()
+                ?? Notifications;
         }
     }
 }
