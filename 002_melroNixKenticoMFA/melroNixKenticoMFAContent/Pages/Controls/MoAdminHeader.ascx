@@ -1,7 +1,6 @@
 <%@ Control Language="C#" Inherits="melroNix.Kentico.MFA.Pages.Controls.MoAdminHeader" %>
 <p><img src="../images/melronix-logo.png" alt="" width="32" height="32" />
-    <strong><%: Ui?.PluginName %></strong> <%: Ui?.PluginVersion %> <%: Ui?.EditionLabel %>
-    <asp:Button ID="btnSignOut" runat="server" Text="Sign out" OnClick="SignOut_Click" /></p>
+    <strong><%: Ui?.PluginName %></strong> <%: Ui?.PluginVersion %> <%: Ui?.EditionLabel %></p>
 <% foreach (var notification in Notifications) { %>
 <p class="mo-notify mo-notify-warning"><strong><%: notification.Title %></strong>: <%: notification.Message %></p>
 <% } %>

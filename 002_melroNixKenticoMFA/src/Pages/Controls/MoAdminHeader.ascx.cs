@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Web.UI;
 using melroNix.Kentico.MFA.Application.Dto;
@@ -22,12 +21,6 @@ namespace melroNix.Kentico.MFA.Pages.Controls
             Ui = ui;
             Notifications = PluginServiceScope.Resolve<IPluginAdminNotificationService>()?.GetActiveNotifications()
                 ?? Notifications;
-        }
-
-        protected void SignOut_Click(object sender, EventArgs e)
-        {
-            PluginServiceScope.Resolve<ISessionAdminContext>()?.SignOut();
-            MoRedirect.To(Response, PluginContentPaths.AdminLoginPage);
         }
     }
 }
