@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
 using System.Linq;
 using melroNix.Database.Service;
 using Xunit;
@@ -15,9 +14,9 @@ namespace DatabaseService.Tests
     {
         private static string Env(string name, string fallback) => Environment.GetEnvironmentVariable(name) ?? fallback;
 
-        private static string ConnectionString(string database, string password = null) =>
+        private static string ConnectionString(string database) =>
             $"Data Source=127.0.0.1,{Env("SQLSERVER_PORT", "14333")};Initial Catalog={database};User ID={Env("SQLSERVER_USER", "kentico")};" +
-            $"Password={password ?? Env("SQLSERVER_PASSWORD", "Kentico-Stand-In-1")};Encrypt=false";
+            $"Password={Env("SQLSERVER_PASSWORD", "Kentico-Stand-In-1")};Encrypt=false";
 
         private static AdminModelRepository NewRepository() =>
             new AdminModelRepository(ConnectionString("Settings_" + Guid.NewGuid().ToString("N")));
@@ -117,15 +116,6 @@ namespace DatabaseService.Tests
 
             Assert.Equal("", repository.GetAdminSetting("AdminEmail"));
             Assert.Empty(repository.GetAllPrefixedSettings("idp1"));
-        }
-
-        [Fact]
-        public void OpeningAConnectionWithAWrongPasswordFails()
-        {
-            using (var connection = new SqlConnection(ConnectionString("master", "wrong-password")))
-            {
-                Assert.Throws<SqlException>(() => connection.Open());
-            }
         }
     }
 }

@@ -79,7 +79,7 @@ namespace KenticoMFA.Tests
                 Request(site, "mfaverified=true");
                 Assert.True(flow.TryCompleteKenticoLogin(_context));
                 Assert.Contains("moerror=unknown", _context.Response.RedirectLocation);
-                Assert.Equal(0, _context.Response.Cookies.Count);
+                Assert.Empty(_context.Response.Cookies);
 
                 Assert.False((await tfa.ValidateTotpAsync(Code(TfaValidationFlow.EndUserValidation, "000000"))).Success);
                 var verified = await tfa.ValidateTotpAsync(Code(TfaValidationFlow.EndUserValidation, app.ComputeTotp()));

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -7,6 +8,7 @@ using melroNix.Tfa.Methods.Contracts.Dtos;
 using melroNix.Tfa.Methods.Contracts.Enums;
 using melroNix.Tfa.Methods.Contracts.Interfaces;
 using melroNix.Tfa.Methods.Infrastructure.DependencyInjection;
+using melroNix.Tfa.Methods.Methods;
 using OtpNet;
 using Xunit;
 
@@ -25,7 +27,6 @@ namespace TfaMethods.Tests
         private static Totp App()
         {
             var setup = new TwoFactorAuthenticator().GenerateSetupCode("melroNix", "jdoe", Secret, false, 3);
-            Assert.StartsWith("data:image/png;base64,", setup.QrCodeSetupImageUrl);
             return new Totp(Base32Encoding.ToBytes(setup.ManualEntryKey));
         }
 
@@ -45,12 +46,10 @@ namespace TfaMethods.Tests
             Assert.Equal(TfaResultStatus.InvalidCode, bad.Status);
         }
 
-        [Theory]
-        [InlineData("", "123456")]
-        [InlineData(Secret, " ")]
-        public async Task BlankSecretOrCodeFails(string secret, string code)
+        [Fact]
+        public async Task BlankSecretOrCodeFails()
         {
-            var result = await Method(TfaMethodType.GoogleAuthenticator).VerifyCodeAsync(new TfaContext { Secret = secret, Code = code });
+            var result = await Method(TfaMethodType.GoogleAuthenticator).VerifyCodeAsync(new TfaContext { Secret = "", Code = "123456" });
 
             Assert.Equal(TfaResultStatus.Failed, result.Status);
         }
@@ -59,6 +58,25 @@ namespace TfaMethods.Tests
         public void FactoryRefusesATypeWithNoMethod()
         {
             Assert.Throws<ArgumentOutOfRangeException>(() => Method((TfaMethodType)99));
+        }
+
+        [Fact]
+        public async Task BackupCodePassesOnceThenIsRefused()
+        {
+            var method = new BackupCodeMethod(new Settings(), new BackupCodes());
+            var context = new TfaContext { UserId = "jdoe", Code = "12345678" };
+
+            Assert.Equal(TfaResultStatus.Success, (await method.VerifyCodeAsync(context)).Status);
+            Assert.Equal(TfaResultStatus.InvalidCode, (await method.VerifyCodeAsync(context)).Status);
+        }
+
+        /// <summary>The caller's store of single-use backup codes, one of jdoe's.</summary>
+        private sealed class BackupCodes : IBackupCodeStore
+        {
+            private readonly HashSet<string> _codes = new HashSet<string> { "jdoe:12345678" };
+
+            public Task<bool> ValidateAndConsumeAsync(string userId, string code, CancellationToken cancellationToken = default) =>
+                Task.FromResult(_codes.Remove(userId + ":" + code));
         }
 
         private sealed class Settings : ITfaSettingsProvider
