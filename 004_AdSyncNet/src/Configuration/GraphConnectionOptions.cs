@@ -7,6 +7,6 @@ namespace AdSync.Net.Configuration
         public string TenantId { get; set; }
         public string ClientId { get; set; }
         public string ClientSecret { get; set; }
-        public List<string> Scopes { get; set; } = new List<string> { "https://graph.microsoft.com/.default" };
+        public List<string> Scopes { get; set; }
     }
 }

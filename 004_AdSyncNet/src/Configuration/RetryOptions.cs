@@ -2,7 +2,7 @@ namespace AdSync.Net.Configuration
 {
     public class RetryOptions
     {
-        public int MaxRetries { get; set; } = 3;
-        public int DelaySeconds { get; set; } = 5;
+        public int MaxRetries { get; set; }
+        public int DelaySeconds { get; set; }
     }
 }

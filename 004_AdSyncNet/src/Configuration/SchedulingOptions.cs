@@ -3,6 +3,6 @@ namespace AdSync.Net.Configuration
     public class SchedulingOptions
     {
         public bool Enabled { get; set; }
-        public int IntervalMinutes { get; set; } = 60;
+        public int IntervalMinutes { get; set; }
     }
 }

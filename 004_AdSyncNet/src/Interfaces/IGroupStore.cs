@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
@@ -10,12 +9,7 @@ namespace AdSync.Net.Interfaces
     public interface IGroupStore
     {
         Task<IEnumerable<AdGroup>> GetAllGroupsAsync(CancellationToken cancellationToken = default);
-        Task<AdGroup> GetGroupByAdIdAsync(string adId, CancellationToken cancellationToken = default);
-        Task<AdGroup> GetGroupByIdAsync(string id, CancellationToken cancellationToken = default);
-        Task<AdGroup> CreateGroupAsync(AdGroup group, CancellationToken cancellationToken = default);
-        Task<AdGroup> UpdateGroupAsync(AdGroup group, CancellationToken cancellationToken = default);
         Task<bool> DeleteGroupAsync(string id, CancellationToken cancellationToken = default);
-        Task<IEnumerable<AdGroup>> GetGroupsNotSyncedSinceAsync(DateTime before, CancellationToken cancellationToken = default);
         Task<int> BulkUpsertGroupsAsync(IEnumerable<AdGroup> groups, CancellationToken cancellationToken = default);
     }
 }

@@ -6,7 +6,6 @@ namespace AdSync.Net.Interfaces
     public interface IUserMapper<TAppUser> where TAppUser : class
     {
         TAppUser MapFromAdUser(AdUser adUser);
-        AdUser MapToAdUser(TAppUser appUser);
         TAppUser UpdateFromAdUser(TAppUser existingAppUser, AdUser adUser);
         bool HasChanges(TAppUser appUser, AdUser adUser);
     }

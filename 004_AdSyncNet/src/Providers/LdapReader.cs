@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.DirectoryServices.Protocols;
 using System.Threading;
 using System.Threading.Tasks;
@@ -1024,7 +1025,8 @@ namespace AdSync.Net.Providers
             var value = GetAttributeValue(entry, attributeName);
             // Directory timestamps are LDAP generalized time in UTC, e.g. "20240115103000.0Z".
             return !string.IsNullOrEmpty(value) && DateTime.TryParseExact(value, new[] { "yyyyMMddHHmmss.fZ", "yyyyMMddHHmmssZ" },
-                System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out var result) ? result : (DateTime?)null;
+                CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var result)
+                ? result : (DateTime?)null;
         }
 
         private static bool IsUserEnabled(SearchResultEntry entry)
