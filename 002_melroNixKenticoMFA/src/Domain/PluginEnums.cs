@@ -37,17 +37,6 @@ namespace melroNix.Kentico.MFA.Domain
     }
 
     /// <summary>
-    /// Outcome of the Kentico login evaluation. The default, None, lets the sign-in finish without
-    /// a second step.
-    /// </summary>
-    public enum KenticoLoginAction
-    {
-        None,
-        BeginMfaFlow,
-        LicenseFailure
-    }
-
-    /// <summary>
     /// Admin: a method is set up from the dashboard. EndUserConfig: a user enrols a method.
     /// EndUserValidation: a user proves the second factor at sign-in.
     /// </summary>

@@ -14,6 +14,17 @@ namespace melroNix.Kentico.MFA.Application.Dto
         RedirectCleanUrl
     }
 
+    /// <summary>
+    /// Outcome of the Kentico login evaluation. The default, None, lets the sign-in finish without
+    /// a second step.
+    /// </summary>
+    public enum KenticoLoginAction
+    {
+        None,
+        BeginMfaFlow,
+        LicenseFailure
+    }
+
     public sealed class TfaInvocationResult
     {
         public TfaInvocationAction Action { get; set; }

@@ -1,7 +1,6 @@
 using System;
 using melroNix.Kentico.MFA.Application.Dto;
 using melroNix.Kentico.MFA.Application.Ports;
-using melroNix.Kentico.MFA.Domain;
 using melroNix.Kentico.MFA.Web;
 
 namespace melroNix.Kentico.MFA.Application.Services

@@ -5,7 +5,6 @@ using CMS.SiteProvider;
 using melroNix.Kentico.MFA.Application.Dto;
 using melroNix.Kentico.MFA.Application.Ports;
 using melroNix.Kentico.MFA.DependencyInjection;
-using melroNix.Kentico.MFA.Domain;
 
 namespace melroNix.Kentico.MFA.Infrastructure.Kentico
 {
