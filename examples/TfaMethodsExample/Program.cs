@@ -15,7 +15,8 @@ using melroNix.Tfa.Methods.Methods;
 internal static class Program
 {
     private const string Usage = @"usage: TfaMethodsExample JOB ARGS
-  totp SECRET CODE            verify an authenticator app's code for a Base32 secret
+  totp SECRET CODE            verify an authenticator app's code for a secret: its text, which
+                              the app holds Base32-encoded (as 002's setup shows it)
   email-smtp EMAIL            e-mail OTP over SMTP (STARTTLS, AUTH)
   email-gateway EMAIL         e-mail OTP over the maker's gateway
   sms-gateway PHONE           SMS OTP over the maker's gateway
