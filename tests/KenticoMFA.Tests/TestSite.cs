@@ -12,10 +12,11 @@ namespace KenticoMFA.Tests
 {
     /// <summary>
     /// The plug-in's own services as PluginServiceRegistrar wires them, for the trial edition (unless
-    /// told otherwise) with settings in a fresh config file, and one admin session and a request.
-    /// With a database, as the plug-in ships: storage in a database of its own on the SQL Server stand-in that scripts/test
-    /// starts (SQLSERVER_PORT, SQLSERVER_USER, SQLSERVER_PASSWORD), named in the site's connection
-    /// strings and, unless told otherwise, picked as onboarding's first step picks it.
+    /// told otherwise) with settings in a fresh config file, and one admin session and a request. With
+    /// a database, as the plug-in ships: storage in a database of its own on the SQL Server stand-in
+    /// that scripts/test starts (SQLSERVER_PORT, SQLSERVER_USER, SQLSERVER_PASSWORD), named in the
+    /// site's connection strings and, unless told otherwise, picked as onboarding's first step picks
+    /// it.
     /// </summary>
     internal sealed class TestSite : IDisposable
     {
