@@ -20,6 +20,7 @@ namespace melroNix.Encryption.Service
     {
         private static readonly Lazy<EncryptionService> DefaultInstance = new Lazy<EncryptionService>(() => new EncryptionService());
         private string _installationKey;
+        private static readonly Encoding StrictUtf8 = new UTF8Encoding(false, true);
 
         public static EncryptionService Instance => DefaultInstance.Value;
 
@@ -83,7 +84,7 @@ namespace melroNix.Encryption.Service
         {
             var plainText = TryDecryptLegacyValue(encryptedData, legacyDerivedEncryptionKey, legacyEncryptionKey);
             if (string.IsNullOrEmpty(plainText)) return string.Empty;
-            if (string.IsNullOrEmpty(newEncryptionKey)) return plainText;
+            if (string.IsNullOrEmpty(newEncryptionKey)) return string.Empty;
 
             return Encrypt(plainText, newEncryptionKey);
         }
@@ -180,7 +181,9 @@ namespace melroNix.Encryption.Service
                     using (var decryptor = aes.CreateDecryptor())
                     {
                         var plainBytes = decryptor.TransformFinalBlock(cipherBytes, 0, cipherBytes.Length);
-                        return Encoding.UTF8.GetString(plainBytes);
+                        // Strict decoding: a wrong key whose output happens to end in valid padding
+                        // yields bytes that are not UTF-8, and fails here.
+                        return StrictUtf8.GetString(plainBytes);
                     }
                 }
             }
@@ -209,7 +212,7 @@ namespace melroNix.Encryption.Service
                     using (var decryptor = tdes.CreateDecryptor())
                     {
                         var decryptedBytes = decryptor.TransformFinalBlock(dataBytes, 0, dataBytes.Length);
-                        return Encoding.UTF8.GetString(decryptedBytes);
+                        return StrictUtf8.GetString(decryptedBytes);
                     }
                 }
             }

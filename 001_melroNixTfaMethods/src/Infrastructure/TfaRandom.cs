@@ -11,7 +11,10 @@ namespace melroNix.Tfa.Methods.Infrastructure
         /// </summary>
         public static int Next(int maxExclusive)
         {
-            return Random.Next(maxExclusive);
+            lock (Random)
+            {
+                return Random.Next(maxExclusive);
+            }
         }
     }
 }

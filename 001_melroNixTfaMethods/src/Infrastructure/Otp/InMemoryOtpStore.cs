@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -90,9 +91,10 @@ public sealed class InMemoryOtpStore : IOtpStore
                 continue;
             }
 
+            // Removes only the entry read here, not a newer code stored for the key meanwhile.
             if (now >= entry.ExpirationUtc)
             {
-                _store.TryRemove(key, out _);
+                ((ICollection<KeyValuePair<string, OtpEntry>>)_store).Remove(new KeyValuePair<string, OtpEntry>(key, entry));
             }
         }
     }
