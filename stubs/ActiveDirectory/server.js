@@ -5,8 +5,9 @@
 // memberOf (from the groups' member), whenCreated and whenChanged in generalized time; search scopes,
 // filters, attribute lists, size limit and the paged-results control; add, modify (unicodePwd, the
 // quoted UTF-16LE password, sets the password) and delete by a member of the admin group. A bind with no
-// password, a wrong one or to a disabled account (userAccountControl bit 2) fails with invalidCredentials
-// (49); everything but reading the root DSE needs a bound account.
+// password succeeds unauthenticated, bound to no account, as on AD; one with a wrong password or to a
+// disabled account (userAccountControl bit 2) fails with invalidCredentials (49); everything but reading
+// the root DSE needs a bound account.
 //
 //   node server.js [--port N] [--data FILE]     (port also from LDAP_PORT, default 10389)
 'use strict'
@@ -265,7 +266,8 @@ function findAccount (name) {
 
 function bind (conn, req) {
   conn.user = null
-  const account = req.credentials ? findAccount(String(req.name || '').trim()) : undefined
+  if (!req.credentials) return {}
+  const account = findAccount(String(req.name || '').trim())
   let reason = '52e'
   if (account && account.password === req.credentials) {
     if ((Number(get(account, 'userAccountControl')[0]) & 2) === 0) {

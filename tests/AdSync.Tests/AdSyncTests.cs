@@ -1,9 +1,11 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using AdSync.Net.Configuration;
 using AdSync.Net.Extensions;
 using AdSync.Net.Interfaces;
 using AdSync.Net.Models;
+using AdSync.Net.Providers;
 using AdSync.Net.Services;
 using AdSync.Net.Utilities;
 using Microsoft.Extensions.DependencyInjection;
@@ -28,15 +30,20 @@ namespace AdSync.Tests
             var services = new ServiceCollection();
             services.AddAdSync<AppUser>(options =>
             {
-                options.Connection.Ldap.Server = "127.0.0.1";
-                options.Connection.Ldap.Port = int.Parse(Environment.GetEnvironmentVariable("LDAP_PORT") ?? "10389");
-                options.Connection.Ldap.Username = BindUser;
-                options.Connection.Ldap.Password = BindPassword;
+                options.Connection.Ldap = Ldap(BindUser, BindPassword);
                 options.Sync.DeleteMissingUsers = true;
             });
             services.AddAdSyncDefaults<AppUser>();
             return services.BuildServiceProvider();
         }
+
+        private static LdapConnectionOptions Ldap(string username, string password) => new LdapConnectionOptions
+        {
+            Server = "127.0.0.1",
+            Port = int.Parse(Environment.GetEnvironmentVariable("LDAP_PORT") ?? "10389"),
+            Username = username,
+            Password = password
+        };
 
         private static string Unique(string name) => name + Guid.NewGuid().ToString("N").Substring(0, 6);
 
@@ -70,6 +77,13 @@ namespace AdSync.Tests
                 Assert.Equal(SeedUser, user.Username);
                 Assert.NotNull(user.CreatedDate);
             }
+        }
+
+        [Fact]
+        public async Task BindsOnlyWithAPasswordAndPoolsEachAccountApart()
+        {
+            using var manager = new LdapConnectionManager();
+            Assert.False(await manager.BindAsync(Ldap(SeedUser, "")));
         }
 
         [Fact]

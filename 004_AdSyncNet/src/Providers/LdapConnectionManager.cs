@@ -20,6 +20,11 @@ namespace AdSync.Net.Providers
         /// <inheritdoc />
         public async Task<bool> BindAsync(LdapConnectionOptions options)
         {
+            // A simple bind with an empty password is an unauthenticated bind, which the directory
+            // accepts without checking any password.
+            if (string.IsNullOrEmpty(options.Password))
+                return false;
+
             // Username forms are tried in order, and the first successful bind wins.
             string[] usernameStrategies = UsernameStrategyHelper.GenerateUsernameStrategies(options.Username, options.UserBaseDn);
 
