@@ -83,7 +83,11 @@ namespace AdSync.Tests
         public async Task BindsOnlyWithAPasswordAndPoolsEachAccountApart()
         {
             using var manager = new LdapConnectionManager();
+            var service = Ldap(BindUser, BindPassword);
+
             Assert.False(await manager.BindAsync(Ldap(SeedUser, "")));
+            manager.ReturnConnection(manager.GetConnection(service), service);
+            Assert.ThrowsAny<Exception>(() => manager.GetConnection(Ldap(SeedUser, "wrong")));
         }
 
         [Fact]

@@ -13,7 +13,9 @@ namespace AdSync.Net.Providers
     /// </summary>
     public class LdapConnectionManager : ILdapConnectionManager, IDisposable
     {
-        private readonly ConcurrentQueue<LdapConnection> _connectionPool = new();
+        // One pool for each server and account, so a pooled connection is only handed out under
+        // the options it was bound with.
+        private readonly ConcurrentDictionary<(string, int, bool, string, string), ConcurrentQueue<LdapConnection>> _connectionPools = new();
         private readonly object _lockObject = new();
         private bool _disposed = false;
 
@@ -64,12 +66,10 @@ namespace AdSync.Net.Providers
         /// <inheritdoc />
         public LdapConnection GetConnection(LdapConnectionOptions options)
         {
-            // The pool is not keyed by options, so a dequeued connection keeps the server and
-            // credentials it was created with.
             if (options.UseConnectionPooling)
             {
                 // Try to get an existing connection from the pool
-                if (_connectionPool.TryDequeue(out var pooledConnection))
+                if (PoolFor(options).TryDequeue(out var pooledConnection))
                 {
                     try
                     {
@@ -109,9 +109,10 @@ namespace AdSync.Net.Providers
             lock (_lockObject)
             {
                 // A maximum of zero or less disposes every returned connection.
-                if (_connectionPool.Count < options.MaxConnectionPoolSize)
+                var pool = PoolFor(options);
+                if (pool.Count < options.MaxConnectionPoolSize)
                 {
-                    _connectionPool.Enqueue(connection);
+                    pool.Enqueue(connection);
                 }
                 else
                 {
@@ -119,6 +120,9 @@ namespace AdSync.Net.Providers
                 }
             }
         }
+
+        private ConcurrentQueue<LdapConnection> PoolFor(LdapConnectionOptions options) =>
+            _connectionPools.GetOrAdd((options.Server, options.Port, options.UseSsl, options.Username, options.Password), _ => new());
 
         private LdapConnection CreateConnection(LdapConnectionOptions options)
         {
@@ -174,9 +178,12 @@ namespace AdSync.Net.Providers
             _disposed = true;
 
             // Only pooled connections are disposed here. Checked-out connections are not tracked.
-            while (_connectionPool.TryDequeue(out var connection))
+            foreach (var pool in _connectionPools.Values)
             {
-                try { connection.Dispose(); } catch { }
+                while (pool.TryDequeue(out var connection))
+                {
+                    try { connection.Dispose(); } catch { }
+                }
             }
         }
     }
