@@ -69,9 +69,9 @@ namespace AdSync.Net.Providers
                 try
                 {
                     // For example, Username "jdoe" with UserBaseDn "DC=corp,DC=example" gives
-                    // "CN=jdoe,DC=corp,DC=example". The same DN is later used to read back the
-                    // GUID.
-                    var userDn = $"CN={user.Username},{_options.UserBaseDn}";
+                    // "CN=jdoe,DC=corp,DC=example", with the name escaped as a DN value. The same
+                    // DN is later used to read back the GUID.
+                    var userDn = $"CN={EscapeDnValue(user.Username)},{_options.UserBaseDn}";
                     var request = new AddRequest(userDn, Array.Empty<DirectoryAttribute>());
 
                     // Set user attributes
@@ -520,7 +520,7 @@ namespace AdSync.Net.Providers
 
                     // The group DN is built the same way as a user DN, but under GroupBaseDn.
                     // sAMAccountName below reuses the same Name.
-                    var groupDn = $"CN={group.Name},{_options.GroupBaseDn}";
+                    var groupDn = $"CN={EscapeDnValue(group.Name)},{_options.GroupBaseDn}";
                     var request = new AddRequest(groupDn, Array.Empty<DirectoryAttribute>());
 
                     // Set group attributes
@@ -980,6 +980,26 @@ namespace AdSync.Net.Providers
                     case '\0': sb.Append("\\00"); break;
                     default: sb.Append(c); break;
                 }
+            }
+            return sb.ToString();
+        }
+
+        /// <summary>
+        /// Escapes a name for use as an RDN value (RFC 4514), so that a name such as "Doe, John"
+        /// stays one value of the DN.
+        /// </summary>
+        private static string EscapeDnValue(string value)
+        {
+            if (string.IsNullOrEmpty(value))
+                return value;
+
+            var sb = new StringBuilder();
+            for (var i = 0; i < value.Length; i++)
+            {
+                var c = value[i];
+                if ("\"+,;<>\\\0".IndexOf(c) >= 0 || (c == '#' && i == 0) || (c == ' ' && (i == 0 || i == value.Length - 1)))
+                    sb.Append('\\');
+                sb.Append(c == '\0' ? "00" : c.ToString());
             }
             return sb.ToString();
         }
