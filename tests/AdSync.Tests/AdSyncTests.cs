@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using AdSync.Net.Configuration;
@@ -105,6 +106,9 @@ namespace AdSync.Tests
             Assert.Equal(name, read.Username);
             Assert.Equal("Tester", read.Title);
             Assert.True(read.IsEnabled);
+            var flags = new Dictionary<string, string> { { "Username", "sAMAccountName" }, { "Flags", "userAccountControl" } };
+            Assert.True(await ad.SetUserEnabledAsync((await ad.GetUserByUsernameAsync("svc-adsync")).Id, true));
+            Assert.Equal("66048", (await ad.GetUserByUsernameAsync("svc-adsync", flags)).CustomAttributes["Flags"]);
 
             Assert.True(await ad.SetUserEnabledAsync(user.Id, false));
             Assert.False((await ad.GetUserByUsernameAsync(name)).IsEnabled);

@@ -321,10 +321,11 @@ namespace AdSync.Net.Providers
                         return false;
 
                     var modifyRequest = new ModifyRequest(userDn);
-                    // This replaces the whole userAccountControl value with 512 (0x200) or 514
-                    // (0x202), not just the disable bit. Any other flag bits already set on the
-                    // account are reset to these two values.
-                    var accountControl = enabled ? 0x200 : 0x202; // Normal account : disabled
+                    // Only the disable bit (0x2) of the account's userAccountControl changes; its
+                    // other flag bits are kept.
+                    var current = (SearchResponse)connection.SendRequest(new SearchRequest(userDn, "(objectClass=*)", SearchScope.Base, "userAccountControl"));
+                    var flags = int.Parse(current.Entries[0].Attributes["userAccountControl"][0].ToString());
+                    var accountControl = enabled ? flags & ~0x2 : flags | 0x2;
 
                     var modification = new DirectoryAttributeModification
                     {
