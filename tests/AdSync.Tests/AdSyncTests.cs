@@ -33,6 +33,7 @@ namespace AdSync.Tests
             {
                 options.Connection.Ldap = Ldap(BindUser, BindPassword);
                 options.Sync.DeleteMissingUsers = true;
+                options.Sync.DeleteMissingGroups = true;
             });
             services.AddAdSyncDefaults<AppUser>();
             return services.BuildServiceProvider();
@@ -202,6 +203,40 @@ namespace AdSync.Tests
             var after = await sync.SyncAsync(mappings);
             Assert.Equal((0, 1), (after.UsersAdded, after.UsersDeleted));
             Assert.DoesNotContain(await store.GetAllUsersAsync(), u => u.Username == user.Username);
+        }
+
+        [Fact]
+        public async Task SyncKeepsARenamedGroupAndUsersThatShareAName()
+        {
+            using var services = Services();
+            var ad = services.GetRequiredService<AdService>();
+            var sync = services.GetRequiredService<AdSyncService<AppUser>>();
+            var groups = services.GetRequiredService<IGroupStore>();
+            var store = services.GetRequiredService<IUserStore<AppUser>>();
+            var mappings = AttributeMappingHelper.GetMappings();
+            var sales = await ad.GetGroupByNameAsync("Sales");
+            var created = new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            var renamed = new[] { new AdGroup { Id = sales.Id, Name = "Old Sales", CreatedDate = created } };
+            await groups.BulkUpsertGroupsAsync(renamed);
+            await store.CreateUserAsync(new AppUser { Username = SeedUser });
+            await store.CreateUserAsync(new AppUser { Username = SeedUser });
+
+            var full = await sync.SyncAsync(mappings);
+            Assert.Equal((true, 0), (full.IsSuccess, full.GroupsDeleted));
+            Assert.Contains(await groups.GetAllGroupsAsync(), g => g.Id == sales.Id);
+
+            await groups.BulkUpsertGroupsAsync(renamed);
+            await Task.Delay(1100);
+            var since = DateTime.UtcNow;
+            var changed = await ad.GetUserByUsernameAsync(SeedUser, mappings);
+            changed.Department = Unique("dept");
+            await ad.UpdateUserAsync(changed);
+            sales.Description = Unique("description");
+            await ad.UpdateGroupAsync(sales);
+            var delta = await sync.DeltaSyncAsync(since, mappings);
+            Assert.True(delta.IsSuccess, string.Join("; ", delta.Errors));
+            Assert.Equal((0, 1), (delta.GroupsAdded, delta.GroupsUpdated));
+            Assert.Equal(created, (await groups.GetAllGroupsAsync()).Single(g => g.Id == sales.Id).CreatedDate);
         }
 
         public class AppUser

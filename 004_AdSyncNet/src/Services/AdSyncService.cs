@@ -236,10 +236,12 @@ namespace AdSync.Net.Services
         // Get existing users from the app
         var existingUsers = await _userStore.GetAllUsersAsync(cancellationToken);
         // Only store users whose username appears among the changed directory users are
-        // candidates. Any changed directory user without a match is created as new.
+        // candidates. Any changed directory user without a match is created as new. When several
+        // store users share a username, only the first is updated, as in a full sync.
         var existingUserDict = existingUsers
             .Where(u => changedUserNames.Contains(GetUserName(u)))
-            .ToDictionary(u => GetUserName(u), u => u);
+            .GroupBy(u => GetUserName(u))
+            .ToDictionary(x => x.Key, x => x.First());
     
         // Process users in batches
         await ProcessUsersInBatches(adUsers, existingUserDict, result, cancellationToken);
@@ -362,11 +364,11 @@ namespace AdSync.Net.Services
         if (_groupStore == null) return;
 
         var adGroups = await _adReader.GetGroupsAsync(since, cancellationToken);
-        var changedGroupName= new HashSet<string>(adGroups.Select(g => g.Name));
+        var changedGroupIds= new HashSet<string>(adGroups.Select(g => g.Id));
         var existingGroups = await _groupStore.GetAllGroupsAsync(cancellationToken);
-        // Store groups are narrowed by name, but the dictionary is keyed by Id, which is what
-        // matching uses afterwards.
-        var existingGroupDict = existingGroups.Where(g=> changedGroupName.Contains(g.Name)).ToDictionary(g => g.Id, g => g);
+        // Store groups are narrowed by Id, which is what matching uses afterwards, so a group
+        // renamed in the directory still matches.
+        var existingGroupDict = existingGroups.Where(g=> changedGroupIds.Contains(g.Id)).ToDictionary(g => g.Id, g => g);
 
         await ProcessGroupsInBatches(adGroups, existingGroupDict, result, cancellationToken);
          _auditLogger.Log($"Process Groups In Batches For Delta Sync", AuditLogStatus.Success);
@@ -419,10 +421,10 @@ namespace AdSync.Net.Services
     private async Task HandleMissingGroups(IEnumerable<AdGroup> adGroups, IEnumerable<AdGroup> existingGroups, 
         SyncResult result, CancellationToken cancellationToken)
     {
-        // Missing groups are judged by Name, while updates match by Id.
-        var adGroupName = new HashSet<string>(adGroups.Select(g => g.Name));
+        // Missing groups are judged by Id, as updates match, so a renamed group is kept.
+        var adGroupIds = new HashSet<string>(adGroups.Select(g => g.Id));
         var groupsToDelete = existingGroups
-            .Where(g => !adGroupName.Contains(g.Name))
+            .Where(g => !adGroupIds.Contains(g.Id))
             .ToList();
 
         foreach (var groupToDelete in groupsToDelete)
