@@ -879,7 +879,8 @@ namespace AdSync.Net.Providers
         }
 
         /// <summary>
-        /// Gets the user's GUID by its distinguished name.
+        /// Gets the user's GUID by its distinguished name, or an empty string when the directory
+        /// does not return it.
         /// </summary>
         private string GetUserGuidByDn(LdapConnection connection, string dn)
         {
@@ -903,11 +904,12 @@ namespace AdSync.Net.Providers
             {
             }
 
-            return Guid.NewGuid().ToString(); // Fallback
+            return string.Empty;
         }
 
         /// <summary>
-        /// Gets the group's GUID by its distinguished name.
+        /// Gets the group's GUID by its distinguished name, or an empty string when the directory
+        /// does not return it.
         /// </summary>
         private string GetGroupGuidByDn(LdapConnection connection, string dn)
         {
@@ -928,7 +930,7 @@ namespace AdSync.Net.Providers
             {
             }
 
-            return Guid.NewGuid().ToString(); // Fallback
+            return string.Empty;
         }
 
         /// <summary>
