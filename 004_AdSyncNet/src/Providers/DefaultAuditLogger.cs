@@ -19,7 +19,7 @@ namespace AdSync.Net.Providers
             _operation = operation;
         }
         /// <summary>
-        /// Entries written through this overload keep the default Operation value.
+        /// Entries written through this overload carry the operation last given to SetOperation.
         /// </summary>
         public void Log(string message, AuditLogStatus status, string username = null)
         {
@@ -29,7 +29,8 @@ namespace AdSync.Net.Providers
             {
                 Timestamp = DateTime.UtcNow,
                 Message = message,
-                Status = status
+                Status = status,
+                Operation = _operation
             });
         }
 
