@@ -108,9 +108,10 @@ namespace AdSync.Net.Providers
             // the pool at or below the maximum. Dequeues only shrink it.
             lock (_lockObject)
             {
-                // A maximum of zero or less disposes every returned connection.
+                // A maximum of zero or less disposes every returned connection, as does a disposed
+                // manager.
                 var pool = PoolFor(options);
-                if (pool.Count < options.MaxConnectionPoolSize)
+                if (!_disposed && pool.Count < options.MaxConnectionPoolSize)
                 {
                     pool.Enqueue(connection);
                 }
@@ -174,8 +175,12 @@ namespace AdSync.Net.Providers
             if (_disposed)
                 return;
 
-            // Set first, so later returns dispose their connection instead of pooling it.
-            _disposed = true;
+            // Set first, and under the returners' lock, so later returns dispose their connection
+            // instead of pooling it.
+            lock (_lockObject)
+            {
+                _disposed = true;
+            }
 
             // Only pooled connections are disposed here. Checked-out connections are not tracked.
             foreach (var pool in _connectionPools.Values)
