@@ -47,7 +47,7 @@ namespace AdSync.Net.Providers
             {
                 var result = await _app
                     .AcquireTokenForClient(new[] { "https://graph.microsoft.com/.default" })
-                    .ExecuteAsync();
+                    .ExecuteAsync(cancellationToken);
 
                 return !string.IsNullOrEmpty(result.AccessToken);
             }
