@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using AdSync.Net.Configuration;
 using AdSync.Net.Extensions;
 using AdSync.Net.Interfaces;
 using AdSync.Net.Models;
+using AdSync.Net.Providers;
 using AdSync.Net.Services;
 using AdSync.Net.Utilities;
 using Microsoft.Extensions.DependencyInjection;
@@ -28,15 +31,21 @@ namespace AdSync.Tests
             var services = new ServiceCollection();
             services.AddAdSync<AppUser>(options =>
             {
-                options.Connection.Ldap.Server = "127.0.0.1";
-                options.Connection.Ldap.Port = int.Parse(Environment.GetEnvironmentVariable("LDAP_PORT") ?? "10389");
-                options.Connection.Ldap.Username = BindUser;
-                options.Connection.Ldap.Password = BindPassword;
+                options.Connection.Ldap = Ldap(BindUser, BindPassword);
                 options.Sync.DeleteMissingUsers = true;
+                options.Sync.DeleteMissingGroups = true;
             });
             services.AddAdSyncDefaults<AppUser>();
             return services.BuildServiceProvider();
         }
+
+        private static LdapConnectionOptions Ldap(string username, string password) => new LdapConnectionOptions
+        {
+            Server = "127.0.0.1",
+            Port = int.Parse(Environment.GetEnvironmentVariable("LDAP_PORT") ?? "10389"),
+            Username = username,
+            Password = password
+        };
 
         private static string Unique(string name) => name + Guid.NewGuid().ToString("N").Substring(0, 6);
 
@@ -73,6 +82,17 @@ namespace AdSync.Tests
         }
 
         [Fact]
+        public async Task BindsOnlyWithAPasswordAndPoolsEachAccountApart()
+        {
+            using var manager = new LdapConnectionManager();
+            var service = Ldap(BindUser, BindPassword);
+
+            Assert.False(await manager.BindAsync(Ldap(SeedUser, "")));
+            manager.ReturnConnection(manager.GetConnection(service), service);
+            Assert.ThrowsAny<Exception>(() => manager.GetConnection(Ldap(SeedUser, "wrong")));
+        }
+
+        [Fact]
         public async Task CreatesUpdatesDisablesResetsGroupsAndDeletesAUser()
         {
             using var services = Services();
@@ -87,6 +107,9 @@ namespace AdSync.Tests
             Assert.Equal(name, read.Username);
             Assert.Equal("Tester", read.Title);
             Assert.True(read.IsEnabled);
+            var flags = new Dictionary<string, string> { { "Username", "sAMAccountName" }, { "Flags", "userAccountControl" } };
+            Assert.True(await ad.SetUserEnabledAsync((await ad.GetUserByUsernameAsync("svc-adsync")).Id, true));
+            Assert.Equal("66048", (await ad.GetUserByUsernameAsync("svc-adsync", flags)).CustomAttributes["Flags"]);
 
             Assert.True(await ad.SetUserEnabledAsync(user.Id, false));
             Assert.False((await ad.GetUserByUsernameAsync(name)).IsEnabled);
@@ -180,6 +203,40 @@ namespace AdSync.Tests
             var after = await sync.SyncAsync(mappings);
             Assert.Equal((0, 1), (after.UsersAdded, after.UsersDeleted));
             Assert.DoesNotContain(await store.GetAllUsersAsync(), u => u.Username == user.Username);
+        }
+
+        [Fact]
+        public async Task SyncKeepsARenamedGroupAndUsersThatShareAName()
+        {
+            using var services = Services();
+            var ad = services.GetRequiredService<AdService>();
+            var sync = services.GetRequiredService<AdSyncService<AppUser>>();
+            var groups = services.GetRequiredService<IGroupStore>();
+            var store = services.GetRequiredService<IUserStore<AppUser>>();
+            var mappings = AttributeMappingHelper.GetMappings();
+            var sales = await ad.GetGroupByNameAsync("Sales");
+            var created = new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            var renamed = new[] { new AdGroup { Id = sales.Id, Name = "Old Sales", CreatedDate = created } };
+            await groups.BulkUpsertGroupsAsync(renamed);
+            await store.CreateUserAsync(new AppUser { Username = SeedUser });
+            await store.CreateUserAsync(new AppUser { Username = SeedUser });
+
+            var full = await sync.SyncAsync(mappings);
+            Assert.Equal((true, 0), (full.IsSuccess, full.GroupsDeleted));
+            Assert.Contains(await groups.GetAllGroupsAsync(), g => g.Id == sales.Id);
+
+            await groups.BulkUpsertGroupsAsync(renamed);
+            await Task.Delay(1100);
+            var since = DateTime.UtcNow;
+            var changed = await ad.GetUserByUsernameAsync(SeedUser, mappings);
+            changed.Department = Unique("dept");
+            await ad.UpdateUserAsync(changed);
+            sales.Description = Unique("description");
+            await ad.UpdateGroupAsync(sales);
+            var delta = await sync.DeltaSyncAsync(since, mappings);
+            Assert.True(delta.IsSuccess, string.Join("; ", delta.Errors));
+            Assert.Equal((0, 1), (delta.GroupsAdded, delta.GroupsUpdated));
+            Assert.Equal(created, (await groups.GetAllGroupsAsync()).Single(g => g.Id == sales.Id).CreatedDate);
         }
 
         public class AppUser

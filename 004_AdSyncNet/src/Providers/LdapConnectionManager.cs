@@ -13,13 +13,20 @@ namespace AdSync.Net.Providers
     /// </summary>
     public class LdapConnectionManager : ILdapConnectionManager, IDisposable
     {
-        private readonly ConcurrentQueue<LdapConnection> _connectionPool = new();
+        // One pool for each server and account, so a pooled connection is only handed out under
+        // the options it was bound with.
+        private readonly ConcurrentDictionary<(string, int, bool, string, string), ConcurrentQueue<LdapConnection>> _connectionPools = new();
         private readonly object _lockObject = new();
         private bool _disposed = false;
 
         /// <inheritdoc />
         public async Task<bool> BindAsync(LdapConnectionOptions options)
         {
+            // A simple bind with an empty password is an unauthenticated bind, which the directory
+            // accepts without checking any password.
+            if (string.IsNullOrEmpty(options.Password))
+                return false;
+
             // Username forms are tried in order, and the first successful bind wins.
             string[] usernameStrategies = UsernameStrategyHelper.GenerateUsernameStrategies(options.Username, options.UserBaseDn);
 
@@ -59,12 +66,10 @@ namespace AdSync.Net.Providers
         /// <inheritdoc />
         public LdapConnection GetConnection(LdapConnectionOptions options)
         {
-            // The pool is not keyed by options, so a dequeued connection keeps the server and
-            // credentials it was created with.
             if (options.UseConnectionPooling)
             {
                 // Try to get an existing connection from the pool
-                if (_connectionPool.TryDequeue(out var pooledConnection))
+                if (PoolFor(options).TryDequeue(out var pooledConnection))
                 {
                     try
                     {
@@ -103,10 +108,12 @@ namespace AdSync.Net.Providers
             // the pool at or below the maximum. Dequeues only shrink it.
             lock (_lockObject)
             {
-                // A maximum of zero or less disposes every returned connection.
-                if (_connectionPool.Count < options.MaxConnectionPoolSize)
+                // A maximum of zero or less disposes every returned connection, as does a disposed
+                // manager.
+                var pool = PoolFor(options);
+                if (!_disposed && pool.Count < options.MaxConnectionPoolSize)
                 {
-                    _connectionPool.Enqueue(connection);
+                    pool.Enqueue(connection);
                 }
                 else
                 {
@@ -114,6 +121,9 @@ namespace AdSync.Net.Providers
                 }
             }
         }
+
+        private ConcurrentQueue<LdapConnection> PoolFor(LdapConnectionOptions options) =>
+            _connectionPools.GetOrAdd((options.Server, options.Port, options.UseSsl, options.Username, options.Password), _ => new());
 
         private LdapConnection CreateConnection(LdapConnectionOptions options)
         {
@@ -165,13 +175,20 @@ namespace AdSync.Net.Providers
             if (_disposed)
                 return;
 
-            // Set first, so later returns dispose their connection instead of pooling it.
-            _disposed = true;
+            // Set first, and under the returners' lock, so later returns dispose their connection
+            // instead of pooling it.
+            lock (_lockObject)
+            {
+                _disposed = true;
+            }
 
             // Only pooled connections are disposed here. Checked-out connections are not tracked.
-            while (_connectionPool.TryDequeue(out var connection))
+            foreach (var pool in _connectionPools.Values)
             {
-                try { connection.Dispose(); } catch { }
+                while (pool.TryDequeue(out var connection))
+                {
+                    try { connection.Dispose(); } catch { }
+                }
             }
         }
     }

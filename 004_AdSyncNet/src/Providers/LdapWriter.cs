@@ -69,9 +69,9 @@ namespace AdSync.Net.Providers
                 try
                 {
                     // For example, Username "jdoe" with UserBaseDn "DC=corp,DC=example" gives
-                    // "CN=jdoe,DC=corp,DC=example". The same DN is later used to read back the
-                    // GUID.
-                    var userDn = $"CN={user.Username},{_options.UserBaseDn}";
+                    // "CN=jdoe,DC=corp,DC=example", with the name escaped as a DN value. The same
+                    // DN is later used to read back the GUID.
+                    var userDn = $"CN={EscapeDnValue(user.Username)},{_options.UserBaseDn}";
                     var request = new AddRequest(userDn, Array.Empty<DirectoryAttribute>());
 
                     // Set user attributes
@@ -321,10 +321,11 @@ namespace AdSync.Net.Providers
                         return false;
 
                     var modifyRequest = new ModifyRequest(userDn);
-                    // This replaces the whole userAccountControl value with 512 (0x200) or 514
-                    // (0x202), not just the disable bit. Any other flag bits already set on the
-                    // account are reset to these two values.
-                    var accountControl = enabled ? 0x200 : 0x202; // Normal account : disabled
+                    // Only the disable bit (0x2) of the account's userAccountControl changes; its
+                    // other flag bits are kept.
+                    var current = (SearchResponse)connection.SendRequest(new SearchRequest(userDn, "(objectClass=*)", SearchScope.Base, "userAccountControl"));
+                    var flags = int.Parse(current.Entries[0].Attributes["userAccountControl"][0].ToString());
+                    var accountControl = enabled ? flags & ~0x2 : flags | 0x2;
 
                     var modification = new DirectoryAttributeModification
                     {
@@ -520,7 +521,7 @@ namespace AdSync.Net.Providers
 
                     // The group DN is built the same way as a user DN, but under GroupBaseDn.
                     // sAMAccountName below reuses the same Name.
-                    var groupDn = $"CN={group.Name},{_options.GroupBaseDn}";
+                    var groupDn = $"CN={EscapeDnValue(group.Name)},{_options.GroupBaseDn}";
                     var request = new AddRequest(groupDn, Array.Empty<DirectoryAttribute>());
 
                     // Set group attributes
@@ -878,7 +879,8 @@ namespace AdSync.Net.Providers
         }
 
         /// <summary>
-        /// Gets the user's GUID by its distinguished name.
+        /// Gets the user's GUID by its distinguished name, or an empty string when the directory
+        /// does not return it.
         /// </summary>
         private string GetUserGuidByDn(LdapConnection connection, string dn)
         {
@@ -902,11 +904,12 @@ namespace AdSync.Net.Providers
             {
             }
 
-            return Guid.NewGuid().ToString(); // Fallback
+            return string.Empty;
         }
 
         /// <summary>
-        /// Gets the group's GUID by its distinguished name.
+        /// Gets the group's GUID by its distinguished name, or an empty string when the directory
+        /// does not return it.
         /// </summary>
         private string GetGroupGuidByDn(LdapConnection connection, string dn)
         {
@@ -927,7 +930,7 @@ namespace AdSync.Net.Providers
             {
             }
 
-            return Guid.NewGuid().ToString(); // Fallback
+            return string.Empty;
         }
 
         /// <summary>
@@ -980,6 +983,26 @@ namespace AdSync.Net.Providers
                     case '\0': sb.Append("\\00"); break;
                     default: sb.Append(c); break;
                 }
+            }
+            return sb.ToString();
+        }
+
+        /// <summary>
+        /// Escapes a name for use as an RDN value (RFC 4514), so that a name such as "Doe, John"
+        /// stays one value of the DN.
+        /// </summary>
+        private static string EscapeDnValue(string value)
+        {
+            if (string.IsNullOrEmpty(value))
+                return value;
+
+            var sb = new StringBuilder();
+            for (var i = 0; i < value.Length; i++)
+            {
+                var c = value[i];
+                if ("\"+,;<>\\\0".IndexOf(c) >= 0 || (c == '#' && i == 0) || (c == ' ' && (i == 0 || i == value.Length - 1)))
+                    sb.Append('\\');
+                sb.Append(c == '\0' ? "00" : c.ToString());
             }
             return sb.ToString();
         }
