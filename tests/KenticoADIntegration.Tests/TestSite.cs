@@ -1,8 +1,7 @@
 using System;
-using AsyncPages;
+using TestHelpers;
 using System.Configuration;
 using System.IO;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 using melroNix.Kentico.ADIntegration;
@@ -64,24 +63,15 @@ namespace KenticoADIntegration.Tests
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
             HttpContext.Current = Context = new HttpContext(new HttpRequest("", "http://localhost/", ""), new HttpResponse(new StringWriter()));
             SetConnectionString(ConnectionStringName, ConnectionString);
-            var request = new RequestSynchronizationContext();
-            var flow = ExecutionContext.SuppressFlow();
-            SynchronizationContext.SetSynchronizationContext(request);
             try
             {
                 using (var scope = Provider.CreateScope())
                 {
-                    request.OperationStarted();
-                    var task = job(scope.ServiceProvider);
-                    task.ContinueWith(_ => request.OperationCompleted(), TaskContinuationOptions.ExecuteSynchronously);
-                    request.RunUntilIdle();
-                    return task.GetAwaiter().GetResult();
+                    return PageAsync.Run(() => job(scope.ServiceProvider));
                 }
             }
             finally
             {
-                SynchronizationContext.SetSynchronizationContext(null);
-                flow.Undo();
                 HttpContext.Current = null;
             }
         }

@@ -47,6 +47,22 @@ namespace KenticoMFA.Tests
         }
 
         [Fact]
+        public void ThePostMfaEndpointIsSavedOnlyAsAPathOnThisSite()
+        {
+            using (var site = new TestSite(database: true))
+            {
+                site.Get<IPluginDatabaseInitializer>().EnsureInitialized();
+                var admin = site.Get<ITfaAdminSettingsService>();
+                var integration = admin.GetSiteIntegrationSettings(0);
+                foreach (var (endpoint, accepted) in new[] { ("~/Dashboard", true), ("//elsewhere.example", false), ("~//elsewhere.example", false), ("~/\\elsewhere.example", false) })
+                {
+                    integration.PostMfaEndpoint = endpoint;
+                    Assert.Equal(accepted, admin.UpdateSiteIntegrationSettings(0, integration).Success);
+                }
+            }
+        }
+
+        [Fact]
         public async Task AnAuthenticatorSecretIsStoredEncryptedAndOnlyAConfiguredMethodIsEnabled()
         {
             using (var site = new TestSite(database: true))

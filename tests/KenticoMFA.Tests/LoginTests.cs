@@ -7,12 +7,14 @@ using CMS.Membership;
 using melroNix.Kentico.MFA.Application.Dto;
 using melroNix.Kentico.MFA.Application.Ports;
 using melroNix.Kentico.MFA.Application.Ports.Trial;
+using melroNix.Kentico.MFA.Application.Services;
 using melroNix.Kentico.MFA.Application.UseCases;
 using melroNix.Kentico.MFA.DependencyInjection;
 using melroNix.Kentico.MFA.Domain;
 using melroNix.Kentico.MFA.Domain.Entities;
 using melroNix.Kentico.MFA.Infrastructure.Kentico;
 using OtpNet;
+using TestHelpers;
 using Xunit;
 
 namespace KenticoMFA.Tests
@@ -56,6 +58,13 @@ namespace KenticoMFA.Tests
                 Assert.EndsWith("?invokeMFA=true", _context.Response.RedirectLocation);
                 Assert.Equal(TfaInvocationAction.RedirectConfigure, Invocation(site));
 
+                // A later pending user without an id or phone gets none of the earlier one's.
+                site.Get<IKenticoLoginFlowService>().ExecuteBeginMfaFlow(_context, new KenticoLoginEvaluation { User = new KenticoLoginContext { UserName = "asmith" } });
+                var keys = site.Get<IMotfaSettingsRepository>().Get(0);
+                var session = site.Get<IMOSessionStore>();
+                Assert.Equal(("", ""), (session.Get(keys.TFAPendingUserIdKey), session.Get(keys.TFAPendingUserPhoneKey)));
+                SignIn(site, "jdoe", "jdoe");
+
                 site.Get<IMotfaUserRepository>().Update(new MOTFAUser
                 {
                     UserId = 65, UserName = "jdoe", IsTfaConfigured = true, MethodsConfigured = "Google Authenticator"
@@ -85,6 +94,16 @@ namespace KenticoMFA.Tests
                 var verified = await tfa.ValidateTotpAsync(Code(TfaValidationFlow.EndUserValidation, app.ComputeTotp()));
                 Assert.EndsWith("?mfaverified=true", verified.RedirectUrl);
 
+                // A completion that fails leaves no verified flag for a later sign-in in this session.
+                Request(site, "mfaverified=true");
+                var failing = new KenticoLoginFlowService(new FailingSignIn(), site.Get<IMotfaSettingsRepository>(), site.Get<IMOSessionStore>(), null);
+                Assert.True(failing.TryCompleteKenticoLogin(_context));
+                SignIn(site, "jdoe", "jdoe", "ReturnUrl=%2fsecret%2fpage.aspx");
+                Request(site, "mfaverified=true");
+                flow.TryCompleteKenticoLogin(_context);
+                Assert.Contains("moerror=unknown", _context.Response.RedirectLocation);
+                Assert.True((await tfa.ValidateTotpAsync(Code(TfaValidationFlow.EndUserValidation, app.ComputeTotp()))).Success);
+
                 Request(site, "mfaverified=true");
                 Assert.True(flow.TryCompleteKenticoLogin(_context));
                 Assert.Equal("/secret/page.aspx", _context.Response.RedirectLocation);
@@ -93,6 +112,28 @@ namespace KenticoMFA.Tests
                 Request(site, "mfaverified=true");
                 flow.TryCompleteKenticoLogin(_context);
                 Assert.Contains("moerror=unknown", _context.Response.RedirectLocation);
+            }
+        }
+
+        [Fact]
+        public async Task AnEmailCodeVerifiesTheSignInOnlyUnderTheTransactionSentToThePendingUser()
+        {
+            using (var site = await SiteWithLicence())
+            {
+                site.UseServicesStandIn();
+                var tfa = site.Get<ITfaService>();
+                tfa.SetGlobalTfaEnabled(0, true);
+                var elsewhere = "elsewhere" + Guid.NewGuid().ToString("N") + "@example.test";
+                var other = await site.Get<ITrialRegistrationApi>().SendOtpAsync(elsewhere, "EMAIL");
+                var check = new TfaValidateOtpRequest { Flow = TfaValidationFlow.EndUserValidation, MethodKey = "OTP over Email", Email = "jdoe@example.com" };
+                SignIn(site, "jdoe", "jdoe");
+
+                check.TransactionId = other.TransactionId;
+                check.Code = TrialApiTests.CodeSentTo(elsewhere);
+                Assert.False(PageAsync.Run(() => tfa.ValidateOtpAsync(check)).Success);
+                check.TransactionId = PageAsync.Run(() => tfa.SendOtpAsync(new TfaSendOtpRequest { Flow = check.Flow, MethodKey = check.MethodKey, Email = check.Email })).TransactionId;
+                check.Code = TrialApiTests.CodeSentTo("jdoe@example.com");
+                Assert.EndsWith("?mfaverified=true", PageAsync.Run(() => tfa.ValidateOtpAsync(check)).RedirectUrl);
             }
         }
 
@@ -138,5 +179,17 @@ namespace KenticoMFA.Tests
 
         private static TfaValidateRequest Code(TfaValidationFlow flow, string code) =>
             new TfaValidateRequest { Flow = flow, MethodKey = "Google Authenticator", Code = code };
+
+        /// <summary>
+        /// A platform whose sign-in fails.
+        /// </summary>
+        private sealed class FailingSignIn : IPlatformAuthService
+        {
+            public void SignOut(HttpContext context)
+            {
+            }
+
+            public void CompleteLogin(HttpContext context, string userName, string returnUrl) => throw new InvalidOperationException();
+        }
     }
 }

@@ -98,7 +98,7 @@ namespace KenticoMFA.Tests
             }
         }
 
-        private static string CodeSentTo(string recipient)
+        internal static string CodeSentTo(string recipient)
         {
             var path = Environment.GetEnvironmentVariable("SERVICES_OUTBOX");
             if (path == null)

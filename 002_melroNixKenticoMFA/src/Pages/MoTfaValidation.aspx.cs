@@ -58,9 +58,10 @@ namespace melroNix.Kentico.MFA.Pages
                 return;
             }
 
-            // The method key comes from the hidden field set in BindChallengeUi, so it is the
-            // method that was shown on first load.
-            var methodKey = hidMethodKey.Value;
+            // The method key is the user's stored method, as BindChallengeUi shows it, not the
+            // posted hidden field.
+            var user = _ctx.ExistingUser;
+            var methodKey = user != null && user.IsTfaConfigured ? user.MethodsConfigured : string.Empty;
             TfaValidationResult result;
             // Only the two exact, case-sensitive OTP keys take the code path. Any other key is
             // checked as an authenticator code, including an empty one when nothing is configured.

@@ -116,17 +116,15 @@ namespace melroNix.Kentico.MFA.Application.Services
                 returnUrl = "/";
             }
 
-            // The pending data is cleared before the login is attempted, so a failed attempt
-            // cannot be replayed with the same pending user.
+            // The pending data and the verified flag are cleared before the login is attempted, so
+            // neither a failed attempt nor a later sign-in in this session can reuse them.
             ClearPendingUser(settings);
+            _sessionStore.Clear("IsTFAVerified");
 
             try
             {
                 _logger?.LogInformation("TFA validation successful; completing Kentico login for user.");
                 _platformAuth.CompleteLogin(context, userName, returnUrl);
-                // The verified flag is dropped only after CompleteLogin returns, so a failure
-                // leaves it set.
-                _sessionStore.Clear("IsTFAVerified");
                 return true;
             }
             catch (ThreadAbortException)
@@ -156,10 +154,15 @@ namespace melroNix.Kentico.MFA.Application.Services
         private void PersistPendingUser(KenticoLoginContext user)
         {
             var settings = _motfaSettings.Get(0);
-            // A user id of zero or less is not stored, which leaves the lookup to go by user name.
+            // A user id of zero or less is not stored (nor one left by an earlier attempt), which
+            // leaves the lookup to go by user name.
             if (user.UserId > 0)
             {
                 _sessionStore.Save(settings.TFAPendingUserIdKey, user.UserId.ToString());
+            }
+            else
+            {
+                _sessionStore.Clear(settings.TFAPendingUserIdKey);
             }
 
             _sessionStore.Save(settings.TFAPendingUserNameKey, user.UserName ?? string.Empty);
@@ -167,6 +170,10 @@ namespace melroNix.Kentico.MFA.Application.Services
             if (!string.IsNullOrWhiteSpace(user.Phone))
             {
                 _sessionStore.Save(settings.TFAPendingUserPhoneKey, user.Phone);
+            }
+            else
+            {
+                _sessionStore.Clear(settings.TFAPendingUserPhoneKey);
             }
 
             // Read back by TfaInvocationEvaluator to choose the admin or user TFA switch.

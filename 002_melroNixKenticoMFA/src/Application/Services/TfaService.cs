@@ -215,6 +215,8 @@ namespace melroNix.Kentico.MFA.Application.Services
                 return TfaSendOtpResult.Fail(sendResult.Message ?? "Failed to send OTP.");
             }
 
+            // The check step accepts this transaction only for the same user and destination.
+            _sessionStore.Save("OtpTransaction:" + request.MethodKey, sendResult.TransactionId + "|" + username + "|" + destination);
             return TfaSendOtpResult.Ok("OTP sent successfully.", sendResult.TransactionId);
         }
 
@@ -277,8 +279,10 @@ namespace melroNix.Kentico.MFA.Application.Services
                 return TfaValidationResult.Fail(destinationError);
             }
                 
-            // A missing transaction id means no send step completed.
-            if (string.IsNullOrWhiteSpace(request.TransactionId))
+            // A missing transaction id means no send step completed. In the end-user flows the id
+            // must be the one sent in this session for this user and destination.
+            if (string.IsNullOrWhiteSpace(request.TransactionId) || endUserFlow &&
+                _sessionStore.Get("OtpTransaction:" + request.MethodKey) != request.TransactionId.Trim() + "|" + username + "|" + destination)
             {
                 return TfaValidationResult.Fail("OTP expired. Please request a new OTP.");
             }

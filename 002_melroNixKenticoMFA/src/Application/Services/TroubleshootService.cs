@@ -33,8 +33,9 @@ namespace melroNix.Kentico.MFA.Application.Services
                 InfoLogsEnabled = string.Equals(_settings.Get("LogInfoEnabled"), "true", StringComparison.OrdinalIgnoreCase),
                 WarningLogsEnabled = string.Equals(_settings.Get("LogWarningEnabled"), "true", StringComparison.OrdinalIgnoreCase),
                 ErrorLogsEnabled = string.Equals(_settings.Get("LogErrorEnabled"), "true", StringComparison.OrdinalIgnoreCase),
-                IsLogDirectoryWritable = IsLogDirectoryWritable(),
+                // Read before the writability probe, which creates an empty log file.
                 LogFileExists = File.Exists(logPath),
+                IsLogDirectoryWritable = IsLogDirectoryWritable(),
                 SupportEmail = "support@plugin-vendor.example"
             };
         }

@@ -77,14 +77,16 @@ namespace melroNix.Kentico.MFA.Infrastructure.Utils
 
                 loginUrl = loginUrl.Trim();
                 // Normalises to the "~/" form VirtualPathUtility expects. "login.aspx" and
-                // "/login.aspx" both become "~/login.aspx".
+                // "/login.aspx" both become "~/login.aspx"; a site-rooted URL that already starts
+                // with the application path ("/site/login.aspx" under "/site") stays as it is.
                 if (!loginUrl.StartsWith("~/", StringComparison.Ordinal) &&
                     !loginUrl.StartsWith("/", StringComparison.Ordinal))
                 {
                     loginUrl = "~/" + loginUrl.TrimStart('/');
                 }
                 else if (loginUrl.StartsWith("/", StringComparison.Ordinal) &&
-                         !loginUrl.StartsWith("~/", StringComparison.Ordinal))
+                         !loginUrl.StartsWith("~/", StringComparison.Ordinal) &&
+                         !loginUrl.StartsWith((appPath ?? string.Empty).TrimEnd('/') + "/", StringComparison.OrdinalIgnoreCase))
                 {
                     loginUrl = "~" + loginUrl;
                 }
@@ -277,7 +279,10 @@ namespace melroNix.Kentico.MFA.Infrastructure.Utils
                 return true;
             }
 
-            if (candidate.StartsWith("~/", StringComparison.Ordinal))
+            // "~//host" and "~/\host" resolve at the application root to the off-site forms below.
+            if (candidate.StartsWith("~/", StringComparison.Ordinal) &&
+                !candidate.StartsWith("~//", StringComparison.Ordinal) &&
+                !candidate.StartsWith("~/\\", StringComparison.Ordinal))
             {
                 normalizedUrl = candidate;
                 return true;
