@@ -46,8 +46,8 @@ public sealed class melroNixPluginModule : IHttpModule
 
     /// <summary>
     /// The outer check skips the lock once the provider exists. The inner check stops a second
-    /// build when two instances enter Init together. Defaults are seeded once, right after the
-    /// build.
+    /// build when two instances enter Init together. Defaults are seeded right after the build,
+    /// and the provider is kept only once they are, so a failed seed is tried again.
     /// </summary>
     private static void EnsureRootProvider()
     {
@@ -59,8 +59,9 @@ public sealed class melroNixPluginModule : IHttpModule
             if (_rootProvider != null)
                 return;
 
-            _rootProvider = PluginServiceRegistrar.BuildRootProvider(PluginConstants.Instance);
-            _rootProvider.GetRequiredService<ISettingsSeedService>().SeedDefaultsIfMissing();
+            var rootProvider = PluginServiceRegistrar.BuildRootProvider(PluginConstants.Instance);
+            rootProvider.GetRequiredService<ISettingsSeedService>().SeedDefaultsIfMissing();
+            _rootProvider = rootProvider;
         }
     }
 

@@ -31,8 +31,9 @@ namespace melroNix.Kentico.ADIntegration.Application.Services
                 InfoLogsEnabled = string.Equals(_settings.Get("LogInfoEnabled"), "true", StringComparison.OrdinalIgnoreCase),
                 WarningLogsEnabled = string.Equals(_settings.Get("LogWarningEnabled"), "true", StringComparison.OrdinalIgnoreCase),
                 ErrorLogsEnabled = string.Equals(_settings.Get("LogErrorEnabled"), "true", StringComparison.OrdinalIgnoreCase),
-                IsLogDirectoryWritable = IsLogDirectoryWritable(),
+                // Read before the writability probe, which creates an empty log file.
                 LogFileExists = File.Exists(logFilePath),
+                IsLogDirectoryWritable = IsLogDirectoryWritable(),
                 SupportEmail = "support@vendor.example"
             };
         }

@@ -50,7 +50,8 @@ namespace melroNix.Kentico.ADIntegration.Edition.Paid {
                 };
                 request.Headers.Authorization = new AuthenticationHeaderValue("Basic");
                 string body = await SendForBodyAsync(request, cancellationToken).ConfigureAwait(false);
-                LogDebugResponse("GetCustomerKey", body);
+                // The body holds the API key and token that sign later calls, so it is not logged.
+                LogDebugResponse("GetCustomerKey", "received");
                 // The dictionary indexer throws for an absent key, so a response lacking "id",
                 // "apiKey" or "token" is handled by the catch as a failure.
                 Dictionary<string, object> data = _serializer.Deserialize<Dictionary<string, object>>(body);
