@@ -49,7 +49,7 @@ namespace melroNix.Database.Service
                 bool alreadyActivatedLicense;
                 // Missing keys get defaults: one IdP, zero subsites, zero OTP counts and a fixed
                 // host URL. Everything else becomes an empty string.
-                var adminDetails = new AdminModel()
+                return new AdminModel()
                 {
                     MelroNixHostName = settings.ContainsKey("MelroNixHostName") ? settings["MelroNixHostName"] : "https://login.identity-provider.example/",
                     AdminEmail = settings.ContainsKey("AdminEmail") ? settings["AdminEmail"] : "",
@@ -71,7 +71,6 @@ namespace melroNix.Database.Service
                     OtpOverEmailRemaining = settings.ContainsKey("OtpOverEmailRemaining") ? settings["OtpOverEmailRemaining"] : "0",
                     PluginName = settings.ContainsKey("PluginName") ? settings["PluginName"] : ""
                 };
-                return adminDetails;
             }
         }
 
