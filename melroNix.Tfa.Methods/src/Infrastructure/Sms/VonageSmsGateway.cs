@@ -215,7 +215,7 @@ public sealed class VonageSmsGateway : ISmsOtpGateway
         var response = await _httpClient.SendAsync(new TfaHttpRequest
         {
             Method = "POST",
-            Url = $"https://api.nexmo.com/v2/verify/{requestId}",
+            Url = $"{VonageVerifyV2Url}/{requestId}",
             Body = body,
             Headers =
             {
