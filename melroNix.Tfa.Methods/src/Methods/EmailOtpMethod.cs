@@ -34,7 +34,7 @@ namespace melroNix.Tfa.Methods.Methods
             var settings = await _settingsProvider.GetSettingsAsync(cancellationToken).ConfigureAwait(false);
             // Custom selects the custom gateway. Every other mode falls back to the melroNix
             // gateway.
-            IEmailOtpGateway gateway = settings.Email.Mode == EmailGatewayMode.Custom ? (IEmailOtpGateway)_customGateway : _melroNixGateway;
+            IEmailOtpGateway gateway = settings.Email.Mode == EmailGatewayMode.Custom ? _customGateway : _melroNixGateway;
             return await gateway.SendAsync(context, settings, cancellationToken).ConfigureAwait(false);
         }
 
@@ -43,7 +43,7 @@ namespace melroNix.Tfa.Methods.Methods
             var settings = await _settingsProvider.GetSettingsAsync(cancellationToken).ConfigureAwait(false);
             // The gateway is picked again here, so changing the mode between send and verify
             // routes verification to a gateway that did not send the code.
-            IEmailOtpGateway gateway = settings.Email.Mode == EmailGatewayMode.Custom ? (IEmailOtpGateway)_customGateway : _melroNixGateway;
+            IEmailOtpGateway gateway = settings.Email.Mode == EmailGatewayMode.Custom ? _customGateway : _melroNixGateway;
             return await gateway.VerifyAsync(context, settings, cancellationToken).ConfigureAwait(false);
         }
     }
