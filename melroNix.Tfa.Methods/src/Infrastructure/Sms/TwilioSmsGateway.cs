@@ -48,12 +48,11 @@ public sealed class TwilioSmsGateway : ISmsOtpGateway
             // A client is built on every call from the current settings, so changed credentials
             // apply to the next request.
             var client = new TwilioRestClient(sms.TwilioAccountSid, sms.TwilioAuthToken);
-            var to = context.Phone;
 
             // Create a verification on the Verify service.
             await VerificationResource.CreateAsync(
                 pathServiceSid: sms.TwilioSmsServiceId,
-                to: to,
+                to: context.Phone,
                 channel: "sms",
                 client: client).ConfigureAwait(false);
 
