@@ -1,5 +1,9 @@
 using melroNix.Tfa.Methods.Contracts.Enums;
 using melroNix.Tfa.Methods.Contracts.Interfaces;
+using System.Threading;
+using System.Threading.Tasks;
+using melroNix.Tfa.Methods.Contracts.Dtos;
+using melroNix.Tfa.Methods.Contracts.Results;
 
 namespace melroNix.Tfa.Methods.Methods
 {
@@ -19,18 +23,18 @@ namespace melroNix.Tfa.Methods.Methods
 
         public TfaMethodType MethodType => TfaMethodType.SmsOtp;
 
-        public async System.Threading.Tasks.Task<melroNix.Tfa.Methods.Contracts.Results.TfaOperationResult> SendCodeAsync(
-            melroNix.Tfa.Methods.Contracts.Dtos.TfaContext context,
-            System.Threading.CancellationToken cancellationToken = default)
+        public async Task<TfaOperationResult> SendCodeAsync(
+            TfaContext context,
+            CancellationToken cancellationToken = default)
         {
             var settings = await _settingsProvider.GetSettingsAsync(cancellationToken).ConfigureAwait(false);
             var gateway = _resolver.Resolve(settings.Sms);
             return await gateway.SendAsync(context, settings, cancellationToken).ConfigureAwait(false);
         }
 
-        public async System.Threading.Tasks.Task<melroNix.Tfa.Methods.Contracts.Results.TfaOperationResult> VerifyCodeAsync(
-            melroNix.Tfa.Methods.Contracts.Dtos.TfaContext context,
-            System.Threading.CancellationToken cancellationToken = default)
+        public async Task<TfaOperationResult> VerifyCodeAsync(
+            TfaContext context,
+            CancellationToken cancellationToken = default)
         {
             var settings = await _settingsProvider.GetSettingsAsync(cancellationToken).ConfigureAwait(false);
             // Resolution happens separately for send and verify. If the SMS settings change in
