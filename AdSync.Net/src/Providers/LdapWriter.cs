@@ -121,7 +121,7 @@ namespace AdSync.Net.Providers
                         // SendRequest throws DirectoryOperationException for a non-success result,
                         // so reaching the next line means the entry exists. The response object
                         // itself is not read.
-                        var response = (AddResponse)connection.SendRequest(request);
+                        connection.SendRequest(request);
                         
                         // Get the created user's DN and GUID
                         user.Id = GetUserGuidByDn(connection, userDn);
@@ -249,7 +249,7 @@ namespace AdSync.Net.Providers
 
                     try
                     {
-                        var response = (ModifyResponse)connection.SendRequest(modifyRequest);
+                        connection.SendRequest(modifyRequest);
                         user.LastModified = DateTime.UtcNow;
                         return user;
                     }
@@ -287,7 +287,7 @@ namespace AdSync.Net.Providers
                     var deleteRequest = new DeleteRequest(userDn);
                     try
                     {
-                        var response = (DeleteResponse)connection.SendRequest(deleteRequest);
+                        connection.SendRequest(deleteRequest);
                         return true;
                     }
                     catch (DirectoryOperationException)
@@ -337,7 +337,7 @@ namespace AdSync.Net.Providers
 
                     try
                     {
-                        var response = (ModifyResponse)connection.SendRequest(modifyRequest);
+                        connection.SendRequest(modifyRequest);
                         return true;
                     }
                     catch (DirectoryOperationException)
@@ -399,7 +399,7 @@ namespace AdSync.Net.Providers
 
                     try
                     {
-                        var response = (ModifyResponse)connection.SendRequest(modifyRequest);
+                        connection.SendRequest(modifyRequest);
                         return true;
                     }
                     catch (DirectoryOperationException)
@@ -450,7 +450,7 @@ namespace AdSync.Net.Providers
 
                     try
                     {
-                        var response = (ModifyResponse)connection.SendRequest(modifyRequest);
+                        connection.SendRequest(modifyRequest);
                         return true;
                     }
                     catch (DirectoryOperationException)
@@ -494,7 +494,7 @@ namespace AdSync.Net.Providers
 
                     try
                     {
-                        var response = (ModifyResponse)connection.SendRequest(modifyRequest);
+                        connection.SendRequest(modifyRequest);
                         return true;
                     }
                     catch (DirectoryOperationException)
@@ -547,7 +547,7 @@ namespace AdSync.Net.Providers
 
                     try
                     {
-                        var response = (AddResponse)connection.SendRequest(request);
+                        connection.SendRequest(request);
                         
                         // Get the created group's DN and GUID
                         group.Id = GetGroupGuidByDn(connection, groupDn);
@@ -622,7 +622,7 @@ namespace AdSync.Net.Providers
 
                     try
                     {
-                        var response = (ModifyResponse)connection.SendRequest(modifyRequest);
+                        connection.SendRequest(modifyRequest);
                         group.LastModified = DateTime.UtcNow;
                         return group;
                     }
@@ -656,7 +656,7 @@ namespace AdSync.Net.Providers
                     var deleteRequest = new DeleteRequest(groupDn);
                     try
                     {
-                        var response = (DeleteResponse)connection.SendRequest(deleteRequest);
+                        connection.SendRequest(deleteRequest);
                         return true;
                     }
                     catch (DirectoryOperationException)
@@ -705,7 +705,7 @@ namespace AdSync.Net.Providers
 
                     try
                     {
-                        var response = (ModifyResponse)connection.SendRequest(modifyRequest);
+                        connection.SendRequest(modifyRequest);
                         return true;
                     }
                     catch (DirectoryOperationException)
@@ -753,7 +753,7 @@ namespace AdSync.Net.Providers
 
                     try
                     {
-                        var response = (ModifyResponse)connection.SendRequest(modifyRequest);
+                        connection.SendRequest(modifyRequest);
                         return true;
                     }
                     catch (DirectoryOperationException)
