@@ -896,8 +896,7 @@ namespace AdSync.Net.Providers
                     // The string returned here therefore round-trips through
                     // ConvertGuidToLdapFormat back to the same search value.
                     var guidBytes = (byte[])response.Entries[0].Attributes["objectGUID"]?[0];
-                    var guid = new Guid(guidBytes);
-                    return guid.ToString();
+                    return new Guid(guidBytes).ToString();
                 }
             }
             catch (DirectoryOperationException)
@@ -922,8 +921,7 @@ namespace AdSync.Net.Providers
                 if (response?.Entries?.Count > 0)
                 {
                     var guidBytes = (byte[])response.Entries[0].Attributes["objectGUID"]?[0];
-                    var guid = new Guid(guidBytes);
-                    return guid.ToString();
+                    return new Guid(guidBytes).ToString();
                 }
             }
             catch (DirectoryOperationException)
@@ -936,14 +934,14 @@ namespace AdSync.Net.Providers
         /// <summary>
         /// Converts a GUID string to LDAP format for searching.
         /// </summary>
-        private string ConvertGuidToLdapFormat(string guid)
+        private string ConvertGuidToLdapFormat(string guidString)
         {
-            if (Guid.TryParse(guid, out var guidObj))
+            if (Guid.TryParse(guidString, out var guid))
             {
                 // ToByteArray writes the first three GUID fields little-endian, which matches how
                 // objectGUID is stored. For example, 00112233-4455-6677-8899-aabbccddeeff becomes
                 // the bytes 33 22 11 00 55 44 77 66 88 99 AA BB CC DD EE FF.
-                var bytes = guidObj.ToByteArray();
+                var bytes = guid.ToByteArray();
                 var sb = new StringBuilder();
                 foreach (var b in bytes)
                 {
@@ -956,7 +954,7 @@ namespace AdSync.Net.Providers
             }
             // A non-GUID id is escaped so it stays a single literal value inside the objectGUID
             // filter.
-            return EscapeLdapFilterValue(guid);
+            return EscapeLdapFilterValue(guidString);
         }
 
         /// <summary>
