@@ -716,8 +716,7 @@ namespace AdSync.Net.Providers
             try
             {
                 // Run LDAP search operation in background thread to avoid blocking UI
-                var response = await Task.Run(() => connection.SendRequest(request), cancellationToken) as SearchResponse;
-                return response;
+                return await Task.Run(() => connection.SendRequest(request), cancellationToken) as SearchResponse;
             }
             catch (OperationCanceledException)
             {
