@@ -754,7 +754,7 @@ namespace AdSync.Net.Providers
                 "whenCreated", // Standard creation timestamp (string format)
                 "whenChanged",  // Standard modification timestamp (string format)
                 "distinguishedName", // Add DN for group mapping
-                "memberOf" // Add for manual group mapping option 4
+                "memberOf" // Add for manual group mapping
             });
         }
 
