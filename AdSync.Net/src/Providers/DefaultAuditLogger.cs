@@ -47,7 +47,7 @@ namespace AdSync.Net.Providers
             });
         }
 
-        public IEnumerable<AuditLogEntry> GetLogs(AuditLogOperation? category = null, int pageNumbe = 1, int pageSize = 10, string searchTerm = null,
+        public IEnumerable<AuditLogEntry> GetLogs(AuditLogOperation? category = null, int pageNumber = 1, int pageSize = 10, string searchTerm = null,
             AuditLogStatus? status = null)
         {
             // Returns a copied list, so callers are not affected by later writes or by ClearLogs.
