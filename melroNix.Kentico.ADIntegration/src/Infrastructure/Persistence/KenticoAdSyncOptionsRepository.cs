@@ -18,38 +18,38 @@ namespace melroNix.Kentico.ADIntegration.Infrastructure.Persistence
 
 		public KenticoAdSyncOptionsRepository(IBootstrapConfigStore bootstrap, IConfigCryptoService crypto)
 		{
-			_bootstrap = bootstrap ?? throw new ArgumentNullException("bootstrap");
-			_crypto = crypto ?? throw new ArgumentNullException("crypto");
+			_bootstrap = bootstrap ?? throw new ArgumentNullException(nameof(bootstrap));
+			_crypto = crypto ?? throw new ArgumentNullException(nameof(crypto));
 		}
 
 		public KenticoAdSyncOptions GetBySiteId(int siteId)
 		{
-			using (KenticoAdDbContext kenticoAdDbContext = CreateContext())
+			using (KenticoAdDbContext context = CreateContext())
 			{
 				// Every call uses a fresh context, so the returned entity is detached. Changes
 				// must go back through CreateOrUpdate.
-				KenticoAdSyncOptions kenticoAdSyncOptions = kenticoAdDbContext.AdSyncOptions.FirstOrDefault((KenticoAdSyncOptions x) => x.SiteId == siteId);
-				if (kenticoAdSyncOptions == null)
+				KenticoAdSyncOptions options = context.AdSyncOptions.FirstOrDefault(x => x.SiteId == siteId);
+				if (options == null)
 				{
 					return null;
 				}
-				DecryptLdapPassword(kenticoAdSyncOptions);
-				return kenticoAdSyncOptions;
+				DecryptLdapPassword(options);
+				return options;
 			}
 		}
 
 		public KenticoAdSyncOptions GetOrCreateDefault(int siteId)
 		{
-			KenticoAdSyncOptions kenticoAdSyncOptions = GetBySiteId(siteId);
-			if (kenticoAdSyncOptions != null)
+			KenticoAdSyncOptions stored = GetBySiteId(siteId);
+			if (stored != null)
 			{
-				return kenticoAdSyncOptions;
+				return stored;
 			}
-			KenticoAdSyncOptions kenticoAdSyncOptions2 = CreateDefault(siteId);
-			CreateOrUpdate(kenticoAdSyncOptions2);
+			KenticoAdSyncOptions defaults = CreateDefault(siteId);
+			CreateOrUpdate(defaults);
 			// Re-reads so the caller gets the stored row with a decrypted password. Falls back to
 			// the in-memory default if the read finds nothing.
-			return GetBySiteId(siteId) ?? kenticoAdSyncOptions2;
+			return GetBySiteId(siteId) ?? defaults;
 		}
 
 		/// <summary>
@@ -60,47 +60,47 @@ namespace melroNix.Kentico.ADIntegration.Infrastructure.Persistence
 		{
 			if (config == null)
 			{
-				throw new ArgumentNullException("config");
+				throw new ArgumentNullException(nameof(config));
 			}
 			// EF complex-type properties cannot be null when saving, so the nested options must
 			// exist before SaveChanges.
 			EnsureNestedObjects(config);
 			EncryptLdapPasswordIfNeeded(config);
-			using (KenticoAdDbContext kenticoAdDbContext = CreateContext())
+			using (KenticoAdDbContext context = CreateContext())
 			{
-				KenticoAdSyncOptions kenticoAdSyncOptions = kenticoAdDbContext.AdSyncOptions.FirstOrDefault((KenticoAdSyncOptions x) => x.SiteId == config.SiteId);
-				if (kenticoAdSyncOptions == null)
+				KenticoAdSyncOptions existing = context.AdSyncOptions.FirstOrDefault(x => x.SiteId == config.SiteId);
+				if (existing == null)
 				{
 					// For a new site, the caller's own object is attached and inserted.
-					kenticoAdDbContext.AdSyncOptions.Add(config);
+					context.AdSyncOptions.Add(config);
 				}
 				else
 				{
 					// Fields are copied one by one. A property added to KenticoAdSyncOptions must
 					// also be copied here, or updates to it are silently lost.
-					kenticoAdSyncOptions.AppToADRealTimeSync = config.AppToADRealTimeSync;
-					kenticoAdSyncOptions.AppToADScheduledSync = config.AppToADScheduledSync;
-					kenticoAdSyncOptions.AppToADScheduledSyncMinutes = config.AppToADScheduledSyncMinutes;
-					kenticoAdSyncOptions.AppToADScheduledSyncType = config.AppToADScheduledSyncType;
-					kenticoAdSyncOptions.AppToADScheduledSyncStartDateTime = config.AppToADScheduledSyncStartDateTime;
-					kenticoAdSyncOptions.AppToADScheduledSyncFrequency = config.AppToADScheduledSyncFrequency;
-					kenticoAdSyncOptions.AppToADScheduledSyncCustomValue = config.AppToADScheduledSyncCustomValue;
-					kenticoAdSyncOptions.AppToADScheduledSyncCustomUnit = config.AppToADScheduledSyncCustomUnit;
-					kenticoAdSyncOptions.AutoRegistration = config.AutoRegistration;
-					kenticoAdSyncOptions.RoleOverride = config.RoleOverride;
-					kenticoAdSyncOptions.AllowAdLogin = config.AllowAdLogin;
-					kenticoAdSyncOptions.DeltaSyncSince = config.DeltaSyncSince;
-					kenticoAdSyncOptions.EnableLogs = config.EnableLogs;
-					kenticoAdSyncOptions.UsersLastSyncFromAdToKentico = config.UsersLastSyncFromAdToKentico;
-					kenticoAdSyncOptions.GroupsLastSyncFromAdToKentico = config.GroupsLastSyncFromAdToKentico;
-					kenticoAdSyncOptions.UsersLastSyncFromKenticoToAd = config.UsersLastSyncFromKenticoToAd;
-					kenticoAdSyncOptions.GroupsLastSyncFromKenticoToAd = config.GroupsLastSyncFromKenticoToAd;
-					kenticoAdSyncOptions.Connection = config.Connection;
-					kenticoAdSyncOptions.Sync = config.Sync;
-					kenticoAdSyncOptions.Scheduling = config.Scheduling;
-					kenticoAdSyncOptions.Retry = config.Retry;
+					existing.AppToADRealTimeSync = config.AppToADRealTimeSync;
+					existing.AppToADScheduledSync = config.AppToADScheduledSync;
+					existing.AppToADScheduledSyncMinutes = config.AppToADScheduledSyncMinutes;
+					existing.AppToADScheduledSyncType = config.AppToADScheduledSyncType;
+					existing.AppToADScheduledSyncStartDateTime = config.AppToADScheduledSyncStartDateTime;
+					existing.AppToADScheduledSyncFrequency = config.AppToADScheduledSyncFrequency;
+					existing.AppToADScheduledSyncCustomValue = config.AppToADScheduledSyncCustomValue;
+					existing.AppToADScheduledSyncCustomUnit = config.AppToADScheduledSyncCustomUnit;
+					existing.AutoRegistration = config.AutoRegistration;
+					existing.RoleOverride = config.RoleOverride;
+					existing.AllowAdLogin = config.AllowAdLogin;
+					existing.DeltaSyncSince = config.DeltaSyncSince;
+					existing.EnableLogs = config.EnableLogs;
+					existing.UsersLastSyncFromAdToKentico = config.UsersLastSyncFromAdToKentico;
+					existing.GroupsLastSyncFromAdToKentico = config.GroupsLastSyncFromAdToKentico;
+					existing.UsersLastSyncFromKenticoToAd = config.UsersLastSyncFromKenticoToAd;
+					existing.GroupsLastSyncFromKenticoToAd = config.GroupsLastSyncFromKenticoToAd;
+					existing.Connection = config.Connection;
+					existing.Sync = config.Sync;
+					existing.Scheduling = config.Scheduling;
+					existing.Retry = config.Retry;
 				}
-				kenticoAdDbContext.SaveChanges();
+				context.SaveChanges();
 			}
 		}
 
@@ -109,46 +109,46 @@ namespace melroNix.Kentico.ADIntegration.Infrastructure.Persistence
 			// The connection string is resolved on every call, so a changed bootstrap setting
 			// applies to the next operation.
 			string connectionStringName = _bootstrap.Get("ConnectionStringName");
-			string text = ConnectionStringService.ResolveConnectionString(connectionStringName);
-			if (string.IsNullOrWhiteSpace(text))
+			string connectionString = ConnectionStringService.ResolveConnectionString(connectionStringName);
+			if (string.IsNullOrWhiteSpace(connectionString))
 			{
 				throw new InvalidOperationException("Database connection string is not configured. Complete the database setup step first.");
 			}
-			return new KenticoAdDbContext(text);
+			return new KenticoAdDbContext(connectionString);
 		}
 
 		private void EncryptLdapPasswordIfNeeded(KenticoAdSyncOptions config)
 		{
-			string text = config.Connection?.Ldap?.Password;
-			if (!string.IsNullOrEmpty(text))
+			string password = config.Connection?.Ldap?.Password;
+			if (!string.IsNullOrEmpty(password))
 			{
 				// A value that decrypts to different, non-empty text is treated as already
 				// encrypted and left unchanged, which avoids encrypting it twice.
-				string text2 = _crypto.Decrypt(text, "");
-				if (!string.IsNullOrEmpty(text2) && text2 != text)
+				string decrypted = _crypto.Decrypt(password, "");
+				if (!string.IsNullOrEmpty(decrypted) && decrypted != password)
 				{
 					return;
 				}
-				config.Connection.Ldap.Password = _crypto.Encrypt(text);
+				config.Connection.Ldap.Password = _crypto.Encrypt(password);
 			}
 		}
 
 		private void DecryptLdapPassword(KenticoAdSyncOptions config)
 		{
-			string text = config.Connection?.Ldap?.Password;
-			if (!string.IsNullOrEmpty(text))
+			string stored = config.Connection?.Ldap?.Password;
+			if (!string.IsNullOrEmpty(stored))
 			{
-				string text2 = _crypto.Decrypt(text, "");
+				string decrypted = _crypto.Decrypt(stored, "");
 				// If decryption yields nothing, the stored value is returned as is and treated as
 				// plaintext.
-				config.Connection.Ldap.Password = (string.IsNullOrEmpty(text2) ? text : text2);
+				config.Connection.Ldap.Password = (string.IsNullOrEmpty(decrypted) ? stored : decrypted);
 			}
 		}
 
 		private static KenticoAdSyncOptions CreateDefault(int siteId)
 		{
 			// Defaults are an LDAP connection on port 389 without SSL, with AD login allowed.
-			KenticoAdSyncOptions kenticoAdSyncOptions = new KenticoAdSyncOptions
+			KenticoAdSyncOptions options = new KenticoAdSyncOptions
 			{
 				SiteId = siteId,
 				AllowAdLogin = true,
@@ -162,8 +162,8 @@ namespace melroNix.Kentico.ADIntegration.Infrastructure.Persistence
 					}
 				}
 			};
-			EnsureNestedObjects(kenticoAdSyncOptions);
-			return kenticoAdSyncOptions;
+			EnsureNestedObjects(options);
+			return options;
 		}
 
 		private static void EnsureNestedObjects(KenticoAdSyncOptions config)
