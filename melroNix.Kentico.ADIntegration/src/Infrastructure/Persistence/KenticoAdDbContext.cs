@@ -52,9 +52,9 @@ namespace melroNix.Kentico.ADIntegration.Infrastructure.Persistence
 			{
 				// This temporary context only reads the schema name and is disposed before the
 				// history context is used.
-				using (KenticoAdDbContext kenticoAdDbContext = new KenticoAdDbContext(conn.ConnectionString))
+				using (KenticoAdDbContext context = new KenticoAdDbContext(conn.ConnectionString))
 				{
-					string currentSchema = kenticoAdDbContext.GetCurrentSchema();
+					string currentSchema = context.GetCurrentSchema();
 					return new KenticoAdMigrationHistoryContext(conn, currentSchema, "__MigrationHistory", currentSchema);
 				}
 			});
@@ -111,20 +111,20 @@ namespace melroNix.Kentico.ADIntegration.Infrastructure.Persistence
 					dbCommand.CommandText = "SELECT SCHEMA_NAME()";
 					// Opens the connection only if it is closed and closes only what it opened, so
 					// a connection EF already holds open stays open.
-					bool flag = dbCommand.Connection.State == ConnectionState.Closed;
-					if (flag)
+					bool wasClosed = dbCommand.Connection.State == ConnectionState.Closed;
+					if (wasClosed)
 					{
 						dbCommand.Connection.Open();
 					}
-					object obj = dbCommand.ExecuteScalar();
-					if (flag)
+					object schema = dbCommand.ExecuteScalar();
+					if (wasClosed)
 					{
 						dbCommand.Connection.Close();
 					}
 					string result;
-					if (obj != null)
+					if (schema != null)
 					{
-						result = (obj.ToString() ?? "dbo");
+						result = (schema.ToString() ?? "dbo");
 					}
 					else
 					{
@@ -147,7 +147,7 @@ namespace melroNix.Kentico.ADIntegration.Infrastructure.Persistence
 		{
 			if (string.IsNullOrWhiteSpace(connectionString))
 			{
-				throw new ArgumentException("Connection string is required.", "connectionString");
+				throw new ArgumentException("Connection string is required.", nameof(connectionString));
 			}
 			using (KenticoAdDbContext dbContext = new KenticoAdDbContext(connectionString))
 			{
