@@ -72,7 +72,7 @@ public sealed class melroNixPluginModule : IHttpModule
     private static void BeginRequestScope()
     {
         var scope = _rootProvider.CreateScope();
-        HttpContext.Current.Items["melroNix.Kentico.ADIntegration.Scope"] = scope;
+        HttpContext.Current.Items[PluginConstants.HttpContextScopeItemKey] = scope;
         PluginServiceScope.BeginRequestScope(scope.ServiceProvider);
         var baseUrl = PluginUtils.BuildBaseUrlFromHttpContext(HttpContext.Current);
         PluginUtils.SetRequestBaseUrl(baseUrl);
@@ -101,11 +101,11 @@ public sealed class melroNixPluginModule : IHttpModule
     {
         // A missing context or scope is tolerated. The base URL and the scope in
         // PluginServiceScope are cleared either way.
-        var scope = HttpContext.Current?.Items["melroNix.Kentico.ADIntegration.Scope"] as IDisposable;
+        var scope = HttpContext.Current?.Items[PluginConstants.HttpContextScopeItemKey] as IDisposable;
         if (scope != null)
         {
             scope.Dispose();
-            HttpContext.Current.Items.Remove("melroNix.Kentico.ADIntegration.Scope");
+            HttpContext.Current.Items.Remove(PluginConstants.HttpContextScopeItemKey);
         }
 
         PluginUtils.ClearRequestBaseUrl();
@@ -131,17 +131,17 @@ public sealed class melroNixPluginModule : IHttpModule
 
         // The HttpRequest indexer reads the query string, form, cookies and server variables, so
         // "adaction" may arrive by any of them.
-        var adAction = context.Request["adaction"];
+        var adAction = context.Request[PluginConstants.PluginAccessQueryParam];
         if (string.IsNullOrEmpty(adAction))
             return;
 
-        if (string.Equals(adAction, "login", StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(adAction, PluginConstants.AdLoginValue, StringComparison.OrdinalIgnoreCase))
         {
-            MoRedirect.To(context.Response, "~/melroNixContent/Pages/moAdLogin.aspx");
+            MoRedirect.To(context.Response, PluginContentPaths.AdLoginPage);
             return;
         }
 
-        if (!string.Equals(adAction, "config", StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(adAction, PluginConstants.AdminConfigValue, StringComparison.OrdinalIgnoreCase))
             return;
 
         var sessionAdmin = PluginServiceScope.Resolve<ISessionAdminContext>();
