@@ -83,9 +83,9 @@ namespace melroNix.Kentico.ADIntegration.Infrastructure.Settings
         {
             // GetOrCreateDefault(0) makes sure the options entry exists, so loading never returns
             // without one.
-            var module = _adSyncOptions.GetOrCreateDefault(0);
+            var options = _adSyncOptions.GetOrCreateDefault(0);
             // A stored port of 0 or less falls back to 636 when SSL is on and to 389 otherwise.
-            var ldap = module.Connection?.Ldap ?? new LdapConnectionOptions();
+            var ldap = options.Connection?.Ldap ?? new LdapConnectionOptions();
             return new LdapConnectionSettings
             {
                 Server = ldap.Server ?? string.Empty,
@@ -100,12 +100,12 @@ namespace melroNix.Kentico.ADIntegration.Infrastructure.Settings
 
         private void SaveToAdSettingsTable(LdapConnectionSettings settings)
         {
-            var module = _adSyncOptions.GetOrCreateDefault(0);
-            module.Connection = module.Connection ?? new AdConnectionOptions();
-            module.Connection.Type = AdConnectionType.Ldap;
-            module.Connection.Ldap = module.Connection.Ldap ?? new LdapConnectionOptions();
+            var options = _adSyncOptions.GetOrCreateDefault(0);
+            options.Connection = options.Connection ?? new AdConnectionOptions();
+            options.Connection.Type = AdConnectionType.Ldap;
+            options.Connection.Ldap = options.Connection.Ldap ?? new LdapConnectionOptions();
 
-            var ldap = module.Connection.Ldap;
+            var ldap = options.Connection.Ldap;
             ldap.Server = settings.Server?.Trim() ?? string.Empty;
             ldap.Port = settings.Port;
             ldap.UseSsl = settings.UseSsl;
@@ -122,7 +122,7 @@ namespace melroNix.Kentico.ADIntegration.Infrastructure.Settings
                 ldap.Password = _crypto.Encrypt(settings.Password);
             }
 
-            _adSyncOptions.CreateOrUpdate(module);
+            _adSyncOptions.CreateOrUpdate(options);
         }
 
         private LdapConnectionSettings LoadFromSettingsKeys()
