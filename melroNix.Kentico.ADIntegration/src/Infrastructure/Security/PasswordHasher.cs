@@ -16,17 +16,17 @@ namespace melroNix.Kentico.ADIntegration.Infrastructure.Security
 		{
 			if (password == null)
 			{
-				throw new ArgumentNullException("password");
+				throw new ArgumentNullException(nameof(password));
 			}
-			using (Rfc2898DeriveBytes rfc2898DeriveBytes = new Rfc2898DeriveBytes(password, 16, 100000))
+			using (Rfc2898DeriveBytes pbkdf2 = new Rfc2898DeriveBytes(password, 16, IterationCount))
 			{
-				byte[] salt = rfc2898DeriveBytes.Salt;
-				byte[] bytes = rfc2898DeriveBytes.GetBytes(32);
-				byte[] array = new byte[49];
-				array[0] = 0;
-				Buffer.BlockCopy(salt, 0, array, 1, 16);
-				Buffer.BlockCopy(bytes, 0, array, 17, 32);
-				return Convert.ToBase64String(array);
+				byte[] salt = pbkdf2.Salt;
+				byte[] subkey = pbkdf2.GetBytes(32);
+				byte[] hashBytes = new byte[49];
+				hashBytes[0] = 0;
+				Buffer.BlockCopy(salt, 0, hashBytes, 1, 16);
+				Buffer.BlockCopy(subkey, 0, hashBytes, 17, 32);
+				return Convert.ToBase64String(hashBytes);
 			}
 		}
 
@@ -36,22 +36,22 @@ namespace melroNix.Kentico.ADIntegration.Infrastructure.Security
 			{
 				return false;
 			}
-			byte[] array = Convert.FromBase64String(hashedPassword);
+			byte[] hashBytes = Convert.FromBase64String(hashedPassword);
 			// A wrong length or format byte is rejected before any derivation runs.
-			if (array.Length != 49 || array[0] != 0)
+			if (hashBytes.Length != 49 || hashBytes[0] != 0)
 			{
 				return false;
 			}
-			byte[] array2 = new byte[16];
-			byte[] array3 = new byte[32];
-			Buffer.BlockCopy(array, 1, array2, 0, 16);
-			Buffer.BlockCopy(array, 17, array3, 0, 32);
-			byte[] array4;
-			using (Rfc2898DeriveBytes rfc2898DeriveBytes = new Rfc2898DeriveBytes(password, array2, 100000))
+			byte[] salt = new byte[16];
+			byte[] expectedSubkey = new byte[32];
+			Buffer.BlockCopy(hashBytes, 1, salt, 0, 16);
+			Buffer.BlockCopy(hashBytes, 17, expectedSubkey, 0, 32);
+			byte[] actualSubkey;
+			using (Rfc2898DeriveBytes pbkdf2 = new Rfc2898DeriveBytes(password, salt, IterationCount))
 			{
-				array4 = rfc2898DeriveBytes.GetBytes(32);
+				actualSubkey = pbkdf2.GetBytes(32);
 			}
-			return FixedTimeEquals(array3, array4);
+			return FixedTimeEquals(expectedSubkey, actualSubkey);
 		}
 
 		/// <summary>
@@ -64,12 +64,12 @@ namespace melroNix.Kentico.ADIntegration.Infrastructure.Security
 			{
 				return false;
 			}
-			int num = 0;
+			int difference = 0;
 			for (int i = 0; i < left.Length; i++)
 			{
-				num |= (left[i] ^ right[i]);
+				difference |= (left[i] ^ right[i]);
 			}
-			return num == 0;
+			return difference == 0;
 		}
 	}
 }
