@@ -106,10 +106,10 @@ namespace melroNix.Kentico.MFA.Edition.Paid
                 _settings.Set("NewPluginVersion", newVersion);
                 if (!hasUpdateAlreadyAvailable)
                 {
-                    var updateMessage = _profile?.PluginName ?? "melroNix Kentico MFA";
-                    var body = PluginConstants.UpdateAvailableEmailBody(updateMessage, newVersion);
-                    var emailBody = CronUtils.BuildAdminEmailHtml(updateMessage, body);
-                    var subject = PluginConstants.UpdateAvailableEmailSubject(updateMessage, newVersion);
+                    var pluginName = _profile?.PluginName ?? PluginConstants.PluginName;
+                    var body = PluginConstants.UpdateAvailableEmailBody(pluginName, newVersion);
+                    var emailBody = CronUtils.BuildAdminEmailHtml(pluginName, body);
+                    var subject = PluginConstants.UpdateAvailableEmailSubject(pluginName, newVersion);
                     await _api.SendAdminEmailAsync(subject, emailBody, cancellationToken).ConfigureAwait(false);
                     _settings.Set("IsUpdateAvailable", "true");
                 }
