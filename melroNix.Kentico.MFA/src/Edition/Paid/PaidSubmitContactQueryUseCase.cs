@@ -42,13 +42,13 @@ namespace melroNix.Kentico.MFA.Edition.Paid
                     return MOResult.Fail("Please fill in name, email, and message.");
                 }
 
-                // Only the trimmed message goes into the subject, together with the plugin name
+                // Only the trimmed message goes into the query, together with the plugin name
                 // and version.
-                var subject = PluginUtils.FormatSupportQuery(_profile.PluginName, _profile.PluginVersion, request.Message.Trim());
+                var formattedQuery = PluginUtils.FormatSupportQuery(_profile.PluginName, _profile.PluginVersion, request.Message.Trim());
                 return await _api.SubmitSupportQueryAsync(
                     request.Name.Trim(),
                     request.Email.Trim(),
-                    subject,
+                    formattedQuery,
                     PluginUtils.GetBaseUrl(),
                     cancellationToken).ConfigureAwait(false);
             }
