@@ -38,11 +38,11 @@ namespace melroNix.Kentico.MFA.Edition.Paid
             try
             {
                 var savedEmail = _settings.Get("userid");
-                var savedPassword = _settings.Get("password");
-                var hasSavedCredentials = !string.IsNullOrEmpty(savedEmail) && !string.IsNullOrEmpty(savedPassword);
+                var savedPasswordHash = _settings.Get("password");
+                var hasSavedCredentials = !string.IsNullOrEmpty(savedEmail) && !string.IsNullOrEmpty(savedPasswordHash);
                 if (hasSavedCredentials)
                 {
-                    if (email == savedEmail && _passwordHasher.VerifyHashedPassword(savedPassword, password))
+                    if (email == savedEmail && _passwordHasher.VerifyHashedPassword(savedPasswordHash, password))
                     {
                         _session.SetAdminEmail(email);
                         return MOResult.Ok("Success");
