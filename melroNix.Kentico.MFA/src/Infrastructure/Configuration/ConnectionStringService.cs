@@ -57,8 +57,8 @@ public sealed class ConnectionStringService : IConnectionStringService
     public bool TestConnection(string connectionStringName)
     {
         // A blank or unknown name resolves to empty and fails without trying to connect.
-        var connection = ResolveConnectionString(connectionStringName);
-        if (string.IsNullOrWhiteSpace(connection))
+        var connectionString = ResolveConnectionString(connectionStringName);
+        if (string.IsNullOrWhiteSpace(connectionString))
         {
             return false;
         }
@@ -66,7 +66,7 @@ public sealed class ConnectionStringService : IConnectionStringService
         try
         {
             // Success only means the connection opened. It is disposed at once.
-            using var conn = new SqlConnection(connection);
+            using var conn = new SqlConnection(connectionString);
             conn.Open();
             return true;
         }
