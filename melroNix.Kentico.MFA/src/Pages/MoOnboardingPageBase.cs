@@ -32,11 +32,11 @@ namespace melroNix.Kentico.MFA.Pages
             }
 
             // Falls back to a fresh lookup when Ui is still null.
-            var context = Ui ?? GetService<PluginUiContext>();
+            var ui = Ui ?? GetService<PluginUiContext>();
             OnboardingAccessGuard.Enforce(
                 this,
                 PageKind.Value,
-                context,
+                ui,
                 GetService<ISessionAdminContext>(),
                 GetService<ISettingsRepository>(),
                 GetService<IPluginProfile>(),
