@@ -35,16 +35,14 @@ namespace melroNix.Kentico.MFA.Infrastructure.Network
                     {
                         continue;
                     }
-                    var buf = nic.GetPhysicalAddress().ToString();
+                    var physicalAddress = nic.GetPhysicalAddress().ToString();
                     // Adapters that report an empty physical address are skipped.
-                    if (!string.IsNullOrEmpty(buf))
+                    if (!string.IsNullOrEmpty(physicalAddress))
                     {
                         // A colon goes before every even index after the first, so "001A2B3C4D5E"
                         // becomes "00:1A:2B:3C:4D:5E".
-                        var mac =string.Concat(
-                            buf.Select((c, i) => i > 0 && i % 2 == 0 ? $":{c}" : c.ToString()));
-
-                        return mac;
+                        return string.Concat(
+                            physicalAddress.Select((c, i) => i > 0 && i % 2 == 0 ? $":{c}" : c.ToString()));
                     }
                 }
             } catch (Exception ex)
