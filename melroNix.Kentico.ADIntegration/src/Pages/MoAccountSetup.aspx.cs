@@ -49,7 +49,7 @@ namespace melroNix.Kentico.ADIntegration.Pages
             // Response needs.
             await service.DeactivateLicenseAsync(System.Threading.CancellationToken.None).ConfigureAwait(true);
             NotifySuccess("License deactivated.");
-            MoRedirect.To(Response, "~/melroNixContent/Pages/moLicenseActivation.aspx");
+            MoRedirect.To(Response, PluginContentPaths.LicenseActivationPage);
         }
 
         protected async void btnFetchLicense_Click(object sender, EventArgs e)

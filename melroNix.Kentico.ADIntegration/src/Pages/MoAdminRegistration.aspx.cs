@@ -53,7 +53,7 @@ namespace melroNix.Kentico.ADIntegration.Pages
             NotifySuccess("Account created successfully.");
             // A new account goes straight to license activation rather than to the next onboarding
             // step.
-            MoRedirect.To(Response, "~/melroNixContent/Pages/moLicenseActivation.aspx");
+            MoRedirect.To(Response, PluginContentPaths.LicenseActivationPage);
         }
     }
 }

@@ -52,7 +52,7 @@ namespace melroNix.Kentico.MFA.Pages
             NotifySuccess("License deactivated.");
             // After deactivation the admin is sent to the activation page rather than shown the
             // stale details.
-            MoRedirect.To(Response, "~/melroNixKenticoMFAContent/Pages/moLicenseActivation.aspx");
+            MoRedirect.To(Response, PluginContentPaths.LicenseActivationPage);
         }
 
         protected async void btnFetchLicense_Click(object sender, EventArgs e)
