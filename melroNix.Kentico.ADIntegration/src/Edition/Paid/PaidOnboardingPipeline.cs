@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using melroNix.Kentico.ADIntegration.Application.Onboarding;
+using melroNix.Kentico.ADIntegration.Web;
 
 namespace melroNix.Kentico.ADIntegration.Edition.Paid
 {
@@ -13,7 +14,7 @@ namespace melroNix.Kentico.ADIntegration.Edition.Paid
     {
         public PaidOnboardingPipeline(IEnumerable<IOnboardingStep> steps)
         {
-            Steps = steps.OrderBy((IOnboardingStep s) => s.Order).ToList();
+            Steps = steps.OrderBy(s => s.Order).ToList();
         }
 
         public IReadOnlyList<IOnboardingStep> Steps { get; }
@@ -22,8 +23,8 @@ namespace melroNix.Kentico.ADIntegration.Edition.Paid
         {
             // The first incomplete step decides the page. When every step is complete, the
             // connection page is returned.
-            var step = Steps.FirstOrDefault((IOnboardingStep s) => !s.IsComplete(context));
-            return step?.PageVirtualPath ?? "~/melroNixContent/Pages/moAdConnection.aspx";
+            var step = Steps.FirstOrDefault(s => !s.IsComplete(context));
+            return step?.PageVirtualPath ?? PluginContentPaths.AdConnectionPage;
         }
     }
 }

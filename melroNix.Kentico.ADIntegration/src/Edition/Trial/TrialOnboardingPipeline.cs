@@ -3,6 +3,7 @@ using System.Linq;
 using System.Web;
 using melroNix.Kentico.ADIntegration.Application.Ports;
 using melroNix.Kentico.ADIntegration.Application.Onboarding;
+using melroNix.Kentico.ADIntegration.Web;
 
 namespace melroNix.Kentico.ADIntegration.Edition.Trial;
 
@@ -22,6 +23,6 @@ public sealed class TrialOnboardingPipeline : IOnboardingPipeline
         // Returns the first incomplete step. When every step is complete, the connection page is
         // returned.
         var next = Steps.FirstOrDefault(s => !s.IsComplete(context));
-        return next?.PageVirtualPath ?? "~/melroNixContent/Pages/moAdConnection.aspx";
+        return next?.PageVirtualPath ?? PluginContentPaths.AdConnectionPage;
     }
 }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using melroNix.Kentico.MFA.Application.Onboarding;
+using melroNix.Kentico.MFA.Web;
 
 namespace melroNix.Kentico.MFA.Edition.Trial
 {
@@ -17,7 +18,7 @@ namespace melroNix.Kentico.MFA.Edition.Trial
         {
             var next = Steps.FirstOrDefault(s => !s.IsComplete(context));
             return next?.PageVirtualPath
-                ?? "~/melroNixKenticoMFAContent/Pages/moAuthenticatorApp.aspx";
+                ?? PluginContentPaths.PluginHomePage;
         }
     }
 }
