@@ -29,7 +29,7 @@ namespace melroNix.Kentico.MFA.Infrastructure.Storage
                 return string.Empty;
             }
 
-            return GetRepository().GetAdminPrefixedSetting(key, "MFA");
+            return GetRepository().GetAdminPrefixedSetting(key, PluginConstants.PluginPrefix);
         }
 
         public void Set(string key, string value)
@@ -41,7 +41,7 @@ namespace melroNix.Kentico.MFA.Infrastructure.Storage
 
             // Null is stored as an empty string, so a cleared value reads the same as one never
             // set.
-            GetRepository().UpdateAdminPrefixedSetting(key, value ?? string.Empty, "MFA");
+            GetRepository().UpdateAdminPrefixedSetting(key, value ?? string.Empty, PluginConstants.PluginPrefix);
         }
 
         public bool Contains(string key)
