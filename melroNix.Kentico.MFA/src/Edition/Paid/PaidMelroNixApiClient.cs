@@ -165,7 +165,7 @@ namespace melroNix.Kentico.MFA.Edition.Paid {
                 IPluginProfile profile = PluginServiceScope.Resolve<IPluginProfile>();
                 // When no profile is registered in the service scope, a fixed slug is sent
                 // instead.
-                string pluginSlug = profile != null ? profile.PluginSlug : "/?mfaaction=config";
+                string pluginSlug = profile != null ? profile.PluginSlug : PluginConstants.PluginSlug;
                 string payload = _serializer.Serialize(new {
                     pluginSlug = pluginSlug, licensePlanName = _repository.Get("PlanName"), customerId = customerKey, licenseType = _repository.Get("PlanType")
                 });
