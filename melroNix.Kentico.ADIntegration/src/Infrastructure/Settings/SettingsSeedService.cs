@@ -60,8 +60,8 @@ namespace melroNix.Kentico.ADIntegration.Infrastructure.Settings
                     SeedIfMissing("MelroNixHostName", "https://login.licensing.example");
                     SeedIfMissing("PlanName", "asp_net_kentico_ad_module_trial_plan");
                     SeedIfMissing("PlanType", "ASP_NET_KENTICO_AD_MODULE_TRIAL");
-                    SeedIfMissing("PluginSlug", "/?adaction=config");
-                    SeedIfMissing("InstalledPluginVersion", "1.0.5");
+                    SeedIfMissing("PluginSlug", PluginConstants.PluginSlug);
+                    SeedIfMissing("InstalledPluginVersion", PluginConstants.PluginVersion);
                     SeedIfMissing("IsUpdateAvailable", "false");
                     SeedLicenseNotificationStateIfMissing();
                     break;

@@ -50,7 +50,7 @@ namespace melroNix.Kentico.MFA.Infrastructure.Settings
                     SeedIfMissing("MelroNixHostName", "https://login.vendor.example");
                     SeedIfMissing("PlanName", "asp_net_saml_module_enterprise_plan");
                     SeedIfMissing("PlanType", "ASP_NET_SAML_20_MODULE_ENTERPRISE");
-                    SeedIfMissing("PluginSlug", "/?mfaaction=config");
+                    SeedIfMissing("PluginSlug", PluginConstants.PluginSlug);
                     SeedIfMissing("IsUpdateAvailable", "false");
                     SeedLicenseNotificationStateIfMissing();
                     break;
