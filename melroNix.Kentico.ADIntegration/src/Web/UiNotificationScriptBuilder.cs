@@ -21,10 +21,10 @@ namespace melroNix.Kentico.ADIntegration.Web
                 return string.Empty;
             }
 
-            var list = new List<object>();
+            var payload = new List<object>();
             foreach (var item in notifications)
             {
-                list.Add(new
+                payload.Add(new
                 {
                     type = ToJsType(item.Type),
                     message = item.Message,
@@ -35,7 +35,7 @@ namespace melroNix.Kentico.ADIntegration.Web
 
             // The property names type, message, title and duration must match what MoNotify.flush
             // reads.
-            return Serializer.Serialize(list);
+            return Serializer.Serialize(payload);
         }
 
         public static string BuildFlushScript(IReadOnlyList<UiNotification>? notifications)
