@@ -55,8 +55,8 @@ namespace melroNix.Kentico.MFA.Scheduler
                     return;
                 }
 
-                _scheduler = await new StdSchedulerFactory().GetScheduler(default(CancellationToken)).ConfigureAwait(false);
-                await _scheduler.Start(default(CancellationToken)).ConfigureAwait(false);
+                _scheduler = await new StdSchedulerFactory().GetScheduler().ConfigureAwait(false);
+                await _scheduler.Start().ConfigureAwait(false);
 
                 // Roughly 15 days expressed in hours, about 360. The 24-hour fallback applies only
                 // if this drops below one hour.
