@@ -38,7 +38,7 @@ namespace melroNix.Kentico.ADIntegration.Edition.Trial
         {
             // The linked source lets either the caller's token or a 15-second limit cancel the
             // request, whichever fires first.
-            using (CancellationTokenSource cts = CancellationTokenSource.CreateLinkedTokenSource(new[] { cancellationToken }))
+            using (CancellationTokenSource cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
             {
                 cts.CancelAfter(TimeSpan.FromSeconds(15));
 
