@@ -56,8 +56,7 @@ namespace melroNix.Kentico.MFA.Web
 
         private static void Enqueue(UiNotificationType type, string message, string title)
         {
-            var queue = PluginServiceScope.Resolve<IUiNotificationQueue>();
-            queue?.Enqueue(type, message, title, 5000);
+            PluginServiceScope.Resolve<IUiNotificationQueue>()?.Enqueue(type, message, title, 5000);
         }
     }
 }
