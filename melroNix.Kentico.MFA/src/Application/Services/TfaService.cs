@@ -707,7 +707,7 @@ namespace melroNix.Kentico.MFA.Application.Services
         {
             error = null;
             var bucket = BuildRateLimitBucketKey(methodKey, username);
-            if (!_rateLimiter.TryAcquire(bucket, 5, 60))
+            if (!_rateLimiter.TryAcquire(bucket, PluginConstants.TfaRateLimitMaxAttempts, PluginConstants.TfaRateLimitWindowSeconds))
             {
                 error = "Too many attempts. Please try again later.";
                 return false;
