@@ -238,7 +238,7 @@ public sealed class melroNixKenticoMFAModule : IHttpModule
         }
 
         // Only site 0 settings decide this.
-        const int siteId = 0;
+        const int siteId = PluginConstants.DefaultSiteId;
         return tfaService.IsTfaEnabled(siteId) || tfaService.IsTfaEnabledForAdmins(siteId);
     }
 

@@ -34,7 +34,7 @@ namespace melroNix.Kentico.MFA.Pages
         /// <summary>
         /// Every site-settings call on this page uses site 0.
         /// </summary>
-        private int SiteId => 0;
+        private int SiteId => PluginConstants.DefaultSiteId;
 
         protected void Page_Load(object sender, EventArgs e)
         {

@@ -15,7 +15,7 @@ namespace melroNix.Kentico.MFA.Pages
         /// <summary>
         /// All lookups on end-user pages use site 0.
         /// </summary>
-        protected int SiteId => 0;
+        protected int SiteId => PluginConstants.DefaultSiteId;
 
         /// <summary>
         /// Builds the pending user's identity from session keys named in site settings, then fills

@@ -50,7 +50,7 @@ namespace melroNix.Kentico.MFA.Pages
         {
             SetSidebarActivePage(SidebarPageKey);
             // Ensures site 0 settings exist before method state is read.
-            GetService<ITfaService>()?.EnsureSiteSettings(0);
+            GetService<ITfaService>()?.EnsureSiteSettings(PluginConstants.DefaultSiteId);
 
             if (!IsPostBack)
             {

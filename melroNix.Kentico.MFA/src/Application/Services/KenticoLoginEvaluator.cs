@@ -80,7 +80,7 @@ namespace melroNix.Kentico.MFA.Application.Services
                 return result;
             }
 
-            const int siteId = 0;
+            const int siteId = PluginConstants.DefaultSiteId;
             // Admins and other users follow separate switches, so one can require the second step
             // while the other does not.
             if (!IsTfaRequiredForUser(siteId, loginContext.IsAdmin))

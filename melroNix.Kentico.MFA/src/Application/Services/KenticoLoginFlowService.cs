@@ -94,7 +94,7 @@ namespace melroNix.Kentico.MFA.Application.Services
                 return true;
             }
 
-            var settings = _motfaSettings.Get(0);
+            var settings = _motfaSettings.Get(PluginConstants.DefaultSiteId);
             var userName = _sessionStore.Get(settings.TFAPendingUserNameKey);
             if (string.IsNullOrWhiteSpace(userName))
             {
@@ -153,7 +153,7 @@ namespace melroNix.Kentico.MFA.Application.Services
 
         private void PersistPendingUser(KenticoLoginContext user)
         {
-            var settings = _motfaSettings.Get(0);
+            var settings = _motfaSettings.Get(PluginConstants.DefaultSiteId);
             // A user id of zero or less is not stored (nor one left by an earlier attempt), which
             // leaves the lookup to go by user name.
             if (user.UserId > 0)

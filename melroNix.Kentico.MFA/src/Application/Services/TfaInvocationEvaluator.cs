@@ -60,7 +60,7 @@ namespace melroNix.Kentico.MFA.Application.Services
                 return TfaInvocationResult.NoAction();
             }
 
-            const int siteId = 0;
+            const int siteId = PluginConstants.DefaultSiteId;
             var mot = _motfaSettings.Get(siteId);
             if (_sessionStore.Get("IsTFAVerified") == "true")
             {

@@ -66,10 +66,10 @@ namespace melroNix.Kentico.MFA.Application.Services
         /// </summary>
         public AuthenticatorSetupViewModel BeginAuthenticatorSetup(TfaValidationFlow flow)
         {
-            var motfa = _settingsRepository.Get(0);
+            var motfa = _settingsRepository.Get(PluginConstants.DefaultSiteId);
 
             var username = ResolveUserName(motfa.TFAPendingUserNameKey, flow);
-            var user = _userRepository.GetByUserName(0, username);
+            var user = _userRepository.GetByUserName(PluginConstants.DefaultSiteId, username);
             var secret = TotpSecretGenerator.GenerateBase32Secret();
 
             if (user is null)
@@ -80,7 +80,7 @@ namespace melroNix.Kentico.MFA.Application.Services
                 {
                     UserId = uid,
                     UserName = username,
-                    SiteId = 0,
+                    SiteId = PluginConstants.DefaultSiteId,
                     AuthenticatorSharedSecretKey = _crypto.Encrypt(secret),
                     Email = _sessionStore.Get(motfa.TFAPendingUserEmailKey) ?? username,
                     PhoneNumber = _sessionStore.Get(motfa.TFAPendingUserPhoneKey)
@@ -124,7 +124,7 @@ namespace melroNix.Kentico.MFA.Application.Services
                 return TfaValidationResult.Fail("Unsupported authenticator method.");
             }
 
-            var motfa = _settingsRepository.Get(0);
+            var motfa = _settingsRepository.Get(PluginConstants.DefaultSiteId);
             var username = ResolveUserName(motfa.TFAPendingUserNameKey, request.Flow);
             // Each method/user pair has its own bucket. A successful check resets it, so only
             // failed or unfinished attempts count against the limit.
@@ -132,7 +132,7 @@ namespace melroNix.Kentico.MFA.Application.Services
             {
                 return TfaValidationResult.Fail(rateLimitError);
             }
-            var user = _userRepository.GetByUserName(0, username);
+            var user = _userRepository.GetByUserName(PluginConstants.DefaultSiteId, username);
             if (user == null || string.IsNullOrEmpty(user.AuthenticatorSharedSecretKey))
             {
                 return TfaValidationResult.Fail("Invalid user found.");
@@ -172,7 +172,7 @@ namespace melroNix.Kentico.MFA.Application.Services
             {
                 return TfaSendOtpResult.Fail("Invalid request.");
             }
-            var motfa = _settingsRepository.Get(0);
+            var motfa = _settingsRepository.Get(PluginConstants.DefaultSiteId);
             var username = ResolveUserName(motfa.TFAPendingUserNameKey, request.Flow);
             if (!TryConsumeRateLimit(request.MethodKey, username, out var rateLimitError))
             {
@@ -184,7 +184,7 @@ namespace melroNix.Kentico.MFA.Application.Services
             MOTFAUser user = null;
             if (endUserFlow)
             {
-                user = _userRepository.GetByUserName(0, username);
+                user = _userRepository.GetByUserName(PluginConstants.DefaultSiteId, username);
             }
 
             var isEmailMethod = string.Equals("OTP over Email", request.MethodKey);
@@ -236,7 +236,7 @@ namespace melroNix.Kentico.MFA.Application.Services
                 return TfaValidationResult.Fail("OTP is required.");
             }
 
-            var motfa = _settingsRepository.Get(0);
+            var motfa = _settingsRepository.Get(PluginConstants.DefaultSiteId);
             var username = ResolveUserName(motfa.TFAPendingUserNameKey, request.Flow);
             if (!TryConsumeRateLimit(request.MethodKey, username, out var rateLimitError))
             {
@@ -247,7 +247,7 @@ namespace melroNix.Kentico.MFA.Application.Services
             MOTFAUser user = null;
             if (endUserFlow)
             {
-                user = _userRepository.GetByUserName(0, username);
+                user = _userRepository.GetByUserName(PluginConstants.DefaultSiteId, username);
             }
 
             // Rebuilds a send request so the destination here resolves by the same rules as in
@@ -328,7 +328,7 @@ namespace melroNix.Kentico.MFA.Application.Services
                 return;
             }
 
-            var motfa = _settingsRepository.Get(0);
+            var motfa = _settingsRepository.Get(PluginConstants.DefaultSiteId);
             if (!MotfaMethodsJsonSerializer.Contains(motfa.MethodsConfigured, methodKey))
             {
                 return;
@@ -342,13 +342,13 @@ namespace melroNix.Kentico.MFA.Application.Services
 
         public bool IsMethodConfigured(string methodKey)
         {
-            var motfa = _settingsRepository.Get(0);
+            var motfa = _settingsRepository.Get(PluginConstants.DefaultSiteId);
             return MotfaMethodsJsonSerializer.Contains(motfa.MethodsConfigured, methodKey);
         }
 
         public bool IsMethodEnabled(string methodKey)
         {
-            var motfa = _settingsRepository.Get(0);
+            var motfa = _settingsRepository.Get(PluginConstants.DefaultSiteId);
             return MotfaMethodsJsonSerializer.Contains(motfa.MethodsEnabled, methodKey);
         }
         
@@ -463,7 +463,7 @@ namespace melroNix.Kentico.MFA.Application.Services
         /// </summary>
         private TfaValidationResult HandleAfterValidation(TfaValidateRequest request, MOTFAUser user)
         {
-            var motfa = _settingsRepository.Get(0);
+            var motfa = _settingsRepository.Get(PluginConstants.DefaultSiteId);
             switch (request.Flow)
             {
                 case TfaValidationFlow.Admin:
@@ -482,7 +482,7 @@ namespace melroNix.Kentico.MFA.Application.Services
                         {
                             UserId = int.TryParse(_sessionStore.Get(motfa.TFAPendingUserIdKey), out var uid) ? uid : -1,
                             UserName = _sessionStore.Get(motfa.TFAPendingUserNameKey),
-                            SiteId = 0,
+                            SiteId = PluginConstants.DefaultSiteId,
                             AuthenticatorSharedSecretKey = _crypto.Encrypt(TotpSecretGenerator.GenerateBase32Secret()),
                             Email = _sessionStore.Get(motfa.TFAPendingUserEmailKey),
                             PhoneNumber = _sessionStore.Get(motfa.TFAPendingUserPhoneKey)

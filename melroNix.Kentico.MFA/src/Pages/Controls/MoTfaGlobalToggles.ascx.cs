@@ -17,7 +17,7 @@ namespace melroNix.Kentico.MFA.Pages.Controls
         /// <summary>
         /// Both switches read and write site 0, like the dashboard pages.
         /// </summary>
-        private int SiteId => 0;
+        private int SiteId => PluginConstants.DefaultSiteId;
 
         protected void Page_Load(object sender, EventArgs e)
         {
