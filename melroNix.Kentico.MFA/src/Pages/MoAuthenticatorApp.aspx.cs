@@ -154,8 +154,8 @@ namespace melroNix.Kentico.MFA.Pages
 
             // Any checkbox whose ID lacks "Google" is treated as the Microsoft toggle.
             var methodKey = cb.ID.IndexOf("Google", StringComparison.OrdinalIgnoreCase) >= 0
-                ? "Google Authenticator"
-                : "Microsoft Authenticator";
+                ? PluginConstants.GoogleAuthenticatorKey
+                : PluginConstants.MicrosoftAuthenticatorKey;
 
             var tfaService = GetService<ITfaService>();
             if (tfaService == null)
@@ -186,8 +186,8 @@ namespace melroNix.Kentico.MFA.Pages
                 return;
             }
 
-            BindRow("Google Authenticator", pnlGoogleConfigured, chkEnableGoogle, tfaService);
-            BindRow("Microsoft Authenticator", pnlMicrosoftConfigured, chkEnableMicrosoft, tfaService);
+            BindRow(PluginConstants.GoogleAuthenticatorKey, pnlGoogleConfigured, chkEnableGoogle, tfaService);
+            BindRow(PluginConstants.MicrosoftAuthenticatorKey, pnlMicrosoftConfigured, chkEnableMicrosoft, tfaService);
             ApplyExpandedPanels();
         }
 
@@ -208,7 +208,7 @@ namespace melroNix.Kentico.MFA.Pages
         private void BindSetupUi(string methodKey, AuthenticatorSetupViewModel setup)
         {
             // Any key other than Google's, compared case-insensitively, fills the Microsoft panel.
-            if (string.Equals(methodKey, "Google Authenticator", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(methodKey, PluginConstants.GoogleAuthenticatorKey, StringComparison.OrdinalIgnoreCase))
             {
                 imgGoogleQr.ImageUrl = setup.QrCodeImageUrl;
                 imgGoogleQr.Visible = !string.IsNullOrEmpty(setup.QrCodeImageUrl);
@@ -226,8 +226,8 @@ namespace melroNix.Kentico.MFA.Pages
         private void ApplyExpandedPanels()
         {
             var expanded = hidExpandedMethod.Value ?? string.Empty;
-            SetRowExpanded(rowGoogle, panelGoogle, "Google Authenticator", expanded);
-            SetRowExpanded(rowMicrosoft, panelMicrosoft, "Microsoft Authenticator", expanded);
+            SetRowExpanded(rowGoogle, panelGoogle, PluginConstants.GoogleAuthenticatorKey, expanded);
+            SetRowExpanded(rowMicrosoft, panelMicrosoft, PluginConstants.MicrosoftAuthenticatorKey, expanded);
         }
 
         private static void SetRowExpanded(HtmlControl row, HtmlControl panel, string methodKey, string expandedMethod)
@@ -253,7 +253,7 @@ namespace melroNix.Kentico.MFA.Pages
         private string GetCodeForMethod(string methodKey)
         {
             // Any key other than Google's reads the Microsoft passcode box.
-            return string.Equals(methodKey, "Google Authenticator", StringComparison.OrdinalIgnoreCase)
+            return string.Equals(methodKey, PluginConstants.GoogleAuthenticatorKey, StringComparison.OrdinalIgnoreCase)
                 ? txtGoogleCode.Text
                 : txtMicrosoftCode.Text;
         }

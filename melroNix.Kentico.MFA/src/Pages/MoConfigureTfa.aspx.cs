@@ -72,15 +72,15 @@ namespace melroNix.Kentico.MFA.Pages
 
             // Reopening an OTP method clears that channel's transaction id. ApplyExpandedPanels
             // then no longer forces its code-entry panel visible until a new code is sent.
-            if (string.Equals(method, "OTP over Email"))
+            if (string.Equals(method, PluginConstants.OtpOverEmailKey))
                 hidEmailOtpTxnId.Value = string.Empty;
-            else if (string.Equals(method, "OTP over SMS"))
+            else if (string.Equals(method, PluginConstants.OtpOverSmsKey))
                 hidSmsOtpTxnId.Value = string.Empty;
 
             // Only authenticator methods need a fresh secret and QR code when opened. OTP methods
             // wait until a send is requested.
-            if (string.Equals(method, "Google Authenticator")
-                || string.Equals(method, "Microsoft Authenticator"))
+            if (string.Equals(method, PluginConstants.GoogleAuthenticatorKey)
+                || string.Equals(method, PluginConstants.MicrosoftAuthenticatorKey))
             {
                 var tfaService = GetService<ITfaService>();
                 if (tfaService == null)
@@ -137,7 +137,7 @@ namespace melroNix.Kentico.MFA.Pages
             }
 
             // Any key other than "OTP over Email" is treated as SMS, matching BuildSendOtpRequest.
-            if (string.Equals(methodKey, "OTP over Email"))
+            if (string.Equals(methodKey, PluginConstants.OtpOverEmailKey))
             {
                 // The transaction id is kept in a hidden field so VerifyOtp_Click can send it back
                 // with the code on a later postback.
@@ -185,7 +185,7 @@ namespace melroNix.Kentico.MFA.Pages
         {
             var methodKey = GetCommandArgument(sender);
             // Any key other than Google (ignoring case) reads the Microsoft code box.
-            var code = string.Equals(methodKey, "Google Authenticator", StringComparison.OrdinalIgnoreCase)
+            var code = string.Equals(methodKey, PluginConstants.GoogleAuthenticatorKey, StringComparison.OrdinalIgnoreCase)
                 ? txtGoogleCode.Text
                 : txtMicrosoftCode.Text;
 
@@ -234,10 +234,10 @@ namespace melroNix.Kentico.MFA.Pages
             if (tfaService == null)
                 return;
 
-            pnlGoogle.Visible = IsMethodEnabledForEndUser(tfaService, "Google Authenticator");
-            pnlMicrosoft.Visible = IsMethodEnabledForEndUser(tfaService, "Microsoft Authenticator");
-            pnlEmail.Visible = IsMethodEnabledForEndUser(tfaService, "OTP over Email");
-            pnlSms.Visible = IsMethodEnabledForEndUser(tfaService, "OTP over SMS");
+            pnlGoogle.Visible = IsMethodEnabledForEndUser(tfaService, PluginConstants.GoogleAuthenticatorKey);
+            pnlMicrosoft.Visible = IsMethodEnabledForEndUser(tfaService, PluginConstants.MicrosoftAuthenticatorKey);
+            pnlEmail.Visible = IsMethodEnabledForEndUser(tfaService, PluginConstants.OtpOverEmailKey);
+            pnlSms.Visible = IsMethodEnabledForEndUser(tfaService, PluginConstants.OtpOverSmsKey);
 
             pnlNoMethods.Visible = !pnlGoogle.Visible && !pnlMicrosoft.Visible && !pnlEmail.Visible && !pnlSms.Visible;
         }
@@ -259,7 +259,7 @@ namespace melroNix.Kentico.MFA.Pages
         /// </summary>
         private TfaSendOtpRequest BuildSendOtpRequest(string methodKey)
         {
-            if (string.Equals(methodKey, "OTP over Email"))
+            if (string.Equals(methodKey, PluginConstants.OtpOverEmailKey))
             {
                 var email = txtEmail.Text?.Trim();
                 if (string.IsNullOrWhiteSpace(email))
@@ -299,10 +299,10 @@ namespace melroNix.Kentico.MFA.Pages
                 MethodKey = methodKey,
                 Email = txtEmail.Text?.Trim(),
                 Phone = txtPhone.Text?.Trim(),
-                Code = string.Equals(methodKey, "OTP over Email")
+                Code = string.Equals(methodKey, PluginConstants.OtpOverEmailKey)
                     ? txtEmailOtp.Text?.Trim()
                     : txtSmsOtp.Text?.Trim(),
-                TransactionId = string.Equals(methodKey, "OTP over Email")
+                TransactionId = string.Equals(methodKey, PluginConstants.OtpOverEmailKey)
                     ? hidEmailOtpTxnId.Value?.Trim()
                     : hidSmsOtpTxnId.Value?.Trim()
             };
@@ -317,7 +317,7 @@ namespace melroNix.Kentico.MFA.Pages
                 return;
             }
 
-            if (string.Equals(methodKey, "Google Authenticator", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(methodKey, PluginConstants.GoogleAuthenticatorKey, StringComparison.OrdinalIgnoreCase))
             {
                 pnlGoogleSetup.Visible = true;
                 imgGoogleQr.ImageUrl = setup.QrCodeImageUrl;
@@ -343,10 +343,10 @@ namespace melroNix.Kentico.MFA.Pages
         {
             var expanded = hidExpandedMethod.Value ?? string.Empty;
 
-            pnlGoogleSetup.Visible = expanded == "Google Authenticator";
-            pnlMicrosoftSetup.Visible = expanded == "Microsoft Authenticator";
-            pnlEmailSetup.Visible = expanded == "OTP over Email";
-            pnlSmsSetup.Visible = expanded == "OTP over SMS";
+            pnlGoogleSetup.Visible = expanded == PluginConstants.GoogleAuthenticatorKey;
+            pnlMicrosoftSetup.Visible = expanded == PluginConstants.MicrosoftAuthenticatorKey;
+            pnlEmailSetup.Visible = expanded == PluginConstants.OtpOverEmailKey;
+            pnlSmsSetup.Visible = expanded == PluginConstants.OtpOverSmsKey;
 
             if (!string.IsNullOrWhiteSpace(hidEmailOtpTxnId.Value))
                 pnlEmailOtpEntry.Visible = true;

@@ -158,7 +158,7 @@ namespace melroNix.Kentico.MFA.Pages
                 return false;
             }
 
-            if (string.Equals(methodKey, "OTP over Email"))
+            if (string.Equals(methodKey, PluginConstants.OtpOverEmailKey))
             {
                 // A blank value on either side counts as a match. Only two non-blank emails that
                 // differ after trimming, ignoring case, are a mismatch.
@@ -167,7 +167,7 @@ namespace melroNix.Kentico.MFA.Pages
                        && !string.Equals(existing.Email.Trim(), ctx.Email.Trim(), StringComparison.OrdinalIgnoreCase);
             }
 
-            if (string.Equals(methodKey, "OTP over SMS"))
+            if (string.Equals(methodKey, PluginConstants.OtpOverSmsKey))
             {
                 // Phones are compared by digits only, so "+1 (555) 123-4567" and "15551234567"
                 // match.

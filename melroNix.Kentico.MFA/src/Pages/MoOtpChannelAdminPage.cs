@@ -187,12 +187,12 @@ namespace melroNix.Kentico.MFA.Pages
 
             var destination = DestinationTextBox.Text?.Trim();
             // For email only, a blank destination falls back to the signed-in admin's email.
-            if (string.IsNullOrWhiteSpace(destination) && string.Equals(MethodKey, "OTP over Email"))
+            if (string.IsNullOrWhiteSpace(destination) && string.Equals(MethodKey, PluginConstants.OtpOverEmailKey))
             {
                 destination = session?.AdminEmail?.Trim();
             }
 
-            if (string.Equals(MethodKey, "OTP over Email"))
+            if (string.Equals(MethodKey, PluginConstants.OtpOverEmailKey))
             {
                 request.Email = destination;
             }

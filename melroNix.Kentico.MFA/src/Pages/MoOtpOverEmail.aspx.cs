@@ -26,7 +26,7 @@ namespace melroNix.Kentico.MFA.Pages
         /// Identifies the method to the base class and the TFA service. It must match "OTP over
         /// Email" as used on the end-user page.
         /// </summary>
-        protected override string MethodKey => "OTP over Email";
+        protected override string MethodKey => PluginConstants.OtpOverEmailKey;
         protected override string SidebarPageKey => "otpEmail";
 
         protected override System.Web.UI.WebControls.Panel ConfiguredBadgePanel => pnlConfigured;

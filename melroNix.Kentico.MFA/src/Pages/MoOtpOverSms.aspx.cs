@@ -23,7 +23,7 @@ namespace melroNix.Kentico.MFA.Pages
         /// <summary>
         /// Must match "OTP over SMS" as used on the end-user page and by the TFA service.
         /// </summary>
-        protected override string MethodKey => "OTP over SMS";
+        protected override string MethodKey => PluginConstants.OtpOverSmsKey;
         protected override string SidebarPageKey => "otpSms";
 
         protected override System.Web.UI.WebControls.Panel ConfiguredBadgePanel => pnlConfigured;

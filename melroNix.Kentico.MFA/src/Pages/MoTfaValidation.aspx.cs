@@ -65,7 +65,7 @@ namespace melroNix.Kentico.MFA.Pages
             TfaValidationResult result;
             // Only the two exact, case-sensitive OTP keys take the code path. Any other key is
             // checked as an authenticator code, including an empty one when nothing is configured.
-            if (string.Equals(methodKey, "OTP over Email") || string.Equals(methodKey, "OTP over SMS"))
+            if (string.Equals(methodKey, PluginConstants.OtpOverEmailKey) || string.Equals(methodKey, PluginConstants.OtpOverSmsKey))
             {
                 // TryAutoSendOtpAsync stores the transaction id. It is empty if no code was sent.
                 result = await tfaService.ValidateOtpAsync(new TfaValidateOtpRequest
@@ -125,7 +125,7 @@ namespace melroNix.Kentico.MFA.Pages
             hidMethodKey.Value = method;
             litMethodHint.Text = "<p class=\"mo-text-muted\">" + Server.HtmlEncode(user.MethodsConfigured) + "</p>";
 
-            if (string.Equals(method, "OTP over Email") || string.Equals(method, "OTP over SMS"))
+            if (string.Equals(method, PluginConstants.OtpOverEmailKey) || string.Equals(method, PluginConstants.OtpOverSmsKey))
             {
                 // A mismatch hides code entry. TryAutoSendOtpAsync checks the same rule, so no
                 // code is sent either.
@@ -135,7 +135,7 @@ namespace melroNix.Kentico.MFA.Pages
                     pnlOtp.Visible = false;
                     pnlAuthenticator.Visible = false;
                     pnlNotConfigured.Visible = false;
-                    litMismatchMessage.Text = string.Equals(method, "OTP over Email")
+                    litMismatchMessage.Text = string.Equals(method, PluginConstants.OtpOverEmailKey)
                         ? "Session email does not match the account on file. Contact your administrator."
                         : "Session phone number does not match the account on file. Contact your administrator.";
                     return;
@@ -145,7 +145,7 @@ namespace melroNix.Kentico.MFA.Pages
                 pnlAuthenticator.Visible = false;
                 pnlDestinationMismatch.Visible = false;
                 pnlNotConfigured.Visible = false;
-                var masked = string.Equals(method, "OTP over Email")
+                var masked = string.Equals(method, PluginConstants.OtpOverEmailKey)
                     ? MaskEmail(_ctx.Email)
                     : MaskPhone(_ctx.Phone);
                 litOtpDestination.Text = "<p class=\"mo-text-muted\">Code sent to " + Server.HtmlEncode(masked) + "</p>";
@@ -163,7 +163,7 @@ namespace melroNix.Kentico.MFA.Pages
             var method = hidMethodKey.Value;
             // Reads the hidden field set in BindChallengeUi, so BindChallengeUi must run first on
             // the initial load.
-            if (!string.Equals(method, "OTP over Email") && !string.Equals(method, "OTP over SMS"))
+            if (!string.Equals(method, PluginConstants.OtpOverEmailKey) && !string.Equals(method, PluginConstants.OtpOverSmsKey))
             {
                 return;
             }

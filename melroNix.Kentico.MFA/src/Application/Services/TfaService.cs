@@ -187,7 +187,7 @@ namespace melroNix.Kentico.MFA.Application.Services
                 user = _userRepository.GetByUserName(PluginConstants.DefaultSiteId, username);
             }
 
-            var isEmailMethod = string.Equals("OTP over Email", request.MethodKey);
+            var isEmailMethod = string.Equals(PluginConstants.OtpOverEmailKey, request.MethodKey);
             var destination = ResolveOtpDestination(request, motfa);
             if (string.IsNullOrWhiteSpace(destination))
             {
@@ -261,7 +261,7 @@ namespace melroNix.Kentico.MFA.Application.Services
             };
 
             var destination = ResolveOtpDestination(sendOtpRequest, motfa);
-            var isEmailMethod = string.Equals("OTP over Email", request.MethodKey);
+            var isEmailMethod = string.Equals(PluginConstants.OtpOverEmailKey, request.MethodKey);
             if (string.IsNullOrWhiteSpace(destination))
             {
                 return TfaValidationResult.Fail(isEmailMethod ? "Email address is required." : "Phone number is required.");
@@ -533,7 +533,7 @@ namespace melroNix.Kentico.MFA.Application.Services
         private string ResolveOtpDestination(TfaSendOtpRequest request, MOTFASettings settings)
         {
 
-            var isEmailMethod = string.Equals("OTP over Email", request.MethodKey);
+            var isEmailMethod = string.Equals(PluginConstants.OtpOverEmailKey, request.MethodKey);
             string destination;
             if (isEmailMethod)
             {
@@ -583,7 +583,7 @@ namespace melroNix.Kentico.MFA.Application.Services
                 return true;
             }
 
-            if (string.Equals("OTP over Email", methodKey))
+            if (string.Equals(PluginConstants.OtpOverEmailKey, methodKey))
             {
                 if (!string.IsNullOrWhiteSpace(user.Email) &&
                     !string.Equals(user.Email.Trim(), destination.Trim(), StringComparison.OrdinalIgnoreCase))
@@ -611,7 +611,7 @@ namespace melroNix.Kentico.MFA.Application.Services
         private bool TryValidateSignInDestination(MOTFAUser user, string methodKey, string destination, MOTFASettings settings, out string error)
         {
             error = null;
-            var isEmailMethod = string.Equals("OTP over Email", methodKey);
+            var isEmailMethod = string.Equals(PluginConstants.OtpOverEmailKey, methodKey);
             var expected = isEmailMethod ? user?.Email : user?.PhoneNumber;
             if (string.IsNullOrWhiteSpace(expected))
             {
@@ -664,22 +664,22 @@ namespace melroNix.Kentico.MFA.Application.Services
         /// </summary>
         private static TfaMethodType? ResolveMethodType(string methodKey)
         {
-            if (string.Equals(methodKey, "Google Authenticator", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(methodKey, PluginConstants.GoogleAuthenticatorKey, StringComparison.OrdinalIgnoreCase))
             {
                 return TfaMethodType.GoogleAuthenticator;
             }
 
-            if (string.Equals(methodKey, "Microsoft Authenticator", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(methodKey, PluginConstants.MicrosoftAuthenticatorKey, StringComparison.OrdinalIgnoreCase))
             {
                 return TfaMethodType.MicrosoftAuthenticator;
             }
 
-            if (string.Equals(methodKey, "OTP over Email", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(methodKey, PluginConstants.OtpOverEmailKey, StringComparison.OrdinalIgnoreCase))
             {
                 return TfaMethodType.EmailOtp;
             }
 
-            if (string.Equals(methodKey, "OTP over SMS", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(methodKey, PluginConstants.OtpOverSmsKey, StringComparison.OrdinalIgnoreCase))
             {
                 return TfaMethodType.SmsOtp;
             }
