@@ -165,7 +165,7 @@ public sealed class melroNixKenticoMFAModule : IHttpModule
         catch (Exception ex)
         {
             PluginServiceScope.Resolve<IPluginLogger>()?.LogError("mfaverified handler failed.", ex);
-            MoRedirect.To(context.Response, TfaErrorRedirectBuilder.Build("unknown", null));
+            MoRedirect.To(context.Response, TfaErrorRedirectBuilder.Build(PluginConstants.MoErrorUnknown, null));
             return true;
         }
     }
@@ -224,7 +224,7 @@ public sealed class melroNixKenticoMFAModule : IHttpModule
                 PluginServiceScope.Resolve<IPlatformAuthService>()?.SignOut(context);
             }
 
-            MoRedirect.To(context.Response, TfaErrorRedirectBuilder.Build("unknown", null));
+            MoRedirect.To(context.Response, TfaErrorRedirectBuilder.Build(PluginConstants.MoErrorUnknown, null));
             return true;
         }
     }

@@ -106,7 +106,7 @@ namespace melroNix.Kentico.MFA.Application.Services
 
         private bool IsTfaVerified()
         {
-            return string.Equals(_sessionStore.Get("IsTFAVerified"), "true",
+            return string.Equals(_sessionStore.Get(PluginConstants.IsTfaVerifiedSessionKey), "true",
                 StringComparison.OrdinalIgnoreCase);
         }
 

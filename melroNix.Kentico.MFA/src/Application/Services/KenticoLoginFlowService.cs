@@ -90,7 +90,7 @@ namespace melroNix.Kentico.MFA.Application.Services
             if (!IsTfaVerified())
             {
                 _logger?.LogWarning("mfaverified request rejected: TFA is not verified in session.");
-                RedirectError(context, "unknown");
+                RedirectError(context, PluginConstants.MoErrorUnknown);
                 return true;
             }
 
@@ -106,11 +106,11 @@ namespace melroNix.Kentico.MFA.Application.Services
             if (string.IsNullOrWhiteSpace(userName))
             {
                 _logger?.LogWarning("mfaverified request rejected: pending username not found.");
-                RedirectError(context, "username_not_found");
+                RedirectError(context, PluginConstants.MoErrorUsernameNotFound);
                 return true;
             }
 
-            var returnUrl = _sessionStore.Get("KenticoReturnUrl");
+            var returnUrl = _sessionStore.Get(PluginConstants.KenticoReturnUrlSessionKey);
             if (string.IsNullOrWhiteSpace(returnUrl))
             {
                 returnUrl = "/";
@@ -119,7 +119,7 @@ namespace melroNix.Kentico.MFA.Application.Services
             // The pending data and the verified flag are cleared before the login is attempted, so
             // neither a failed attempt nor a later sign-in in this session can reuse them.
             ClearPendingUser(settings);
-            _sessionStore.Clear("IsTFAVerified");
+            _sessionStore.Clear(PluginConstants.IsTfaVerifiedSessionKey);
 
             try
             {
@@ -134,14 +134,14 @@ namespace melroNix.Kentico.MFA.Application.Services
             catch (Exception exception)
             {
                 _logger?.LogError("Kentico post-MFA login failed.", exception);
-                RedirectError(context, "unknown");
+                RedirectError(context, PluginConstants.MoErrorUnknown);
                 return true;
             }
         }
 
         private bool IsTfaVerified()
         {
-            return string.Equals(_sessionStore.Get("IsTFAVerified"), "true",
+            return string.Equals(_sessionStore.Get(PluginConstants.IsTfaVerifiedSessionKey), "true",
                 StringComparison.OrdinalIgnoreCase);
         }
 
@@ -177,10 +177,10 @@ namespace melroNix.Kentico.MFA.Application.Services
             }
 
             // Read back by TfaInvocationEvaluator to choose the admin or user TFA switch.
-            _sessionStore.Save("isAdmin", user.IsAdmin ? "true" : "false");
+            _sessionStore.Save(PluginConstants.IsAdminSessionKey, user.IsAdmin ? "true" : "false");
             if (!string.IsNullOrWhiteSpace(user.ReturnUrl))
             {
-                _sessionStore.Save("KenticoReturnUrl", user.ReturnUrl);
+                _sessionStore.Save(PluginConstants.KenticoReturnUrlSessionKey, user.ReturnUrl);
             }
         }
 
@@ -194,8 +194,8 @@ namespace melroNix.Kentico.MFA.Application.Services
             _sessionStore.Clear(settings.TFAPendingUserNameKey);
             _sessionStore.Clear(settings.TFAPendingUserEmailKey);
             _sessionStore.Clear(settings.TFAPendingUserPhoneKey);
-            _sessionStore.Clear("isAdmin");
-            _sessionStore.Clear("KenticoReturnUrl");
+            _sessionStore.Clear(PluginConstants.IsAdminSessionKey);
+            _sessionStore.Clear(PluginConstants.KenticoReturnUrlSessionKey);
         }
     }
 }

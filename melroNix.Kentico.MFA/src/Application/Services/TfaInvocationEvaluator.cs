@@ -62,13 +62,13 @@ namespace melroNix.Kentico.MFA.Application.Services
 
             const int siteId = PluginConstants.DefaultSiteId;
             var mot = _motfaSettings.Get(siteId);
-            if (_sessionStore.Get("IsTFAVerified") == "true")
+            if (_sessionStore.Get(PluginConstants.IsTfaVerifiedSessionKey) == "true")
             {
                 return TfaInvocationResult.NoAction();
             }
 
             // A missing value counts as non-admin, so the general user switch applies.
-            var isAdmin = string.Equals(_sessionStore.Get("isAdmin"), "true",
+            var isAdmin = string.Equals(_sessionStore.Get(PluginConstants.IsAdminSessionKey), "true",
                 StringComparison.OrdinalIgnoreCase);
             if (!IsTfaRequiredForUser(siteId, isAdmin))
             {
@@ -78,7 +78,7 @@ namespace melroNix.Kentico.MFA.Application.Services
             if (!Web.OnboardingGate.IsLicenseOperational(_settings, _profile, _crypto))
             {
                 // The true flag passed with each error result is the same in both uses here.
-                return TfaInvocationResult.Error("LCF_FAILED", true);
+                return TfaInvocationResult.Error(PluginConstants.MoErrorLicenseFailed, true);
             }
 
             var userId = _sessionStore.Get(mot.TFAPendingUserIdKey);
@@ -98,7 +98,7 @@ namespace melroNix.Kentico.MFA.Application.Services
             // is enough to go on.
             if (pendingUserId <= 0 && string.IsNullOrWhiteSpace(userName) && string.IsNullOrWhiteSpace(email))
             {
-                return TfaInvocationResult.Error("username_not_found", true);
+                return TfaInvocationResult.Error(PluginConstants.MoErrorUsernameNotFound, true);
             }
 
             var motfa = ResolveMotfaUser(siteId, pendingUserId, userName);

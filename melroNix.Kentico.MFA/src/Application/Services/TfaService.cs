@@ -389,7 +389,7 @@ namespace melroNix.Kentico.MFA.Application.Services
             return new TfaSiteIntegrationSettings
             {
                 PostMfaEndpoint = string.IsNullOrWhiteSpace(motfa.PostMFAEndpoint)
-                    ? "?mfaverified=true"
+                    ? PluginConstants.DefaultPostMfaEndpoint
                     : motfa.PostMFAEndpoint,
                 PendingUserIdKey = motfa.TFAPendingUserIdKey ?? "userid",
                 PendingUserNameKey = motfa.TFAPendingUserNameKey ?? "username",
@@ -442,7 +442,7 @@ namespace melroNix.Kentico.MFA.Application.Services
 
             if (string.IsNullOrWhiteSpace(normalizedEndpoint))
             {
-                normalizedEndpoint = "?mfaverified=true";
+                normalizedEndpoint = PluginConstants.DefaultPostMfaEndpoint;
             }
             EnsureSiteSettings(siteId);
             var motfa = _settingsRepository.Get(siteId);
@@ -498,11 +498,11 @@ namespace melroNix.Kentico.MFA.Application.Services
                 }
                 case TfaValidationFlow.EndUserValidation:
                 {
-                    _sessionStore.Save("IsTFAVerified", "true");
+                    _sessionStore.Save(PluginConstants.IsTfaVerifiedSessionKey, "true");
                     var postMfa = motfa?.PostMFAEndpoint;
                     if (string.IsNullOrWhiteSpace(postMfa))
                     {
-                        postMfa = "?mfaverified=true";
+                        postMfa = PluginConstants.DefaultPostMfaEndpoint;
                     }
 
                     if (!PluginUtils.TryValidateSameOriginRelativePath(postMfa, false, out var redirectTarget, out var endpointError))

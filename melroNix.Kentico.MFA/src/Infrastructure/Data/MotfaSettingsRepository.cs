@@ -75,7 +75,7 @@ namespace melroNix.Kentico.MFA.Infrastructure.Data
                 TFAPendingUserNameKey = "username",
                 TFAPendingUserEmailKey = "email",
                 TFAPendingUserPhoneKey = "phone",
-                PostMFAEndpoint = "?mfaverified=true"
+                PostMFAEndpoint = PluginConstants.DefaultPostMfaEndpoint
             };
         }
     }
