@@ -46,7 +46,7 @@ public sealed class melroNixKenticoMFAModule : IHttpModule
     {
         var scope = PluginServiceScope.Root.CreateScope();
         // Kept in Items so EndRequestScope disposes this same scope.
-        HttpContext.Current.Items["melroNix.Kentico.MFA.Scope"] = scope;
+        HttpContext.Current.Items[PluginConstants.HttpContextScopeItemKey] = scope;
         PluginServiceScope.BeginRequestScope(scope.ServiceProvider);
         PluginUtils.SetRequestBaseUrl(PluginUtils.BuildBaseUrlFromHttpContext(HttpContext.Current));
     }
@@ -76,10 +76,10 @@ public sealed class melroNixKenticoMFAModule : IHttpModule
     private static void EndRequestScope()
     {
         // Tolerates a request whose BeginRequest stored no scope.
-        if (HttpContext.Current?.Items["melroNix.Kentico.MFA.Scope"] is IServiceScope scope)
+        if (HttpContext.Current?.Items[PluginConstants.HttpContextScopeItemKey] is IServiceScope scope)
         {
             scope.Dispose();
-            HttpContext.Current.Items.Remove("melroNix.Kentico.MFA.Scope");
+            HttpContext.Current.Items.Remove(PluginConstants.HttpContextScopeItemKey);
         }
 
         // Runs even when no scope was found, so the request base URL never carries over to a later
@@ -120,9 +120,9 @@ public sealed class melroNixKenticoMFAModule : IHttpModule
             return;
         }
 
-        var action = context.Request["mfaaction"];
+        var action = context.Request[PluginConstants.PluginAccessQueryParam];
         // Matched exactly and case-sensitively, unlike the two flags above, which ignore case.
-        if (string.IsNullOrEmpty(action) || action != "config")
+        if (string.IsNullOrEmpty(action) || action != PluginConstants.AdminConfigValue)
         {
             return;
         }
@@ -143,7 +143,7 @@ public sealed class melroNixKenticoMFAModule : IHttpModule
 
     private static bool TryHandleMfaVerified(HttpContext context)
     {
-        if (!string.Equals(context.Request["mfaverified"], "true", StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(context.Request[PluginConstants.MfaVerifiedQueryParam], "true", StringComparison.OrdinalIgnoreCase))
         {
             return false;
         }
@@ -172,7 +172,7 @@ public sealed class melroNixKenticoMFAModule : IHttpModule
 
     private static bool TryHandleInvokeMfa(HttpContext context)
     {
-        if (!string.Equals(context.Request["invokeMFA"], "true", StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(context.Request[PluginConstants.InvokeMfaQueryParam], "true", StringComparison.OrdinalIgnoreCase))
         {
             return false;
         }
@@ -197,10 +197,10 @@ public sealed class melroNixKenticoMFAModule : IHttpModule
                 case Application.Dto.TfaInvocationAction.NoAction:
                     return false;
                 case Application.Dto.TfaInvocationAction.RedirectConfigure:
-                    MoRedirect.To(context.Response, "~/melroNixKenticoMFAContent/Pages/moConfigureTfa.aspx");
+                    MoRedirect.To(context.Response, PluginContentPaths.ConfigureTfaPage);
                     return true;
                 case Application.Dto.TfaInvocationAction.RedirectValidate:
-                    MoRedirect.To(context.Response, "~/melroNixKenticoMFAContent/Pages/moTfaValidation.aspx");
+                    MoRedirect.To(context.Response, PluginContentPaths.TfaValidationPage);
                     return true;
                 case Application.Dto.TfaInvocationAction.RedirectError:
                     MoRedirect.To(context.Response, TfaErrorRedirectBuilder.Build(invokeResult.ErrorCode, null));
@@ -246,7 +246,7 @@ public sealed class melroNixKenticoMFAModule : IHttpModule
     {
         var path = context.Request.Url?.GetLeftPart(UriPartial.Path) ?? "/";
         var query = HttpUtility.ParseQueryString(context.Request.Url?.Query ?? string.Empty);
-        query.Remove("invokeMFA");
+        query.Remove(PluginConstants.InvokeMfaQueryParam);
         var qs = query.ToString();
         return string.IsNullOrEmpty(qs) ? path : path + "?" + qs;
     }

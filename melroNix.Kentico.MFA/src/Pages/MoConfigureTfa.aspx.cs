@@ -178,7 +178,7 @@ namespace melroNix.Kentico.MFA.Pages
                 return;
             }
 
-            MoRedirect.To(Response, "~/melroNixKenticoMFAContent/Pages/moTfaValidation.aspx");
+            MoRedirect.To(Response, PluginContentPaths.TfaValidationPage);
         }
 
         protected async void VerifyAuthenticator_Click(object sender, EventArgs e)
@@ -221,7 +221,7 @@ namespace melroNix.Kentico.MFA.Pages
                 return;
             }
 
-            MoRedirect.To(Response, "~/melroNixKenticoMFAContent/Pages/moTfaValidation.aspx");
+            MoRedirect.To(Response, PluginContentPaths.TfaValidationPage);
         }
 
         /// <summary>
