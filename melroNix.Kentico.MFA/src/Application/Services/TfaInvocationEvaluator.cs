@@ -3,7 +3,6 @@ using System.Web;
 using melroNix.Kentico.MFA.Application.Dto;
 using melroNix.Kentico.MFA.Application.Ports;
 using melroNix.Kentico.MFA.Domain.Entities;
-using MOTFAUser = melroNix.Kentico.MFA.Domain.Entities.MOTFAUser;
 
 namespace melroNix.Kentico.MFA.Application.Services
 {
@@ -61,7 +60,7 @@ namespace melroNix.Kentico.MFA.Application.Services
             }
 
             const int siteId = PluginConstants.DefaultSiteId;
-            var mot = _motfaSettings.Get(siteId);
+            var settings = _motfaSettings.Get(siteId);
             if (_sessionStore.Get(PluginConstants.IsTfaVerifiedSessionKey) == "true")
             {
                 return TfaInvocationResult.NoAction();
@@ -81,9 +80,9 @@ namespace melroNix.Kentico.MFA.Application.Services
                 return TfaInvocationResult.Error(PluginConstants.MoErrorLicenseFailed, true);
             }
 
-            var userId = _sessionStore.Get(mot.TFAPendingUserIdKey);
-            var userName = _sessionStore.Get(mot.TFAPendingUserNameKey);
-            var email = _sessionStore.Get(mot.TFAPendingUserEmailKey);
+            var userId = _sessionStore.Get(settings.TFAPendingUserIdKey);
+            var userName = _sessionStore.Get(settings.TFAPendingUserNameKey);
+            var email = _sessionStore.Get(settings.TFAPendingUserEmailKey);
             // The email becomes the user name when no name was stored, so it is also used for the
             // lookup below.
             if (string.IsNullOrWhiteSpace(userName) && !string.IsNullOrWhiteSpace(email))
@@ -101,10 +100,10 @@ namespace melroNix.Kentico.MFA.Application.Services
                 return TfaInvocationResult.Error(PluginConstants.MoErrorUsernameNotFound, true);
             }
 
-            var motfa = ResolveMotfaUser(siteId, pendingUserId, userName);
+            var user = ResolveMotfaUser(siteId, pendingUserId, userName);
             // An unknown user and a user without configured TFA both go to setup rather than
             // validation.
-            if (motfa == null || !motfa.IsTfaConfigured)
+            if (user == null || !user.IsTfaConfigured)
             {
                 return TfaInvocationResult.Configure();
             }
