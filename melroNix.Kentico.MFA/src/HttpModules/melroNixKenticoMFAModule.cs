@@ -100,8 +100,8 @@ public sealed class melroNixKenticoMFAModule : IHttpModule
         // InitializeSchedulerAsync logs failures.
         if (PluginConstants.IsPaidEdition && PluginUtils.HasInternetConnection())
         {
-            var sch = PluginServiceScope.Root.GetRequiredService<IPluginJobScheduler>();
-            _ = InitializeSchedulerAsync(sch);
+            var scheduler = PluginServiceScope.Root.GetRequiredService<IPluginJobScheduler>();
+            _ = InitializeSchedulerAsync(scheduler);
         }
 
         // Runs before any of the handlers below.

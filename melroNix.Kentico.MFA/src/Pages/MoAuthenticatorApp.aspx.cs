@@ -71,18 +71,18 @@ namespace melroNix.Kentico.MFA.Pages
             try
             {
                 // Start TFA admin setup and render QR.
-                var tfa = GetService<ITfaService>();
+                var tfaService = GetService<ITfaService>();
                 // One admin-flow setup is started regardless of method. The result is shown in the
                 // panel of the clicked method.
-                var vm = tfa?.BeginAuthenticatorSetup(TfaValidationFlow.Admin);
+                var setup = tfaService?.BeginAuthenticatorSetup(TfaValidationFlow.Admin);
                 // A result without a QR image URL counts as failure.
-                if (vm == null || string.IsNullOrEmpty(vm.QrCodeImageUrl))
+                if (setup == null || string.IsNullOrEmpty(setup.QrCodeImageUrl))
                 {
-                    NotifyError(vm?.Message ?? "Unable to start authenticator setup.");
+                    NotifyError(setup?.Message ?? "Unable to start authenticator setup.");
                     return;
                 }
 
-                BindSetupUi(methodKey, vm);
+                BindSetupUi(methodKey, setup);
                 // Page_Load already applied the panels using the previously posted value, so they
                 // are reapplied after changing it.
                 ApplyExpandedPanels();
@@ -147,13 +147,13 @@ namespace melroNix.Kentico.MFA.Pages
 
         protected void MethodEnableChanged(object sender, EventArgs e)
         {
-            if (!(sender is CheckBox cb))
+            if (!(sender is CheckBox checkBox))
             {
                 return;
             }
 
             // Any checkbox whose ID lacks "Google" is treated as the Microsoft toggle.
-            var methodKey = cb.ID.IndexOf("Google", StringComparison.OrdinalIgnoreCase) >= 0
+            var methodKey = checkBox.ID.IndexOf("Google", StringComparison.OrdinalIgnoreCase) >= 0
                 ? PluginConstants.GoogleAuthenticatorKey
                 : PluginConstants.MicrosoftAuthenticatorKey;
 
@@ -168,12 +168,12 @@ namespace melroNix.Kentico.MFA.Pages
             // stored.
             if (!tfaService.IsMethodConfigured(methodKey))
             {
-                cb.Checked = false;
+                checkBox.Checked = false;
                 NotifyWarning("Configure the method before enabling it.");
                 return;
             }
 
-            tfaService.SetMethodEnabled(methodKey, cb.Checked);
+            tfaService.SetMethodEnabled(methodKey, checkBox.Checked);
             NotifySuccess("Method enablement updated.");
             BindMethodRows();
         }
