@@ -117,8 +117,7 @@ namespace melroNix.Kentico.MFA.Application.Services
 
         private static bool IsInMfaFlow(System.Web.HttpContext context)
         {
-            var request = context.Request;
-            var path = request.AppRelativeCurrentExecutionFilePath ?? string.Empty;
+            var path = context.Request.AppRelativeCurrentExecutionFilePath ?? string.Empty;
             return path.IndexOf(
                     "moConfigureTfa.aspx",
                     StringComparison.OrdinalIgnoreCase) >= 0 ||

@@ -46,9 +46,9 @@ namespace melroNix.Kentico.MFA.Infrastructure.Data
 			{
 				// This temporary context only reads the schema name and is disposed before the
 				// history context is used.
-				using (TfaConfigDbContext tfaConfigDbContext = new TfaConfigDbContext(conn.ConnectionString))
+				using (TfaConfigDbContext context = new TfaConfigDbContext(conn.ConnectionString))
 				{
-					string currentSchema = tfaConfigDbContext.GetCurrentSchema();
+					string currentSchema = context.GetCurrentSchema();
 					return new TfaConfigMigrationHistoryContext(conn, currentSchema, "__MigrationHistory", currentSchema);
 				}
 			});
