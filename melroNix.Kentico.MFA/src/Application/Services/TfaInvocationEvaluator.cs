@@ -77,7 +77,7 @@ namespace melroNix.Kentico.MFA.Application.Services
             if (!Web.OnboardingGate.IsLicenseOperational(_settings, _profile, _crypto))
             {
                 // The true flag passed with each error result is the same in both uses here.
-                return TfaInvocationResult.Error(PluginConstants.MoErrorLicenseFailed, true);
+                return TfaInvocationResult.Error("LCF_FAILED", true);
             }
 
             var userId = _sessionStore.Get(settings.TFAPendingUserIdKey);
