@@ -1016,30 +1016,30 @@ namespace AdSync.Net.Providers
             LdapConnection? connection = null;
             try
             {
-                // 获取连接
+                // Get a connection
                 connection = _connectionManager.GetConnection(_options);
 
-                // 构建搜索请求: 基于空DN进行基础搜索
+                // Build the search request: a base-scope search on the empty DN
                 var searchRequest = new SearchRequest(
-                    distinguishedName: "",                     // 空DN代表根节点
-                    ldapFilter: "(objectClass=*)",            // 通用匹配条件
-                    searchScope: SearchScope.Base,            // 基础范围搜索
-                    attributeList: new[]                      // 指定查询属性
+                    distinguishedName: "",                     // the empty DN is the root entry
+                    ldapFilter: "(objectClass=*)",            // matches any entry
+                    searchScope: SearchScope.Base,            // base scope: the entry itself
+                    attributeList: new[]                      // the attribute to read
                     {
                         "defaultNamingContext"
                     }
                 );
 
-                // 初始化变量
+                // Initialize the result
                 string defaultNamingContext = string.Empty;
 
-                // 发送请求并处理响应
+                // Send the request and handle the response
                 var searchResponse = (SearchResponse)connection.SendRequest(searchRequest);
                 // A response without entries leaves the result empty. An entry that lacks the
                 // attribute throws on the indexer and is caught below.
                 if (searchResponse != null && searchResponse.Entries.Count > 0)
                 {
-                    // 直接读取第一个条目的属性
+                    // Read the attribute straight from the first entry
                     defaultNamingContext = searchResponse.Entries[0].Attributes["defaultNamingContext"][0].ToString();
                 }
 
@@ -1051,7 +1051,7 @@ namespace AdSync.Net.Providers
             }
             finally
             {
-                // 释放连接
+                // Release the connection
                 if (connection != null)
                 {
                     // The connection is handed back to the manager here rather than disposed, and
